@@ -1,0 +1,17 @@
+#nullable disable
+
+using Shared.Data.DbContexts;
+using Shared.Data.Entities;
+using Shared.DB.Base;
+using Shared.DB.Interfaces;
+using Shared.Events.Interfaces;
+using Shared.Interfaces;
+
+namespace Shared.DB.Services;
+
+public class DBTerminalStateService : DBBaseEntityService<TerminalState>, ITerminalStateService
+{
+    public DBTerminalStateService(AppDbContext dbContext, ITerminalStateRepository terminalRepository, IEntityEventStore entityEventStore) : base(dbContext, terminalRepository, entityEventStore)
+    {
+    }
+}

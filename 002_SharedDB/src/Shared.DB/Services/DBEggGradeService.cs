@@ -1,0 +1,13 @@
+using Shared.Data.DbContexts;
+using Shared.Data.Entities;
+using Shared.DB.Interfaces;
+using Shared.Events.Interfaces;
+using Shared.Interfaces;
+
+namespace Shared.DB.Services;
+
+public class DBEggGradeService(
+    AppDbContext dbContext,
+    IEggGradeRepository productTypeRepository,
+    IEntityEventStore entityEventStore
+) : DBBaseEntityService<EggGrade>(dbContext, productTypeRepository, entityEventStore), IEggGradeService;

@@ -1,0 +1,30 @@
+using Shared.Data.Entities;
+using Shared.DB.Interfaces;
+using Shared.Interfaces;
+
+namespace Shared.DB.Services;
+
+public class DBCompanyService : ICompanyService
+{
+    private readonly ICompanyRepository _companyRepository;
+
+    public DBCompanyService(
+        ICompanyRepository companyRepository)
+    {
+        _companyRepository = companyRepository;
+    }
+
+    public async Task<Company> GetAsync()
+    {
+        var company = await _companyRepository.FindByIdAsync(
+            Guid.Empty,     // Id is always '00000000-0000-0000-0000-000000000000'
+            new[] { "Country" });
+
+        return company;
+    }
+
+    public async Task<Company?> UpdateAsync(Company company)
+    {
+        return await _companyRepository.UpdateAsync(company);
+    }
+}
