@@ -2,7 +2,6 @@
 
 using Shared.Data.DbContexts;
 using Shared.Data.Entities;
-using Shared.DB.Base;
 using Shared.DB.Interfaces;
 using Shared.Events.Interfaces;
 using Shared.Interfaces;

@@ -1,13 +1,10 @@
 using Microsoft.EntityFrameworkCore.Storage;
-using Shared.Common.Extensions;
 using Shared.Data.DbContexts;
 using Shared.Data.Entities;
 using Shared.DB.Interfaces;
 using Shared.Events;
 using Shared.Events.Interfaces;
 using Shared.Interfaces;
-using Shared.Models.RequestModels;
-using Shared.Models.ResponseModels;
 using System.Linq.Expressions;
 
 namespace Shared.DB.Services

@@ -2,10 +2,8 @@ using Shared.Data.Entities;
 using Shared.DB.Interfaces;
 using Shared.Data.DbContexts;
 using Shared.Interfaces;
-using Shared.Events.Entities;
 using Shared.Events;
 using Shared.Events.Interfaces;
-using Shared.Common.Core;
 
 namespace Shared.DB.Services;
 

@@ -2,7 +2,6 @@ using Shared.Data.Entities;
 using Shared.DB.Interfaces;
 using Shared.Data.DbContexts;
 using Shared.Interfaces;
-using Shared.Events.Entities;
 using Shared.Events.Interfaces;
 
 namespace Shared.DB.Services;

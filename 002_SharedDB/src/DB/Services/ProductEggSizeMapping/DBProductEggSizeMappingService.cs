@@ -4,7 +4,6 @@ using Shared.DB.Interfaces;
 using Shared.Data.DbContexts;
 using Shared.Interfaces;
 using Shared.Data.Models;
-using Shared.Events.Entities;
 using Shared.Events.Interfaces;
 
 

@@ -75,7 +75,7 @@ namespace Shared.DB.Services
             return await _productRepository.GetOfTypeAsync(productTypeId, includes);
         }
 
-        public async Task<List<Data.Entities.Product>> GetAllAsync(Data.Filters.ProductFilter? filter = null, string[]? includes = null)
+        public async Task<List<Data.Entities.Product>> GetAllAsync(Data.Filters.ProductFilter? filter = null, params string[]? includes)
         {
             return await _productRepository.GetAllAsync(filter, includes);
         }

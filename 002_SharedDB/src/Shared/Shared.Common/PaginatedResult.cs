@@ -1,0 +1,10 @@
+namespace Shared.Common;
+
+public class PaginatedResult<T>
+{
+    public List<T> Items { get; set; } = [];
+    public int TotalPages { get; set; }
+    public int CurrentPage { get; set; }
+    public int PageSize { get; set; }
+    public int TotalItems { get; set; }
+}

@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore;
+using Shared.Data.DbContexts;
+using Shared.Data.Entities;
+using Shared.DB.Interfaces;
+
+namespace Shared.DB.Repositories;
+
+public class DBEggGraderRepository : DBBaseEntityRepository<EggGrader>, IEggGraderRepository
+{
+    public DBEggGraderRepository(AppDbContext dbContext)
+        : base(dbContext)
+    {
+        SearchFields = [e => e.Id, e => e.Code];
+    }
+
+    public async Task<EggGrader?> FindByCodeAsync(string code, string[]? includes = null)
+    {
+        return await Query(includes).FirstOrDefaultAsync(e => e.Code == code);
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Shared.Data.DbContexts;
+using Shared.Data.Entities;
+using Shared.DB.Interfaces;
+
+namespace Shared.DB.Repositories;
+
+public class DBHandlingUnitTypeRepository : DBBaseEntityRepository<HandlingUnitType>, IHandlingUnitTypeRepository
+{
+    public DBHandlingUnitTypeRepository(AppDbContext dbContext)
+        : base(dbContext)
+    {
+        SearchFields = [e => e.Id];
+    }
+}

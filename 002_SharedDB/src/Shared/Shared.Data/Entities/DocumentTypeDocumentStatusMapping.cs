@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class DocumentTypeDocumentStatusMapping : BaseDbEntity
+{
+    public Guid? DocumentTypeId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class EggGraderProduct : BaseDbEntity
+{
+    public Guid? EggGraderId { get; set; }
+}

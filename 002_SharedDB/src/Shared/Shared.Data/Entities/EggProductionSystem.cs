@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class EggProductionSystem : BaseDbEntity
+{
+    public int Code { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class LocationType : BaseDbEntity
+{
+    public bool IsRoot { get; set; }
+}

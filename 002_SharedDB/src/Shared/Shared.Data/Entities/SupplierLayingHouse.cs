@@ -1,0 +1,7 @@
+namespace Shared.Data.Entities;
+
+public class SupplierLayingHouse : BaseDbEntity
+{
+    public Guid? SupplierId { get; set; }
+    public string EggProducerCode { get; set; } = string.Empty;
+}

@@ -1,0 +1,11 @@
+namespace Shared.Data.Enums;
+
+public enum DocumentLineType
+{
+    Origin,
+    Supply,
+    FinishedProduct,
+    Text,
+    LotAssociation,
+    OP
+}

@@ -1,0 +1,7 @@
+namespace Shared.Data.Filters;
+
+public class InventoryFilter
+{
+    public Guid? LocationId { get; set; }
+    public Guid? ProductId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Filters;
+
+public class ProductEggSizeMappingFilter
+{
+    public Guid? ProductId { get; set; }
+}

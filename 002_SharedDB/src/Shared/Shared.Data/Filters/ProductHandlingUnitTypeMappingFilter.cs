@@ -1,0 +1,6 @@
+namespace Shared.Data.Filters;
+
+public class ProductHandlingUnitTypeMappingFilter
+{
+    public Guid? ProductId { get; set; }
+}

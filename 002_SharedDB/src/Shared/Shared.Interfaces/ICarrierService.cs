@@ -1,0 +1,13 @@
+using Shared.Common;
+using Shared.Data.Entities;
+using Shared.Data.Filters;
+
+namespace Shared.Interfaces;
+
+public interface ICarrierService : IBaseEntityService<Carrier>
+{
+    Task<Carrier?> FindByCodeAsync(string code, string[]? includes = null);
+    Task<Carrier?> FindByVatNumberAsync(string vatNumber, string[]? includes = null);
+    Task<List<Carrier>> GetAllAsync(CarrierFilter? filter = null, string[]? includes = null, bool includeDeleted = false);
+    Task<PaginatedResult<Carrier>> GetPaginatedAsync(int pageNumber, int pageSize, string? search = null, CarrierFilter? filter = null, string[]? includes = null);
+}

@@ -1,0 +1,27 @@
+using Shared.Common;
+using Shared.Data.Common;
+using Shared.Data.Entities;
+using Shared.Data.Filters;
+
+namespace Shared.Interfaces;
+
+public interface IDocumentService : IBaseEntityService<Document>
+{
+    Task<List<Document>> GetAllAsync(string? search = null, DocumentFilter? filter = null, string[]? includes = null, bool includeDeleted = false);
+    Task<int> GetCountAsync(DocumentFilter? filter = null, string[]? includes = null, bool includeDeleted = false);
+    Task<List<Document>> GetDocumentWithRelatedList(Guid id, string[]? includes = null);
+    Task<int> GetNextNumber(Guid typeId, Guid seriesId);
+    Task<PaginatedResult<Document>> GetPaginatedOfTypeAndSeriesAsync(Guid? documentTypeId, Guid? seriesId, int pageNumber, int pageSize, string? search = null, string[]? includeProperties = null);
+    Task<DateTime?> GetLastDateAsync(Guid? documentTypeId, Guid? seriesId);
+    Task<DateTime?> GetLastUpdatedAtAsync(Guid? seriesId = default, Guid? destinationLocationId = default, bool includeDeleted = false);
+    Task<List<Document>> GetUpdatedSinceAsync(DateTime dateTime, Guid? seriesId, Guid? destinationLocationId = default, string[]? includes = null, bool includeDeleted = false);
+    Task<Document?> FindByBarcodeAsync(string barcode, string[]? includes = null);
+    Task<Document?> FindByRelatedDocumentIdAsync(Guid id, string[]? includes = null);
+    Task<Document?> GetFirstAsync(Guid documentTypeId, Guid seriesId, List<OrderCriterion<Document>>? orderCriteria = null, string[]? includes = null);
+    Task<Document?> GetLastAsync(Guid documentTypeId, Guid seriesId, List<OrderCriterion<Document>>? orderCriteria = null, string[]? includes = null);
+    Task<Document?> GetNextAsync(Guid documentTypeId, Guid seriesId, Guid currentId, List<OrderCriterion<Document>>? orderCriteria = null, string[]? includes = null);
+    Task<Document?> GetPreviousAsync(Guid documentTypeId, Guid seriesId, Guid currentId, List<OrderCriterion<Document>>? orderCriteria = null, string[]? includes = null);
+    Task<Document> SetDocumentStatusAsync(Guid documentId, string documentStatusCode);
+    Task<Document> SaveDocumentAsync(Document document);
+    Task<Document> SyncAsync(Document document);
+}

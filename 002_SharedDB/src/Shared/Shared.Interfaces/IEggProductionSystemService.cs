@@ -1,0 +1,8 @@
+using Shared.Data.Entities;
+
+namespace Shared.Interfaces;
+
+public interface IEggProductionSystemService : IBaseEntityService<EggProductionSystem>
+{
+
+}

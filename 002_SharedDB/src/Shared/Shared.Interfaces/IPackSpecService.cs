@@ -1,0 +1,12 @@
+using Shared.Data.Entities;
+
+namespace Shared.Interfaces;
+
+public interface IPackSpecService : IBaseEntityService<PackSpec>
+{
+    Task<PackSpec?> FindByCodeAsync(string code, string[]? includes = null);
+    Task SavePackSpecOperationTypeAsync(PackSpecOperationType packSpecOperationType);
+    Task SavePackSpecLevelAsync(PackSpecLevel packSpecLevel);
+    Task SavePackSpecMaterialAsync(PackSpecMaterial packSpecMaterial);
+    Task SavePackSpecProductAsync(PackSpecProduct packSpecProduct);
+}

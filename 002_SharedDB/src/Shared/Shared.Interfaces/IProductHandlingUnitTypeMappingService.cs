@@ -1,0 +1,9 @@
+using Shared.Data.Entities;
+using Shared.Data.Filters;
+
+namespace Shared.Interfaces;
+
+public interface IProductHandlingUnitTypeMappingService : IBaseEntityService<ProductHandlingUnitTypeMapping>
+{
+    Task<List<ProductHandlingUnitTypeMapping>> GetAllAsync(ProductHandlingUnitTypeMappingFilter? filter = null, string[]? includes = null, bool includeDeleted = false);
+}

@@ -1,0 +1,13 @@
+using Shared.Data.Entities;
+
+namespace Shared.Interfaces;
+
+public interface IProductionRunService : IBaseEntityService<ProductionRun>
+{
+    Task<ProductionRun?> FindUnfinishedByEggGraderIdAsync(Guid eggGraderId, string[]? includes = null);
+    Task<List<ProductionRun>> GetUnfinishedAsync(string[]? includes = null);
+    Task SaveProductionBatchAsync(ProductionBatch productionBatch);
+    Task SaveProductionRunProductAsync(ProductionRunProduct productionRunProduct);
+    Task SaveProductionRunSupplyAsync(ProductionRunSupply productionRunSupply);
+    Task<ProductionRun> IncrementProductionRunProductQuantityByEggGraderIdAsync(Guid eggGraderId, string gtin);
+}
