@@ -143,12 +143,17 @@ public class DocumentServiceTests
     {
         using var h = new TestHost();
         var r = await Arrange(h);
-        var saved = await r.Svc.SaveDocumentAsync(r.Doc(Day,
-            r.Line(r.Tray, 2, r.Alloc(r.Tray, 1, hu: new()), r.Alloc(r.Tray, 1, hu: new())),
-            r.Line(r.Tray, 1)));
+        var pallet = new HandlingUnit();
+        var d = r.Doc(Day, r.Line(r.Tray, 2, r.Alloc(r.Tray, 1, hu: pallet), r.Alloc(r.Tray, 1, hu: new())), r.Line(r.Tray, 1));
+        d.PackagingMaterialAllocations = [new() { Product = r.Tray, UOM = r.Box, Quantity = 3, DestinationHandlingUnit = pallet }];
+        d.DocumentProductionBatches = [new() { ProductionBatch = await r.Add(new ProductionBatch()) }];
+        var saved = await r.Svc.SaveDocumentAsync(d);
         var hus = (await r.All<HandlingUnit>()).OrderBy(u => u.Counter).ToList();
         Assert.Equal(["S1W2603020001", "S1W2603020002"], hus.Select(u => u.HandlingUnitIdentifier));
         Assert.All(hus, u => Assert.Equal((Day, r.S1.Id, "S1", "W"), (u.Date, u.SeriesId, u.SeriesCode, u.LocationCode)));
+        var pma = Assert.Single(await r.All<PackagingMaterialAllocation>());
+        Assert.Equal((hus[0].Id, 90m, "Caixa"), (pma.DestinationHandlingUnitId, pma.BaseQuantity, pma.UOMName));
+        Assert.Single(await r.All<DocumentProductionBatch>());
 
         string[] inc = ["DocumentLines.DocumentLineAllocations"];
         var doc = (await r.Svc.FindByIdAsync(saved.Id!.Value, inc))!;
@@ -165,6 +170,8 @@ public class DocumentServiceTests
         Assert.Equal((kept.Id, 150m), (line.Id, line.BaseQuantity));
         var allocs = await h.Get<IDocumentLineAllocationRepository>().GetByDocumentLineIdAsync(line.Id!.Value);
         Assert.Equal([1m, 4m], allocs.Select(a => a.Quantity).Order());
+        Assert.Empty(await r.All<PackagingMaterialAllocation>());
+        Assert.Empty(await r.All<DocumentProductionBatch>());
         var changes = (await r.All<DocumentStatusChange>()).OrderBy(c => c.ChangedAt).Select(c => (c.OldDocumentStatusId, c.NewDocumentStatusId));
         Assert.Equal(new (Guid?, Guid?)[] { (null, r.Open.Id), (r.Open.Id, r.Closed.Id) }, changes);
     }
@@ -179,9 +186,9 @@ public class DocumentServiceTests
             BatchCode = "B1", TradeLotCode = "T1", LotSequenceNumber = 1, PackingCenterLocationId = r.W.Id,
             EggProductionSystemId = r.Eps.Id, EggProducerCode = "1PT01", LayDate = Day, BestBeforeDate = Day.AddDays(28)
         });
-        Document Op()
+        Document Op(int day = 0)
         {
-            var d = r.Doc(Day);
+            var d = r.Doc(Day.AddDays(day));
             (d.DocumentType, d.Product, d.ProductPackaging) = (r.OP, r.Egg, r.Pack);
             d.DocumentProductionBatches = [new() { ProductionBatch = batch, Quantity = 10 }];
             return d;
@@ -203,6 +210,10 @@ public class DocumentServiceTests
         var second = (await r.Svc.SaveDocumentAsync(Op())).Id!.Value;
         var reused = (await r.Svc.FindByIdAsync(second, inc))!.DocumentLines!.Single().DocumentLineAllocations!.Single();
         Assert.Equal(alloc.LotId, reused.LotId);
+        await r.Svc.SaveDocumentAsync(Op(1));
+        var lots = await r.All<Lot>();
+        Assert.Equal(2, lots.Count);
+        Assert.All(lots, l => Assert.Equal(tradeLot.Id, l.TradeLotId));
         Assert.Single(await r.All<TradeLot>());
     }
 
