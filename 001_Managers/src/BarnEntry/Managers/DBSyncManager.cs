@@ -93,7 +93,7 @@ public class DBSyncManager
         IPackSpecMaterialRepository packSpecMaterialRepository,
         IPackSpecProductRepository packSpecProductRepository,
         IProductRepository productRepository,
-        IProductPackagingService apiProductPackagingService,
+        [FromKeyedServices("Api")] IProductPackagingService apiProductPackagingService,
         IProductPackagingRepository productPackagingRepository,
         ISeriesRepository seriesRepository,
         SettingsManager settingsManager,

@@ -1,0 +1,6 @@
+namespace BarnEntry.Configuration;
+
+public class BarnEntrySettings
+{
+    public string TerminalId { get; set; } = string.Empty;
+}
