@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Shared.Common.Services;
 using Shared.Data.DbContexts;
 using Shared.Events;
 using Shared.Events.Interfaces;
@@ -21,6 +22,7 @@ public static class SharedDBServiceCollectionExtensions
         services.AddDbContext<AppDbContext>(options => options.UseSqlite(connection));
         services.AddSingleton<InMemoryEntityEventStore>();
         services.AddSingleton<IEntityEventStore>(sp => sp.GetRequiredService<InMemoryEntityEventStore>());
+        services.AddScoped<ProductionReplenishmentService>();
 
         var types = typeof(SharedDBServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericType: false } && t.Name.StartsWith("DB"));

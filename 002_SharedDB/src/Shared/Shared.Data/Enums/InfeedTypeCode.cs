@@ -2,5 +2,6 @@ namespace Shared.Data.Enums;
 
 public enum InfeedTypeCode
 {
-    Accumulator
+    Accumulator,
+    Manual
 }

@@ -1,0 +1,19 @@
+using Shared.Data.Entities;
+
+namespace Shared.Common.Models;
+
+public class ProductionRunModel(ProductionRun productionRun)
+{
+    public Guid? OriginLocationId => productionRun.OriginLocationId;
+
+    public EggGrader? EggGrader => productionRun.EggGrader;
+
+    public List<ProductionRunProduct>? ProductionRunProducts => productionRun.ProductionRunProducts?.Where(p => !p.IsDeleted).ToList();
+
+    public List<ProductionRunSupply>? ProductionRunSupplies => productionRun.ProductionRunSupplies?.Where(s => !s.IsDeleted).ToList();
+
+    /// <summary>The run's newest batch.</summary>
+    public ProductionBatchModel? CurrentProductionBatch =>
+        (productionRun.ProductionBatches ?? []).Where(b => !b.IsDeleted).OrderByDescending(b => b.CreatedAt)
+            .Select(b => new ProductionBatchModel(b)).FirstOrDefault();
+}

@@ -1,0 +1,3 @@
+namespace Shared.Data.Exceptions;
+
+public class ProductionRunNotFoundException(string message) : Exception(message);
