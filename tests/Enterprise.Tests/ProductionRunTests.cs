@@ -59,7 +59,7 @@ public class ProductionRunTests
             ctx.AddRange(Order, bom, Grader, Grader2, Started, Finished, Active, Pav,
                 new LotType { Id = LotType.FinishedProductId, Code = "finished" }, new Location { Id = Location.ProductionId },
                 Receipt(Egg, N(new Lot { Product = Egg, Code = "E2", LayDate = DateTime.Today.AddDays(-3), LotType = rawEgg }), H1, 100),
-                Receipt(Egg, EggLot, H1, 100), Receipt(Box, BoxLot(-1), H3, 50), Receipt(Box, BoxLot(-9), H2, 50));
+                Receipt(Egg, EggLot, H1, 100), Receipt(Box, BoxLot(-9), H2, 50), Receipt(Box, BoxLot(-1), H3, 50));
             ctx.SaveChanges();
             ctx.ChangeTracker.Clear();
             Batch = new ProductionBatch
@@ -159,6 +159,7 @@ public class ProductionRunTests
         Assert.Equal((p.Batch.Id, 2m), (order.DocumentProductionBatches!.Single().ProductionBatchId, order.DocumentProductionBatches![0].Quantity));
         var lines = order.DocumentLines!.ToLookup(l => l.DocumentLineType);
         // 6 eggs a unit, half from the accumulator (a hatchery lot of today from the pavilion), half from lot E1 in W.
+        Assert.Equal(2, lines[DocumentLineType.FinishedProduct].Single().Quantity);
         var origin = lines[DocumentLineType.Origin].Single();
         Assert.Equal(12, origin.Quantity);
         Assert.Equal([("E1", p.W.Id, p.H1.Id, 6m), ("S" + DateTime.Today.ToString("yyMMdd") + "2PT01", p.Pav.Id, null, 6m)],

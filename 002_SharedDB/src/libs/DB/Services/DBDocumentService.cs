@@ -1133,7 +1133,7 @@ namespace Shared.DB.Services
                         Product = document.Product,
                         UOM = baseUnitUom,
                         Lot = productionLot,
-                        Quantity = finishedProductLine.Quantity,
+                        Quantity = decimal.Zero,
                         OriginLocation = productionLocation,
                         DestinationLocation = document.DestinationLocation,
                         ProductionBatch = productionBatch
