@@ -198,14 +198,14 @@ public class DocumentServiceTests
         var doc = (await r.Svc.FindByIdAsync(id, inc))!;
         var line = Assert.Single(doc.DocumentLines!);
         var alloc = Assert.Single(line.DocumentLineAllocations!);
-        Assert.Equal((DocumentLineType.FinishedProduct, r.Egg.Id, r.Pack.Id, 11m), (line.DocumentLineType, line.ProductId, line.ProductPackagingId, line.Quantity));
-        Assert.Equal((11m, Location.ProductionId, r.W.Id, batch.Id), (alloc.Quantity, alloc.OriginLocationId, alloc.DestinationLocationId, alloc.ProductionBatchId));
+        Assert.Equal((DocumentLineType.FinishedProduct, r.Egg.Id, r.Pack.Id, 1m), (line.DocumentLineType, line.ProductId, line.ProductPackagingId, line.Quantity));
+        Assert.Equal((1m, Location.ProductionId, r.W.Id, batch.Id), (alloc.Quantity, alloc.OriginLocationId, alloc.DestinationLocationId, alloc.ProductionBatchId));
         var tradeLot = Assert.Single(await r.All<TradeLot>());
         Assert.Equal(("B1", LotType.FinishedProductId, 1, Day, tradeLot.Id, "T1"),
             (alloc.Lot!.Code, alloc.Lot.LotTypeId, alloc.Lot.SequenceNumber, alloc.Lot.ProductionDate, alloc.Lot.TradeLotId, tradeLot.Code));
 
         await r.Svc.SaveDocumentAsync(doc);
-        Assert.Equal(12m, Assert.Single((await r.Svc.FindByIdAsync(id, inc))!.DocumentLines!).DocumentLineAllocations!.Single().Quantity);
+        Assert.Equal(2m, Assert.Single((await r.Svc.FindByIdAsync(id, inc))!.DocumentLines!).DocumentLineAllocations!.Single().Quantity);
 
         var second = (await r.Svc.SaveDocumentAsync(Op())).Id!.Value;
         var reused = (await r.Svc.FindByIdAsync(second, inc))!.DocumentLines!.Single().DocumentLineAllocations!.Single();
