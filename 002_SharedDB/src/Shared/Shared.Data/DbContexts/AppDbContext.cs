@@ -66,7 +66,7 @@ public class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(op
     public DbSet<ProductionState> ProductionStates => Set<ProductionState>();
     public DbSet<ReportFile> ReportFiles => Set<ReportFile>();
     public DbSet<SequenceCounter> SequenceCounters => Set<SequenceCounter>();
-    public DbSet<Series> Serieses => Set<Series>();
+    public DbSet<Series> Series => Set<Series>();
     public DbSet<StockTrackingType> StockTrackingTypes => Set<StockTrackingType>();
     public DbSet<Supplier> Suppliers => Set<Supplier>();
     public DbSet<SupplierLayingHouse> SupplierLayingHouses => Set<SupplierLayingHouse>();
