@@ -1,0 +1,263 @@
+using Microsoft.Extensions.DependencyInjection;
+using Shared.Data.Entities;
+using Shared.Data.Filters;
+using Shared.DB.Interfaces;
+using Shared.DB.Services;
+using Shared.Interfaces;
+
+namespace Enterprise.Tests;
+
+public class AggregateServiceTests : IDisposable
+{
+    private readonly TestHost _host = new();
+
+    public void Dispose() => _host.Dispose();
+
+    private T Get<T>() where T : notnull => _host.Get<T>();
+
+    private Task<T> Add<T>(T entity) where T : BaseDbEntity => Get<IBaseEntityRepository<T>>().AddAsync(entity);
+
+    private async Task<Guid?> NewId<T>() where T : BaseDbEntity, new() => (await Add(new T())).Id;
+
+    /// <summary>The children to save again: the first removed, the second changed, a new one added.</summary>
+    private static List<T> Reshape<T>(List<T> children, Action<T> change, T added)
+    {
+        change(children[1]);
+        return [children[1], added];
+    }
+
+    /// <summary>Exactly the expected children are left (deleted ones aside), the first with its change.</summary>
+    private async Task AssertLeft<T>(Func<T, bool> ofParent, List<T> expected, Func<T, bool> changed) where T : BaseDbEntity
+    {
+        var left = (await Get<IBaseEntityRepository<T>>().GetAllAsync()).Where(ofParent).ToList();
+        Assert.Equal(expected.Select(e => e.Id).Order(), left.Select(e => e.Id).Order());
+        Assert.True(changed(left.Single(e => e.Id == expected[0].Id)));
+    }
+
+    [Fact]
+    public async Task Users_are_found_and_log_in()
+    {
+        var users = Get<IUserService>();
+        var ann = (await users.SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" }))!;
+        var bob = (await users.SaveAsync(new User { Username = "bob", PinCode = "5678" }))!;
+        Assert.Equal(ann.Id, (await users.FindByUsernameAsync("ann"))!.Id);
+        Assert.Equal(bob.Id, (await users.FindByPinCodeAsync("5678"))!.Id);
+        Assert.False(await users.PinCodeExistsAsync("1234", ann.Id));
+        Assert.True(await users.PinCodeExistsAsync("1234", bob.Id));
+
+        var auth = Get<IAuthService>();
+        var login = (await auth.Login("ann", "secret"))!.Value;
+        Assert.Equal((ann.Id, "ann"), (login.User.Id, login.Token));
+        Assert.Equal("bob", (await auth.LoginWithPinCode("5678"))!.Value.Token);
+    }
+
+    [Fact]
+    public async Task Login_without_a_match_gives_null()
+    {
+        await Get<IUserService>().SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" });
+        await Get<IUserService>().SaveAsync(new User { Username = "bob" });
+        var auth = Get<IAuthService>();
+        foreach (var (name, password) in new[] { ("", "secret"), ("ann", " "), ("eve", "secret"), ("ann", "wrong"), ("bob", "x") })
+        {
+            Assert.Null(await auth.Login(name, password));
+        }
+        Assert.Null(await auth.LoginWithPinCode(""));
+        Assert.Null(await auth.LoginWithPinCode("0000"));
+    }
+
+    [Fact]
+    public async Task Customer_saves_with_its_addresses_in_one_transaction()
+    {
+        var svc = Get<ICustomerService>();
+        var pt = await Add(new Country());
+        List<CustomerAddress> addresses = [new() { Country = pt }, new()];
+        var customer = (await svc.SaveAsync(new Customer { Code = "C1", VatNumber = "V1", Name = "Ann", CustomerAddresses = addresses }))!;
+        Assert.Equal(pt.Id, addresses[0].CountryId);
+        var kept = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress());
+        customer.CustomerAddresses = kept;
+        await svc.SaveAsync(customer);
+        await AssertLeft<CustomerAddress>(a => a.CustomerId == customer.Id, kept, a => a.CountryId == pt.Id);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => svc.SaveAsync(new Customer { Code = "C2", CustomerAddresses = [new() { CountryId = Guid.NewGuid() }] }));
+        Assert.Null(await svc.FindByCodeAsync("C2"));
+        await svc.SaveAsync(new Customer { Code = "C3" });
+        Assert.Equal(customer.Id, (await svc.FindByCodeAsync("C1"))!.Id);
+        Assert.Equal(customer.Id, (await svc.FindByVatNumberAsync("V1"))!.Id);
+        Assert.Equal(2, (await svc.GetAllAsync(new CustomerFilter())).Count);
+        Assert.Equal(customer.Id, Assert.Single((await svc.GetPaginatedAsync(1, 10, "Ann", new CustomerFilter())).Items).Id);
+    }
+
+    [Fact]
+    public async Task Supplier_saves_with_laying_houses_and_product_types_refusing_duplicates()
+    {
+        var svc = Get<ISupplierService>();
+        var pt = await Add(new Country());
+        Guid?[] types = [await NewId<ProductType>(), await NewId<ProductType>(), await NewId<ProductType>()];
+        List<SupplierLayingHouse> houses = [new() { EggProducerCode = "A" }, new() { EggProducerCode = "B" }];
+        List<SupplierProductType> productTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[1] }];
+        var supplier = (await svc.SaveAsync(new Supplier { Code = "S1", Name = "Farm", Country = pt, SupplierLayingHouses = houses, SupplierProductTypes = productTypes }))!;
+        Assert.Equal(pt.Id, supplier.CountryId);
+        var keptHouses = supplier.SupplierLayingHouses = Reshape(houses, h => h.EggProducerCode = "B2", new SupplierLayingHouse { EggProducerCode = "A" });
+        var keptTypes = supplier.SupplierProductTypes = Reshape(productTypes, p => p.ProductTypeId = types[2], new SupplierProductType { ProductTypeId = types[0] });
+        await svc.SaveAsync(supplier);
+        await AssertLeft<SupplierLayingHouse>(h => h.SupplierId == supplier.Id, keptHouses, h => h.EggProducerCode == "B2");
+        await AssertLeft<SupplierProductType>(p => p.SupplierId == supplier.Id, keptTypes, p => p.ProductTypeId == types[2]);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S2", SupplierLayingHouses = [new() { EggProducerCode = "X" }, new() { EggProducerCode = "X" }] }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S3", SupplierProductTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[0] }] }));
+        await svc.SaveAsync(new Supplier { Code = "S4" });
+        Assert.Equal(supplier.Id, (await svc.FindByCodeAsync("S1"))!.Id);
+        Assert.Equal(2, (await svc.GetAllAsync(new SupplierFilter())).Count);
+        Assert.Equal(supplier.Id, Assert.Single((await svc.GetPaginatedAsync(1, 10, "Farm", new SupplierFilter())).Items).Id);
+    }
+
+    [Fact]
+    public async Task Carrier_saves_its_countries_as_ids()
+    {
+        var svc = Get<ICarrierService>();
+        var pt = await Add(new Country());
+        var es = await Add(new Country());
+        var carrier = (await svc.SaveAsync(new Carrier { Code = "K1", VatNumber = "V1", Name = "Truck", Country = pt, AddressCountry = es }))!;
+        await svc.SaveAsync(new Carrier { Code = "K2" });
+        var found = (await svc.FindByCodeAsync("K1"))!;
+        Assert.Equal((pt.Id, es.Id), (found.CountryId, found.AddressCountryId));
+        Assert.Equal(carrier.Id, (await svc.FindByVatNumberAsync("V1"))!.Id);
+        Assert.Equal(2, (await svc.GetAllAsync(new CarrierFilter())).Count);
+        Assert.Equal(carrier.Id, Assert.Single((await svc.GetPaginatedAsync(1, 10, "Truck", new CarrierFilter())).Items).Id);
+    }
+
+    [Fact]
+    public async Task Location_needs_a_country_at_the_root_and_a_parent_below()
+    {
+        var svc = Get<ILocationService>();
+        var root = await Add(new LocationType { IsRoot = true });
+        var leaf = await Add(new LocationType());
+        var country = await Add(new Country());
+        var top = await svc.SaveAsync(new Location { Code = "L1", Type = root, Country = country });
+        var child = await svc.SaveAsync(new Location { Code = "L2", TypeId = leaf.Id, Parent = top, HasStock = true });
+        Assert.Equal((root.Id, country.Id, top.Id), (top.TypeId, top.CountryId, child.ParentId));
+        await Assert.ThrowsAsync<ArgumentNullException>(() => svc.SaveAsync(new Location { TypeId = root.Id }));
+        await Assert.ThrowsAsync<ArgumentNullException>(() => svc.SaveAsync(new Location { TypeId = leaf.Id, CountryId = country.Id }));
+        await Assert.ThrowsAsync<ArgumentException>(() => svc.SaveAsync(new Location { TypeId = Guid.NewGuid() }));
+
+        Assert.Equal(child.Id, Assert.Single(await svc.GetAllAsync(new LocationFilter { ParentId = top.Id })).Id);
+        Assert.Equal(top.Id, Assert.Single(await svc.GetAllAsync(new LocationFilter { HasStock = false })).Id);
+        var page = await svc.GetPaginatedAsync(-1, 1);
+        Assert.Equal((2, child.Id), (page.CurrentPage, Assert.Single(page.Items).Id));
+    }
+
+    [Fact]
+    public async Task Terminal_saves_its_links_as_ids_and_syncs_its_printers()
+    {
+        var svc = Get<ITerminalService>();
+        var type = await Add(new TerminalType { Code = "BARN" });
+        var series = await Add(new Series());
+        var location = await Add(new Location());
+        var template = await Add(new TerminalTemplate());
+        var grader = await Add(new EggGrader());
+        var terminal = await svc.SaveAsync(new Terminal
+        {
+            Code = "T1", TerminalType = type, Series = series, Location = location, ComponentLocation = location,
+            FinishedProductLocation = location, TerminalTemplate = template, EggGrader = grader
+        });
+        Assert.Equal([type.Id, series.Id, location.Id, location.Id, location.Id, template.Id, grader.Id],
+            [terminal.TerminalTypeId, terminal.SeriesId, terminal.LocationId, terminal.ComponentLocationId, terminal.FinishedProductLocationId, terminal.TerminalTemplateId, terminal.EggGraderId]);
+        await Assert.ThrowsAsync<ArgumentNullException>(() => svc.SaveAsync(new Terminal { Code = "T2" }));
+        await svc.SaveAsync(new Terminal { Code = "T3", TerminalTypeId = await NewId<TerminalType>() });
+        Assert.Equal(terminal.Id, (await svc.FindByCodeAsync("T1")).Id);
+        Assert.Equal(terminal.Id, Assert.Single(await svc.GetByTerminalTypeCodeAsync("BARN")).Id);
+
+        var printers = Get<ITerminalPrinterService>();
+        await printers.SyncAllAsync(terminal.Id!.Value, ["A", "B"]);
+        Assert.Equal(["B", "C"], (await printers.SyncAllAsync(terminal.Id.Value, ["B", "C"])).Select(p => p.Name).Order());
+    }
+
+    [Theory, InlineData(false), InlineData(true)]
+    public async Task Terminal_template_saves_with_its_screens(bool plainService)
+    {
+        ITerminalTemplateService svc = plainService
+            ? ActivatorUtilities.CreateInstance<TerminalTemplateService>(Get<IServiceProvider>())
+            : Get<ITerminalTemplateService>();
+        var first = await Add(new TerminalScreen());
+        Guid?[] screenIds = [await NewId<TerminalScreen>(), await NewId<TerminalScreen>()];
+        List<TerminalTemplateScreen> screens = [new() { TerminalScreen = first }, new() { TerminalScreenId = screenIds[0] }];
+        var template = (await svc.SaveAsync(new TerminalTemplate { TerminalTemplateScreens = screens }))!;
+        Assert.Equal(first.Id, screens[0].TerminalScreenId);
+        var kept = template.TerminalTemplateScreens = Reshape(screens, s => s.TerminalScreenId = screenIds[1], new TerminalTemplateScreen { TerminalScreenId = first.Id });
+        await svc.SaveAsync(template);
+        await AssertLeft<TerminalTemplateScreen>(s => s.TerminalTemplateId == template.Id, kept, s => s.TerminalScreenId == screenIds[1]);
+    }
+
+    [Fact]
+    public async Task Egg_grader_saves_with_houses_equipment_and_product_mappings_refusing_duplicates()
+    {
+        var svc = Get<IEggGraderService>();
+        Guid?[] locations = [await NewId<Location>(), await NewId<Location>(), await NewId<Location>()];
+        Guid?[] products = [await NewId<Product>(), await NewId<Product>(), await NewId<Product>()];
+        var type = await Add(new EggGraderType());
+        List<EggGraderLayingHouse> houses = [new() { LocationId = locations[0] }, new() { LocationId = locations[1] }];
+        List<EggGraderEquipmentConsumable> consumables = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
+        List<EggGraderEquipment> equipment = [new(), new() { EggGraderEquipmentConsumables = consumables }];
+        List<EggGraderProductMapping> mappings = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
+        var grader = await svc.SaveAsync(new EggGrader { Code = "G1", EggGraderType = type, LayingHouses = houses, EggGraderEquipments = equipment, EggGraderProductMappings = mappings });
+        Assert.Equal(type.Id, grader.EggGraderTypeId);
+
+        var keptHouses = grader.LayingHouses = Reshape(houses, h => h.LocationId = locations[2], new EggGraderLayingHouse { LocationId = locations[0] });
+        var keptConsumables = Reshape(consumables, c => c.ProductId = products[2], new EggGraderEquipmentConsumable { ProductId = products[0] });
+        var keptEquipment = grader.EggGraderEquipments = Reshape(equipment, e => e.EggGraderEquipmentConsumables = keptConsumables, new EggGraderEquipment());
+        var keptMappings = grader.EggGraderProductMappings = Reshape(mappings, m => m.ProductId = products[2], new EggGraderProductMapping { ProductId = products[0] });
+        await svc.SaveAsync(grader);
+        await AssertLeft<EggGraderLayingHouse>(h => h.EggGraderId == grader.Id, keptHouses, h => h.LocationId == locations[2]);
+        await AssertLeft<EggGraderEquipment>(e => e.EggGraderId == grader.Id, keptEquipment, _ => true);
+        await AssertLeft<EggGraderEquipmentConsumable>(c => c.EggGraderEquipmentId == equipment[1].Id, keptConsumables, c => c.ProductId == products[2]);
+        await AssertLeft<EggGraderProductMapping>(m => m.EggGraderId == grader.Id, keptMappings, m => m.ProductId == products[2]);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { Code = "G2", LayingHouses = [new() { LocationId = locations[0] }, new() { LocationId = locations[0] }] }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { Code = "G3", EggGraderProductMappings = [new() { ProductId = products[0] }, new() { ProductId = products[0] }] }));
+        Assert.Equal(grader.Id, Assert.Single(await svc.GetAllAsync()).Id);
+        Assert.Equal(grader.Id, (await svc.FindByCodeAsync("G1"))!.Id);
+
+        var graderProducts = Get<IEggGraderProductService>();
+        await graderProducts.SaveAsync(new EggGraderProduct());
+        var graderProduct = (await graderProducts.SaveAsync(new EggGraderProduct { EggGraderId = grader.Id }))!;
+        Assert.Equal(graderProduct.Id, Assert.Single(await graderProducts.GetByEggGraderIdAsync(grader.Id!.Value)).Id);
+    }
+
+    [Fact]
+    public async Task Driver_saves_with_employee_and_vehicle()
+    {
+        var svc = Get<IDriverService>();
+        var employee = await Add(new Employee());
+        var vehicle = await Add(new Vehicle());
+        await svc.SaveAsync(new Driver { Code = "D1", Employee = employee, Vehicle = vehicle });
+        await svc.SaveAsync(new Driver { Code = "D2" });
+        var found = (await svc.FindByCodeAsync("D1"))!;
+        Assert.Equal((employee.Id, vehicle.Id), (found.EmployeeId, found.VehicleId));
+    }
+
+    [Fact]
+    public async Task Pack_spec_saves_with_operation_types_levels_materials_and_products()
+    {
+        var svc = Get<IPackSpecService>();
+        var huType = await Add(new HandlingUnitType());
+        Guid?[] products = [await NewId<Product>(), await NewId<Product>(), await NewId<Product>()];
+        List<PackSpecOperationType> operations = [new(), new()];
+        List<PackSpecMaterial> materials = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
+        List<PackSpecLevel> levels = [new() { LevelNumber = 1 }, new() { LevelNumber = 2, PackSpecMaterials = materials }];
+        List<PackSpecProduct> specProducts = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
+        var spec = await svc.SaveAsync(new PackSpec { Code = "P1", HandlingUnitType = huType, PackSpecOperationTypes = operations, PackSpecLevels = levels, PackSpecProducts = specProducts });
+        Assert.Equal(huType.Id, spec.HandlingUnitTypeId);
+
+        var keptOperations = spec.PackSpecOperationTypes = Reshape(operations, _ => { }, new PackSpecOperationType());
+        var keptMaterials = Reshape(materials, m => m.Quantity = 7, new PackSpecMaterial { ProductId = products[2] });
+        var keptLevels = spec.PackSpecLevels = Reshape(levels, l => (l.LevelNumber, l.PackSpecMaterials) = (3, keptMaterials), new PackSpecLevel { LevelNumber = 4 });
+        var keptProducts = spec.PackSpecProducts = Reshape(specProducts, p => p.ProductId = products[2], new PackSpecProduct { ProductId = products[0] });
+        await svc.SaveAsync(spec);
+        await AssertLeft<PackSpecOperationType>(o => o.PackSpecId == spec.Id, keptOperations, _ => true);
+        await AssertLeft<PackSpecLevel>(l => l.PackSpecId == spec.Id, keptLevels, l => l.LevelNumber == 3);
+        await AssertLeft<PackSpecMaterial>(m => m.PackSpecLevelId == levels[1].Id, keptMaterials, m => m.Quantity == 7);
+        await AssertLeft<PackSpecProduct>(p => p.PackSpecId == spec.Id, keptProducts, p => p.ProductId == products[2]);
+        await svc.SaveAsync(new PackSpec { Code = "P2" });
+        Assert.Equal(spec.Id, (await svc.FindByCodeAsync("P1"))!.Id);
+    }
+}
