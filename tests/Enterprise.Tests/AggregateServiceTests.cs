@@ -260,4 +260,179 @@ public class AggregateServiceTests : IDisposable
         await svc.SaveAsync(new PackSpec { Code = "P2" });
         Assert.Equal(spec.Id, (await svc.FindByCodeAsync("P1"))!.Id);
     }
+
+    [Fact]
+    public async Task Product_saves_with_its_child_lists_and_is_found()
+    {
+        var svc = Get<IProductService>();
+        Guid? status = await NewId<ActivityStatus>(), type = await NewId<ProductType>(), uom = await NewId<UOM>(), uom2 = await NewId<UOM>();
+        Guid? hu = await NewId<HandlingUnitType>(), spec = await NewId<PackSpec>(), system = await NewId<EggProductionSystem>(), grade = await NewId<EggGrade>();
+        Guid?[] suppliers = [await NewId<Supplier>(), await NewId<Supplier>()];
+        Guid?[] sizes = [await NewId<EggSize>(), await NewId<EggSize>(), await NewId<EggSize>()];
+        var part = await NewId<Product>();
+        List<ProductSupplier> productSuppliers = [new() { SupplierId = suppliers[0] }, new() { SupplierId = suppliers[1], SupplierReference = "R1", SupplierGTIN = "G1" }];
+        List<ProductUom> uoms = [new() { UOMId = uom }, new() { UOMId = uom }];
+        List<BOMLine> lines = [new() { UOMId = uom, ProductId = part }, new() { UOMId = uom, ProductId = part }];
+        List<BOM> boms = [new() { ActivityStatusId = status }, new() { ActivityStatusId = status, Lines = lines }];
+        List<ProductHandlingUnitTypeMapping> huMappings = [new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 }, new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 2 }];
+        List<ProductEggSizeMapping> sizeMappings = [new() { EggSizeId = sizes[0] }, new() { EggSizeId = sizes[1] }];
+        List<ProductPackagingLine> packagingLines = [new() { ProductId = part, UOMId = uom }, new() { ProductId = part, UOMId = uom }];
+        List<ProductPackaging> packagings = [new() { GTIN = "P0" }, new() { GTIN = "P1", ProductPackagingLines = packagingLines }];
+        List<PackSpecProduct> specProducts = [new() { PackSpecId = spec }, new() { PackSpecId = spec }];
+        var product = await svc.SaveAsync(new Product
+        {
+            Name = "Eggs", Reference = "REF", Barcode = "BAR", ActivityStatusId = status, ProductTypeId = type, UOMId = uom,
+            EggProductionSystemId = system, EggGradeId = grade, ProductSuppliers = productSuppliers, ProductUoms = uoms, BOMs = boms,
+            ProductHandlingUnitTypeMappings = huMappings, ProductEggSizeMappings = sizeMappings, ProductPackagings = packagings, PackSpecProducts = specProducts
+        });
+
+        var keptSuppliers = product.ProductSuppliers = Reshape(productSuppliers, s => s.SupplierReference = "R2", new ProductSupplier { SupplierId = suppliers[0] });
+        var keptUoms = product.ProductUoms = Reshape(uoms, u => u.UOMId = uom2, new ProductUom { UOMId = uom });
+        var keptLines = Reshape(lines, l => l.ProductQuantity = 2, new BOMLine { UOMId = uom, ProductId = part });
+        var keptBoms = product.BOMs = Reshape(boms, b => (b.FreshEggQuantity, b.Lines) = (5, keptLines), new BOM { ActivityStatusId = status });
+        var keptHu = product.ProductHandlingUnitTypeMappings = Reshape(huMappings, m => m.Quantity = 3, new ProductHandlingUnitTypeMapping { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 });
+        var keptSizes = product.ProductEggSizeMappings = Reshape(sizeMappings, m => m.EggSizeId = sizes[2], new ProductEggSizeMapping { EggSizeId = sizes[0] });
+        var keptPackagingLines = Reshape(packagingLines, l => l.Quantity = 4, new ProductPackagingLine { ProductId = part, UOMId = uom });
+        var keptPackagings = product.ProductPackagings = Reshape(packagings, p => (p.GTIN, p.ProductPackagingLines) = ("P2", keptPackagingLines), new ProductPackaging { GTIN = "P3" });
+        var keptSpecs = product.PackSpecProducts = Reshape(specProducts, p => p.QuantityUOMId = uom2, new PackSpecProduct { PackSpecId = spec });
+        await svc.SaveAsync(product);
+        await AssertLeft<ProductSupplier>(s => s.ProductId == product.Id, keptSuppliers, s => s.SupplierReference == "R2");
+        await AssertLeft<ProductUom>(u => u.ProductId == product.Id, keptUoms, u => u.UOMId == uom2);
+        await AssertLeft<BOM>(b => b.ProductId == product.Id, keptBoms, b => b.FreshEggQuantity == 5);
+        await AssertLeft<BOMLine>(l => l.BOMId == boms[1].Id, keptLines, l => l.ProductQuantity == 2);
+        await AssertLeft<ProductHandlingUnitTypeMapping>(m => m.ProductId == product.Id, keptHu, m => m.Quantity == 3);
+        await AssertLeft<ProductEggSizeMapping>(m => m.ProductId == product.Id, keptSizes, m => m.EggSizeId == sizes[2]);
+        await AssertLeft<ProductPackaging>(p => p.ProductId == product.Id, keptPackagings, p => p.GTIN == "P2");
+        await AssertLeft<ProductPackagingLine>(l => l.ProductPackagingId == packagings[1].Id, keptPackagingLines, l => l.Quantity == 4);
+        await AssertLeft<PackSpecProduct>(p => p.ProductId == product.Id, keptSpecs, p => p.QuantityUOMId == uom2);
+
+        Assert.All(new[]
+        {
+            await svc.FindByReferenceAsync("REF"), await svc.FindByBarcodeAsync("BAR"), await svc.FindBySupplierReferenceAsync(suppliers[1]!.Value, "R2"),
+            await svc.FindBySupplierGTINAsync(suppliers[1]!.Value, "G1"), await svc.FindByPackagingGTINAsync("P2"), Assert.Single(await svc.GetOfTypeAsync(type!.Value)),
+            Assert.Single((await svc.GetPaginatedAsync(1, 10, "Eggs", new ProductFilter { EggGradeId = grade })).Items)
+        }, p => Assert.Equal(product.Id, p!.Id));
+        Assert.Null(await svc.FindByPackagingGTINAsync("P0"));
+        foreach (var filter in new ProductFilter[] { new() { ActivityStatusId = status }, new() { ProductTypeIds = [type.Value] }, new() { EggProductionSystemId = system }, new() { EggGradeId = grade } })
+        {
+            Assert.Equal(product.Id, Assert.Single(await svc.GetAllAsync(filter)).Id);
+        }
+    }
+
+    [Fact]
+    public async Task Product_refuses_missing_keys_and_duplicates_saving_nothing()
+    {
+        var svc = Get<IProductService>();
+        Guid? status = await NewId<ActivityStatus>(), type = await NewId<ProductType>(), uom = await NewId<UOM>();
+        Guid? hu = await NewId<HandlingUnitType>(), supplier = await NewId<Supplier>(), part = await NewId<Product>();
+        Product With(Action<Product> set)
+        {
+            var product = new Product { ActivityStatusId = status, ProductTypeId = type, UOMId = uom };
+            set(product);
+            return product;
+        }
+        Product[] missing =
+        [
+            With(p => p.ActivityStatusId = null), With(p => p.ProductTypeId = null), With(p => p.UOMId = null),
+            With(p => p.BOMs = [new()]),
+            With(p => p.BOMs = [new() { ActivityStatusId = status, Lines = [new() { ProductId = part }] }]),
+            With(p => p.BOMs = [new() { ActivityStatusId = status, Lines = [new() { UOMId = uom }] }]),
+            With(p => p.ProductHandlingUnitTypeMappings = [new() { UOMId = uom }]),
+            With(p => p.ProductHandlingUnitTypeMappings = [new() { HandlingUnitTypeId = hu }]),
+            With(p => p.ProductPackagings = [new() { ProductPackagingLines = [new() { UOMId = uom }] }]),
+            With(p => p.ProductPackagings = [new() { ProductPackagingLines = [new() { ProductId = part }] }]),
+            With(p => p.PackSpecProducts = [new()])
+        ];
+        foreach (var product in missing)
+        {
+            await Assert.ThrowsAsync<ArgumentException>(() => svc.SaveAsync(product));
+        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(With(p => p.ProductSuppliers = [new() { SupplierId = supplier }, new() { SupplierId = supplier }])));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(With(p => p.ProductHandlingUnitTypeMappings =
+            [new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 6 }, new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 6 }])));
+        Assert.Equal(part, Assert.Single(await svc.GetAllAsync(new ProductFilter())).Id);
+    }
+
+    [Fact]
+    public async Task Lot_saves_through_its_validator_and_is_listed_by_filter()
+    {
+        var svc = Get<ILotService>();
+        var type = await Add(new LotType());
+        Guid? product = await NewId<Product>(), location = await NewId<Location>(), series = await NewId<Series>();
+        var day = new DateTime(2026, 1, 2);
+        var lot = await svc.SaveAsync(new Lot { Code = "L1", LotType = type, ProductId = product, PackingCenterLocationId = location, SeriesId = series, ProductionDate = day, SequenceNumber = 5 });
+        Assert.Equal(type.Id, lot.LotTypeId);
+        var ex = await Assert.ThrowsAsync<Exception>(() => svc.SaveAsync(new Lot { Code = "L2" }));
+        Assert.StartsWith("Lote inválido: ", ex.Message);
+        var other = await svc.SaveAsync(new Lot { Code = "L3", LotTypeId = await NewId<LotType>() });
+        foreach (var filter in new LotFilter[] { new() { ProductId = product }, new() { LotTypeId = type.Id }, new() { Code = "L1" }, new() { PackingCenterLocationId = location },
+            new() { ProductionDate = day }, new() { SequenceNumber = 5 }, new() { SeriesId = series } })
+        {
+            Assert.Equal(lot.Id, Assert.Single(await svc.GetAllAsync(filter)).Id);
+        }
+        var ofType = new LotFilter { LotTypeId = type.Id };
+        Assert.Equal(lot.UpdatedAt, await svc.GetLastUpdatedAtAsync(ofType));
+        Assert.Empty(await svc.GetUpdatedSinceAsync(lot.UpdatedAt, ofType));
+        Assert.Equal(other.Id, Assert.Single(await svc.GetUpdatedSinceAsync(lot.UpdatedAt, new LotFilter())).Id);
+
+        var counters = Get<ILotSequenceCounterService>();
+        Assert.Equal(new[] { 1, 2, 3 }, new[] { await counters.GetNextSequenceNumberAsync(series, location, day), await counters.GetNextSequenceNumberAsync(series, location, day),
+            await counters.GetNextSequenceNumberAsync(series, location, day) });
+        Assert.Equal(1, await counters.GetNextSequenceNumberAsync(series, location, day.AddDays(1)));
+    }
+
+    [Fact]
+    public async Task Handling_unit_saves_and_counts_per_series_location_and_day()
+    {
+        var svc = Get<IHandlingUnitService>();
+        var type = await Add(new HandlingUnitType());
+        var series = await Add(new Series());
+        var otherSeries = await Add(new Series());
+        var day = new DateTime(2026, 5, 6, 10, 0, 0);
+        var first = await svc.SaveAsync(new HandlingUnit { HandlingUnitIdentifier = "HU1", HandlingUnitType = type, Series = series, LocationCode = "W1", Date = day, Counter = 4 });
+        await svc.SaveAsync(new HandlingUnit { SeriesId = series.Id, LocationCode = "W1", Date = day.AddHours(5), Counter = 7 });
+        await svc.SaveAsync(new HandlingUnit { SeriesId = series.Id, LocationCode = "W1", Date = day.AddDays(1), Counter = 9 });
+        await svc.SaveAsync(new HandlingUnit { SeriesId = series.Id, LocationCode = "W2", Date = day, Counter = 9 });
+        var last = await svc.SaveAsync(new HandlingUnit { SeriesId = otherSeries.Id, LocationCode = "W1", Date = day, Counter = 9 });
+        Assert.Equal(7, await svc.GetLastCounterAsync(series, new Location { Code = "W1" }, day.Date));
+        Assert.Equal(0, await svc.GetLastCounterAsync(series, new Location { Code = "W1" }, day.AddDays(-1)));
+        Assert.Equal((type.Id, series.Id), ((await svc.FindByLabelCodeAsync("HU1"))!.HandlingUnitTypeId, first.SeriesId));
+
+        var ofSeries = new HandlingUnitFilter { SeriesId = series.Id };
+        Assert.Equal(4, (await svc.GetAllAsync(ofSeries)).Count);
+        Assert.Equal(3, (await svc.GetUpdatedSinceAsync(first.UpdatedAt, ofSeries)).Count);
+        Assert.True(await svc.GetLastUpdatedAtAsync(ofSeries) < last.UpdatedAt);
+        Assert.Equal(last.UpdatedAt, await svc.GetLastUpdatedAtAsync(new HandlingUnitFilter { SeriesId = otherSeries.Id }));
+    }
+
+    [Fact]
+    public async Task Sequence_counters_count_per_scope()
+    {
+        var svc = Get<ISequenceCounterService>();
+        Assert.Equal(new[] { 1L, 2, 3 }, new[] { await svc.AllocateNextSsccNumberAsync("560123", 0), await svc.AllocateNextSsccNumberAsync("560123", 0), await svc.AllocateNextSsccNumberAsync("560123", 0) });
+        Assert.Equal(new[] { 1L, 1 }, new[] { await svc.AllocateNextSsccNumberAsync("560123", 1), await svc.AllocateNextSsccNumberAsync("560999", 0) });
+
+        Series series = new() { Id = Guid.NewGuid() }, otherSeries = new() { Id = Guid.NewGuid() };
+        Location destination = new() { Id = Guid.NewGuid() }, otherDestination = new() { Id = Guid.NewGuid() };
+        var day = new DateTime(2026, 1, 1, 8, 0, 0);
+        Assert.Equal(new[] { 1L, 2 }, new[] { await svc.AllocateNextLpnNumberAsync(series, destination, day), await svc.AllocateNextLpnNumberAsync(series, destination, day.AddHours(3)) });
+        Assert.Equal(new[] { 1L, 1, 1 }, new[] { await svc.AllocateNextLpnNumberAsync(series, destination, day.AddDays(1)),
+            await svc.AllocateNextLpnNumberAsync(otherSeries, destination, day), await svc.AllocateNextLpnNumberAsync(series, otherDestination, day) });
+    }
+
+    [Fact]
+    public async Task Trade_lots_and_production_batches_save()
+    {
+        var tradeLots = Get<ITradeLotService>();
+        var tradeLot = await tradeLots.SaveAsync(new TradeLot { Code = "TL1" });
+        await tradeLots.SaveAsync(new TradeLot { Code = "TL2" });
+        Assert.Equal(tradeLot.Id, (await tradeLots.FindByCodeAsync("TL1")).Id);
+
+        var batches = Get<IProductionBatchService>();
+        var series = await Add(new Series());
+        var batch = (await batches.SaveAsync(new ProductionBatch { ProductionRunId = await NewId<ProductionRun>(), Series = series, BatchCode = "B1" }))!;
+        Assert.Equal(series.Id, (await batches.FindByIdAsync(batch.Id!.Value))!.SeriesId);
+        var ex = await Assert.ThrowsAsync<Exception>(() => batches.SaveAsync(new ProductionBatch { BatchCode = "B2" }));
+        Assert.StartsWith("Lote de produção inválido: ", ex.Message);
+    }
 }
