@@ -19,6 +19,19 @@ public class AggregateServiceTests : IDisposable
 
     private async Task<Guid?> NewId<T>() where T : BaseDbEntity, new() => (await Add(new T())).Id;
 
+    private async Task<Guid?[]> Ids<T>(int count) where T : BaseDbEntity, new()
+    {
+        var ids = new Guid?[count];
+        for (var i = 0; i < count; i++) ids[i] = await NewId<T>();
+        return ids;
+    }
+
+    private static void One<T>(BaseDbEntity? expected, IEnumerable<T> found) where T : BaseDbEntity => Assert.Equal(expected!.Id, Assert.Single(found).Id);
+
+    private static void Same(BaseDbEntity? expected, BaseDbEntity? actual) => Assert.Equal(expected!.Id, actual!.Id);
+
+    private static List<T> Two<T>(Func<T> make) => [make(), make()];
+
     /// <summary>The children to save again: the first removed, the second changed, a new one added.</summary>
     private static List<T> Reshape<T>(List<T> children, Action<T> change, T added)
     {
@@ -26,22 +39,21 @@ public class AggregateServiceTests : IDisposable
         return [children[1], added];
     }
 
-    /// <summary>Exactly the expected children are left (deleted ones aside), the first with its change.</summary>
-    private async Task AssertLeft<T>(Func<T, bool> ofParent, List<T> expected, Func<T, bool> changed) where T : BaseDbEntity
+    /// <summary>Exactly the expected children, as given, are left (deleted ones aside).</summary>
+    private async Task Left<T>(Func<T, bool> ofParent, List<T> expected) where T : BaseDbEntity
     {
-        var left = (await Get<IBaseEntityRepository<T>>().GetAllAsync()).Where(ofParent).ToList();
-        Assert.Equal(expected.Select(e => e.Id).Order(), left.Select(e => e.Id).Order());
-        Assert.True(changed(left.Single(e => e.Id == expected[0].Id)));
+        var left = (await Get<IBaseEntityRepository<T>>().GetAllAsync()).Where(ofParent).OrderBy(e => e.Id);
+        Assert.Equivalent(expected.OrderBy(e => e.Id), left, strict: true);
     }
 
     [Fact]
-    public async Task Users_are_found_and_log_in()
+    public async Task Users_are_found_and_log_in_only_with_a_match()
     {
         var users = Get<IUserService>();
         var ann = (await users.SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" }))!;
         var bob = (await users.SaveAsync(new User { Username = "bob", PinCode = "5678" }))!;
-        Assert.Equal(ann.Id, (await users.FindByUsernameAsync("ann"))!.Id);
-        Assert.Equal(bob.Id, (await users.FindByPinCodeAsync("5678"))!.Id);
+        Same(ann, await users.FindByUsernameAsync("ann"));
+        Same(bob, await users.FindByPinCodeAsync("5678"));
         Assert.False(await users.PinCodeExistsAsync("1234", ann.Id));
         Assert.True(await users.PinCodeExistsAsync("1234", bob.Id));
 
@@ -49,14 +61,6 @@ public class AggregateServiceTests : IDisposable
         var login = (await auth.Login("ann", "secret"))!.Value;
         Assert.Equal((ann.Id, "ann"), (login.User.Id, login.Token));
         Assert.Equal("bob", (await auth.LoginWithPinCode("5678"))!.Value.Token);
-    }
-
-    [Fact]
-    public async Task Login_without_a_match_gives_null()
-    {
-        await Get<IUserService>().SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" });
-        await Get<IUserService>().SaveAsync(new User { Username = "bob" });
-        var auth = Get<IAuthService>();
         foreach (var (name, password) in new[] { ("", "secret"), ("ann", " "), ("eve", "secret"), ("ann", "wrong"), ("bob", "x") })
         {
             Assert.Null(await auth.Login(name, password));
@@ -70,21 +74,19 @@ public class AggregateServiceTests : IDisposable
     {
         var svc = Get<ICustomerService>();
         var pt = await Add(new Country());
-        List<CustomerAddress> addresses = [new() { Country = pt }, new()];
+        List<CustomerAddress> addresses = [new(), new()];
         var customer = (await svc.SaveAsync(new Customer { Code = "C1", VatNumber = "V1", Name = "Ann", CustomerAddresses = addresses }))!;
-        Assert.Equal(pt.Id, addresses[0].CountryId);
-        var kept = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress());
-        customer.CustomerAddresses = kept;
+        var kept = customer.CustomerAddresses = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress { Country = pt });
         await svc.SaveAsync(customer);
-        await AssertLeft<CustomerAddress>(a => a.CustomerId == customer.Id, kept, a => a.CountryId == pt.Id);
+        await Left(a => a.CustomerId == customer.Id, kept);
 
         await Assert.ThrowsAnyAsync<Exception>(() => svc.SaveAsync(new Customer { Code = "C2", CustomerAddresses = [new() { CountryId = Guid.NewGuid() }] }));
         Assert.Null(await svc.FindByCodeAsync("C2"));
         await svc.SaveAsync(new Customer { Code = "C3" });
-        Assert.Equal(customer.Id, (await svc.FindByCodeAsync("C1"))!.Id);
-        Assert.Equal(customer.Id, (await svc.FindByVatNumberAsync("V1"))!.Id);
+        Same(customer, await svc.FindByCodeAsync("C1"));
+        Same(customer, await svc.FindByVatNumberAsync("V1"));
         Assert.Equal(2, (await svc.GetAllAsync(new CustomerFilter())).Count);
-        Assert.Equal(customer.Id, Assert.Single((await svc.GetPaginatedAsync(1, 10, "Ann", new CustomerFilter())).Items).Id);
+        One(customer, (await svc.GetPaginatedAsync(1, 10, "Ann", new CustomerFilter())).Items);
     }
 
     [Fact]
@@ -92,7 +94,7 @@ public class AggregateServiceTests : IDisposable
     {
         var svc = Get<ISupplierService>();
         var pt = await Add(new Country());
-        Guid?[] types = [await NewId<ProductType>(), await NewId<ProductType>(), await NewId<ProductType>()];
+        var types = await Ids<ProductType>(3);
         List<SupplierLayingHouse> houses = [new() { EggProducerCode = "A" }, new() { EggProducerCode = "B" }];
         List<SupplierProductType> productTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[1] }];
         var supplier = (await svc.SaveAsync(new Supplier { Code = "S1", Name = "Farm", Country = pt, SupplierLayingHouses = houses, SupplierProductTypes = productTypes }))!;
@@ -100,15 +102,15 @@ public class AggregateServiceTests : IDisposable
         var keptHouses = supplier.SupplierLayingHouses = Reshape(houses, h => h.EggProducerCode = "B2", new SupplierLayingHouse { EggProducerCode = "A" });
         var keptTypes = supplier.SupplierProductTypes = Reshape(productTypes, p => p.ProductTypeId = types[2], new SupplierProductType { ProductTypeId = types[0] });
         await svc.SaveAsync(supplier);
-        await AssertLeft<SupplierLayingHouse>(h => h.SupplierId == supplier.Id, keptHouses, h => h.EggProducerCode == "B2");
-        await AssertLeft<SupplierProductType>(p => p.SupplierId == supplier.Id, keptTypes, p => p.ProductTypeId == types[2]);
+        await Left(h => h.SupplierId == supplier.Id, keptHouses);
+        await Left(p => p.SupplierId == supplier.Id, keptTypes);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S2", SupplierLayingHouses = [new() { EggProducerCode = "X" }, new() { EggProducerCode = "X" }] }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S3", SupplierProductTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[0] }] }));
         await svc.SaveAsync(new Supplier { Code = "S4" });
-        Assert.Equal(supplier.Id, (await svc.FindByCodeAsync("S1"))!.Id);
+        Same(supplier, await svc.FindByCodeAsync("S1"));
         Assert.Equal(2, (await svc.GetAllAsync(new SupplierFilter())).Count);
-        Assert.Equal(supplier.Id, Assert.Single((await svc.GetPaginatedAsync(1, 10, "Farm", new SupplierFilter())).Items).Id);
+        One(supplier, (await svc.GetPaginatedAsync(1, 10, "Farm", new SupplierFilter())).Items);
     }
 
     [Fact]
@@ -121,9 +123,9 @@ public class AggregateServiceTests : IDisposable
         await svc.SaveAsync(new Carrier { Code = "K2" });
         var found = (await svc.FindByCodeAsync("K1"))!;
         Assert.Equal((pt.Id, es.Id), (found.CountryId, found.AddressCountryId));
-        Assert.Equal(carrier.Id, (await svc.FindByVatNumberAsync("V1"))!.Id);
+        Same(carrier, await svc.FindByVatNumberAsync("V1"));
         Assert.Equal(2, (await svc.GetAllAsync(new CarrierFilter())).Count);
-        Assert.Equal(carrier.Id, Assert.Single((await svc.GetPaginatedAsync(1, 10, "Truck", new CarrierFilter())).Items).Id);
+        One(carrier, (await svc.GetPaginatedAsync(1, 10, "Truck", new CarrierFilter())).Items);
     }
 
     [Fact]
@@ -140,10 +142,11 @@ public class AggregateServiceTests : IDisposable
         await Assert.ThrowsAsync<ArgumentNullException>(() => svc.SaveAsync(new Location { TypeId = leaf.Id, CountryId = country.Id }));
         await Assert.ThrowsAsync<ArgumentException>(() => svc.SaveAsync(new Location { TypeId = Guid.NewGuid() }));
 
-        Assert.Equal(child.Id, Assert.Single(await svc.GetAllAsync(new LocationFilter { ParentId = top.Id })).Id);
-        Assert.Equal(top.Id, Assert.Single(await svc.GetAllAsync(new LocationFilter { HasStock = false })).Id);
+        One(child, await svc.GetAllAsync(new LocationFilter { ParentId = top.Id }));
+        One(top, await svc.GetAllAsync(new LocationFilter { HasStock = false }));
         var page = await svc.GetPaginatedAsync(-1, 1);
-        Assert.Equal((2, child.Id), (page.CurrentPage, Assert.Single(page.Items).Id));
+        Assert.Equal(2, page.CurrentPage);
+        One(child, page.Items);
     }
 
     [Fact]
@@ -164,8 +167,8 @@ public class AggregateServiceTests : IDisposable
             [terminal.TerminalTypeId, terminal.SeriesId, terminal.LocationId, terminal.ComponentLocationId, terminal.FinishedProductLocationId, terminal.TerminalTemplateId, terminal.EggGraderId]);
         await Assert.ThrowsAsync<ArgumentNullException>(() => svc.SaveAsync(new Terminal { Code = "T2" }));
         await svc.SaveAsync(new Terminal { Code = "T3", TerminalTypeId = await NewId<TerminalType>() });
-        Assert.Equal(terminal.Id, (await svc.FindByCodeAsync("T1")).Id);
-        Assert.Equal(terminal.Id, Assert.Single(await svc.GetByTerminalTypeCodeAsync("BARN")).Id);
+        Same(terminal, await svc.FindByCodeAsync("T1"));
+        One(terminal, await svc.GetByTerminalTypeCodeAsync("BARN"));
 
         var printers = Get<ITerminalPrinterService>();
         await printers.SyncAllAsync(terminal.Id!.Value, ["A", "B"]);
@@ -178,22 +181,21 @@ public class AggregateServiceTests : IDisposable
         ITerminalTemplateService svc = plainService
             ? ActivatorUtilities.CreateInstance<TerminalTemplateService>(Get<IServiceProvider>())
             : Get<ITerminalTemplateService>();
-        var first = await Add(new TerminalScreen());
-        Guid?[] screenIds = [await NewId<TerminalScreen>(), await NewId<TerminalScreen>()];
-        List<TerminalTemplateScreen> screens = [new() { TerminalScreen = first }, new() { TerminalScreenId = screenIds[0] }];
+        var screen = await Add(new TerminalScreen());
+        var ids = await Ids<TerminalScreen>(2);
+        List<TerminalTemplateScreen> screens = [new() { TerminalScreenId = ids[0] }, new() { TerminalScreenId = ids[0] }];
         var template = (await svc.SaveAsync(new TerminalTemplate { TerminalTemplateScreens = screens }))!;
-        Assert.Equal(first.Id, screens[0].TerminalScreenId);
-        var kept = template.TerminalTemplateScreens = Reshape(screens, s => s.TerminalScreenId = screenIds[1], new TerminalTemplateScreen { TerminalScreenId = first.Id });
+        var kept = template.TerminalTemplateScreens = Reshape(screens, s => s.TerminalScreenId = ids[1], new TerminalTemplateScreen { TerminalScreen = screen });
         await svc.SaveAsync(template);
-        await AssertLeft<TerminalTemplateScreen>(s => s.TerminalTemplateId == template.Id, kept, s => s.TerminalScreenId == screenIds[1]);
+        await Left(s => s.TerminalTemplateId == template.Id, kept);
     }
 
     [Fact]
     public async Task Egg_grader_saves_with_houses_equipment_and_product_mappings_refusing_duplicates()
     {
         var svc = Get<IEggGraderService>();
-        Guid?[] locations = [await NewId<Location>(), await NewId<Location>(), await NewId<Location>()];
-        Guid?[] products = [await NewId<Product>(), await NewId<Product>(), await NewId<Product>()];
+        var locations = await Ids<Location>(3);
+        var products = await Ids<Product>(3);
         var type = await Add(new EggGraderType());
         List<EggGraderLayingHouse> houses = [new() { LocationId = locations[0] }, new() { LocationId = locations[1] }];
         List<EggGraderEquipmentConsumable> consumables = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
@@ -207,20 +209,19 @@ public class AggregateServiceTests : IDisposable
         var keptEquipment = grader.EggGraderEquipments = Reshape(equipment, e => e.EggGraderEquipmentConsumables = keptConsumables, new EggGraderEquipment());
         var keptMappings = grader.EggGraderProductMappings = Reshape(mappings, m => m.ProductId = products[2], new EggGraderProductMapping { ProductId = products[0] });
         await svc.SaveAsync(grader);
-        await AssertLeft<EggGraderLayingHouse>(h => h.EggGraderId == grader.Id, keptHouses, h => h.LocationId == locations[2]);
-        await AssertLeft<EggGraderEquipment>(e => e.EggGraderId == grader.Id, keptEquipment, _ => true);
-        await AssertLeft<EggGraderEquipmentConsumable>(c => c.EggGraderEquipmentId == equipment[1].Id, keptConsumables, c => c.ProductId == products[2]);
-        await AssertLeft<EggGraderProductMapping>(m => m.EggGraderId == grader.Id, keptMappings, m => m.ProductId == products[2]);
+        await Left(h => h.EggGraderId == grader.Id, keptHouses);
+        await Left(e => e.EggGraderId == grader.Id, keptEquipment);
+        await Left(c => c.EggGraderEquipmentId == equipment[1].Id, keptConsumables);
+        await Left(m => m.EggGraderId == grader.Id, keptMappings);
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { Code = "G2", LayingHouses = [new() { LocationId = locations[0] }, new() { LocationId = locations[0] }] }));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { Code = "G3", EggGraderProductMappings = [new() { ProductId = products[0] }, new() { ProductId = products[0] }] }));
-        Assert.Equal(grader.Id, Assert.Single(await svc.GetAllAsync()).Id);
-        Assert.Equal(grader.Id, (await svc.FindByCodeAsync("G1"))!.Id);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { LayingHouses = [new() { LocationId = locations[0] }, new() { LocationId = locations[0] }] }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { EggGraderProductMappings = [new() { ProductId = products[0] }, new() { ProductId = products[0] }] }));
+        One(grader, await svc.GetAllAsync());
+        Same(grader, await svc.FindByCodeAsync("G1"));
 
         var graderProducts = Get<IEggGraderProductService>();
         await graderProducts.SaveAsync(new EggGraderProduct());
-        var graderProduct = (await graderProducts.SaveAsync(new EggGraderProduct { EggGraderId = grader.Id }))!;
-        Assert.Equal(graderProduct.Id, Assert.Single(await graderProducts.GetByEggGraderIdAsync(grader.Id!.Value)).Id);
+        One(await graderProducts.SaveAsync(new EggGraderProduct { EggGraderId = grader.Id }), await graderProducts.GetByEggGraderIdAsync(grader.Id!.Value));
     }
 
     [Fact]
@@ -240,7 +241,7 @@ public class AggregateServiceTests : IDisposable
     {
         var svc = Get<IPackSpecService>();
         var huType = await Add(new HandlingUnitType());
-        Guid?[] products = [await NewId<Product>(), await NewId<Product>(), await NewId<Product>()];
+        var products = await Ids<Product>(3);
         List<PackSpecOperationType> operations = [new(), new()];
         List<PackSpecMaterial> materials = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
         List<PackSpecLevel> levels = [new() { LevelNumber = 1 }, new() { LevelNumber = 2, PackSpecMaterials = materials }];
@@ -253,32 +254,31 @@ public class AggregateServiceTests : IDisposable
         var keptLevels = spec.PackSpecLevels = Reshape(levels, l => (l.LevelNumber, l.PackSpecMaterials) = (3, keptMaterials), new PackSpecLevel { LevelNumber = 4 });
         var keptProducts = spec.PackSpecProducts = Reshape(specProducts, p => p.ProductId = products[2], new PackSpecProduct { ProductId = products[0] });
         await svc.SaveAsync(spec);
-        await AssertLeft<PackSpecOperationType>(o => o.PackSpecId == spec.Id, keptOperations, _ => true);
-        await AssertLeft<PackSpecLevel>(l => l.PackSpecId == spec.Id, keptLevels, l => l.LevelNumber == 3);
-        await AssertLeft<PackSpecMaterial>(m => m.PackSpecLevelId == levels[1].Id, keptMaterials, m => m.Quantity == 7);
-        await AssertLeft<PackSpecProduct>(p => p.PackSpecId == spec.Id, keptProducts, p => p.ProductId == products[2]);
+        await Left(o => o.PackSpecId == spec.Id, keptOperations);
+        await Left(l => l.PackSpecId == spec.Id, keptLevels);
+        await Left(m => m.PackSpecLevelId == levels[1].Id, keptMaterials);
+        await Left(p => p.PackSpecId == spec.Id, keptProducts);
         await svc.SaveAsync(new PackSpec { Code = "P2" });
-        Assert.Equal(spec.Id, (await svc.FindByCodeAsync("P1"))!.Id);
+        Same(spec, await svc.FindByCodeAsync("P1"));
     }
 
     [Fact]
     public async Task Product_saves_with_its_child_lists_and_is_found()
     {
         var svc = Get<IProductService>();
-        Guid? status = await NewId<ActivityStatus>(), type = await NewId<ProductType>(), uom = await NewId<UOM>(), uom2 = await NewId<UOM>();
+        Guid? status = await NewId<ActivityStatus>(), type = await NewId<ProductType>(), uom = await NewId<UOM>(), uom2 = await NewId<UOM>(), part = await NewId<Product>();
         Guid? hu = await NewId<HandlingUnitType>(), spec = await NewId<PackSpec>(), system = await NewId<EggProductionSystem>(), grade = await NewId<EggGrade>();
-        Guid?[] suppliers = [await NewId<Supplier>(), await NewId<Supplier>()];
-        Guid?[] sizes = [await NewId<EggSize>(), await NewId<EggSize>(), await NewId<EggSize>()];
-        var part = await NewId<Product>();
+        var suppliers = await Ids<Supplier>(2);
+        var sizes = await Ids<EggSize>(3);
         List<ProductSupplier> productSuppliers = [new() { SupplierId = suppliers[0] }, new() { SupplierId = suppliers[1], SupplierReference = "R1", SupplierGTIN = "G1" }];
         List<ProductUom> uoms = [new() { UOMId = uom }, new() { UOMId = uom }];
-        List<BOMLine> lines = [new() { UOMId = uom, ProductId = part }, new() { UOMId = uom, ProductId = part }];
+        List<BOMLine> lines = Two(() => new BOMLine { UOMId = uom, ProductId = part });
         List<BOM> boms = [new() { ActivityStatusId = status }, new() { ActivityStatusId = status, Lines = lines }];
         List<ProductHandlingUnitTypeMapping> huMappings = [new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 }, new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 2 }];
         List<ProductEggSizeMapping> sizeMappings = [new() { EggSizeId = sizes[0] }, new() { EggSizeId = sizes[1] }];
-        List<ProductPackagingLine> packagingLines = [new() { ProductId = part, UOMId = uom }, new() { ProductId = part, UOMId = uom }];
-        List<ProductPackaging> packagings = [new() { GTIN = "P0" }, new() { GTIN = "P1", ProductPackagingLines = packagingLines }];
-        List<PackSpecProduct> specProducts = [new() { PackSpecId = spec }, new() { PackSpecId = spec }];
+        List<ProductPackagingLine> packLines = Two(() => new ProductPackagingLine { ProductId = part, UOMId = uom });
+        List<ProductPackaging> packagings = [new() { GTIN = "P0" }, new() { GTIN = "P1", ProductPackagingLines = packLines }];
+        List<PackSpecProduct> specProducts = Two(() => new PackSpecProduct { PackSpecId = spec });
         var product = await svc.SaveAsync(new Product
         {
             Name = "Eggs", Reference = "REF", Barcode = "BAR", ActivityStatusId = status, ProductTypeId = type, UOMId = uom,
@@ -292,30 +292,30 @@ public class AggregateServiceTests : IDisposable
         var keptBoms = product.BOMs = Reshape(boms, b => (b.FreshEggQuantity, b.Lines) = (5, keptLines), new BOM { ActivityStatusId = status });
         var keptHu = product.ProductHandlingUnitTypeMappings = Reshape(huMappings, m => m.Quantity = 3, new ProductHandlingUnitTypeMapping { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 });
         var keptSizes = product.ProductEggSizeMappings = Reshape(sizeMappings, m => m.EggSizeId = sizes[2], new ProductEggSizeMapping { EggSizeId = sizes[0] });
-        var keptPackagingLines = Reshape(packagingLines, l => l.Quantity = 4, new ProductPackagingLine { ProductId = part, UOMId = uom });
-        var keptPackagings = product.ProductPackagings = Reshape(packagings, p => (p.GTIN, p.ProductPackagingLines) = ("P2", keptPackagingLines), new ProductPackaging { GTIN = "P3" });
-        var keptSpecs = product.PackSpecProducts = Reshape(specProducts, p => p.QuantityUOMId = uom2, new PackSpecProduct { PackSpecId = spec });
+        var keptPackLines = Reshape(packLines, l => l.Quantity = 4, new ProductPackagingLine { ProductId = part, UOMId = uom });
+        var keptPackagings = product.ProductPackagings = Reshape(packagings, p => (p.GTIN, p.ProductPackagingLines) = ("P2", keptPackLines), new ProductPackaging { GTIN = "P3" });
+        var keptSpecs = product.PackSpecProducts = Reshape(specProducts, p => p.QuantityUOMId = uom, new PackSpecProduct { PackSpecId = spec });
         await svc.SaveAsync(product);
-        await AssertLeft<ProductSupplier>(s => s.ProductId == product.Id, keptSuppliers, s => s.SupplierReference == "R2");
-        await AssertLeft<ProductUom>(u => u.ProductId == product.Id, keptUoms, u => u.UOMId == uom2);
-        await AssertLeft<BOM>(b => b.ProductId == product.Id, keptBoms, b => b.FreshEggQuantity == 5);
-        await AssertLeft<BOMLine>(l => l.BOMId == boms[1].Id, keptLines, l => l.ProductQuantity == 2);
-        await AssertLeft<ProductHandlingUnitTypeMapping>(m => m.ProductId == product.Id, keptHu, m => m.Quantity == 3);
-        await AssertLeft<ProductEggSizeMapping>(m => m.ProductId == product.Id, keptSizes, m => m.EggSizeId == sizes[2]);
-        await AssertLeft<ProductPackaging>(p => p.ProductId == product.Id, keptPackagings, p => p.GTIN == "P2");
-        await AssertLeft<ProductPackagingLine>(l => l.ProductPackagingId == packagings[1].Id, keptPackagingLines, l => l.Quantity == 4);
-        await AssertLeft<PackSpecProduct>(p => p.ProductId == product.Id, keptSpecs, p => p.QuantityUOMId == uom2);
+        await Left(s => s.ProductId == product.Id, keptSuppliers);
+        await Left(u => u.ProductId == product.Id, keptUoms);
+        await Left(b => b.ProductId == product.Id, keptBoms);
+        await Left(l => l.BOMId == boms[1].Id, keptLines);
+        await Left(m => m.ProductId == product.Id, keptHu);
+        await Left(m => m.ProductId == product.Id, keptSizes);
+        await Left(p => p.ProductId == product.Id, keptPackagings);
+        await Left(l => l.ProductPackagingId == packagings[1].Id, keptPackLines);
+        await Left(p => p.ProductId == product.Id, keptSpecs);
 
         Assert.All(new[]
         {
             await svc.FindByReferenceAsync("REF"), await svc.FindByBarcodeAsync("BAR"), await svc.FindBySupplierReferenceAsync(suppliers[1]!.Value, "R2"),
             await svc.FindBySupplierGTINAsync(suppliers[1]!.Value, "G1"), await svc.FindByPackagingGTINAsync("P2"), Assert.Single(await svc.GetOfTypeAsync(type!.Value)),
             Assert.Single((await svc.GetPaginatedAsync(1, 10, "Eggs", new ProductFilter { EggGradeId = grade })).Items)
-        }, p => Assert.Equal(product.Id, p!.Id));
+        }, p => Same(product, p));
         Assert.Null(await svc.FindByPackagingGTINAsync("P0"));
         foreach (var filter in new ProductFilter[] { new() { ActivityStatusId = status }, new() { ProductTypeIds = [type.Value] }, new() { EggProductionSystemId = system }, new() { EggGradeId = grade } })
         {
-            Assert.Equal(product.Id, Assert.Single(await svc.GetAllAsync(filter)).Id);
+            One(product, await svc.GetAllAsync(filter));
         }
     }
 
@@ -333,8 +333,7 @@ public class AggregateServiceTests : IDisposable
         }
         Product[] missing =
         [
-            With(p => p.ActivityStatusId = null), With(p => p.ProductTypeId = null), With(p => p.UOMId = null),
-            With(p => p.BOMs = [new()]),
+            With(p => p.ActivityStatusId = null), With(p => p.ProductTypeId = null), With(p => p.UOMId = null), With(p => p.BOMs = [new()]),
             With(p => p.BOMs = [new() { ActivityStatusId = status, Lines = [new() { ProductId = part }] }]),
             With(p => p.BOMs = [new() { ActivityStatusId = status, Lines = [new() { UOMId = uom }] }]),
             With(p => p.ProductHandlingUnitTypeMappings = [new() { UOMId = uom }]),
@@ -368,17 +367,15 @@ public class AggregateServiceTests : IDisposable
         foreach (var filter in new LotFilter[] { new() { ProductId = product }, new() { LotTypeId = type.Id }, new() { Code = "L1" }, new() { PackingCenterLocationId = location },
             new() { ProductionDate = day }, new() { SequenceNumber = 5 }, new() { SeriesId = series } })
         {
-            Assert.Equal(lot.Id, Assert.Single(await svc.GetAllAsync(filter)).Id);
+            One(lot, await svc.GetAllAsync(filter));
         }
         var ofType = new LotFilter { LotTypeId = type.Id };
         Assert.Equal(lot.UpdatedAt, await svc.GetLastUpdatedAtAsync(ofType));
         Assert.Empty(await svc.GetUpdatedSinceAsync(lot.UpdatedAt, ofType));
-        Assert.Equal(other.Id, Assert.Single(await svc.GetUpdatedSinceAsync(lot.UpdatedAt, new LotFilter())).Id);
+        One(other, await svc.GetUpdatedSinceAsync(lot.UpdatedAt, new LotFilter()));
 
-        var counters = Get<ILotSequenceCounterService>();
-        Assert.Equal(new[] { 1, 2, 3 }, new[] { await counters.GetNextSequenceNumberAsync(series, location, day), await counters.GetNextSequenceNumberAsync(series, location, day),
-            await counters.GetNextSequenceNumberAsync(series, location, day) });
-        Assert.Equal(1, await counters.GetNextSequenceNumberAsync(series, location, day.AddDays(1)));
+        Task<int> Next(DateTime date) => Get<ILotSequenceCounterService>().GetNextSequenceNumberAsync(series, location, date);
+        Assert.Equal(new[] { 1, 2, 3, 1 }, new[] { await Next(day), await Next(day), await Next(day), await Next(day.AddDays(1)) });
     }
 
     [Fact]
@@ -409,15 +406,15 @@ public class AggregateServiceTests : IDisposable
     public async Task Sequence_counters_count_per_scope()
     {
         var svc = Get<ISequenceCounterService>();
-        Assert.Equal(new[] { 1L, 2, 3 }, new[] { await svc.AllocateNextSsccNumberAsync("560123", 0), await svc.AllocateNextSsccNumberAsync("560123", 0), await svc.AllocateNextSsccNumberAsync("560123", 0) });
-        Assert.Equal(new[] { 1L, 1 }, new[] { await svc.AllocateNextSsccNumberAsync("560123", 1), await svc.AllocateNextSsccNumberAsync("560999", 0) });
+        Task<long> Sscc(string prefix, int digit) => svc.AllocateNextSsccNumberAsync(prefix, digit);
+        Assert.Equal(new[] { 1L, 2, 3, 1, 1 }, new[] { await Sscc("560123", 0), await Sscc("560123", 0), await Sscc("560123", 0), await Sscc("560123", 1), await Sscc("560999", 0) });
 
         Series series = new() { Id = Guid.NewGuid() }, otherSeries = new() { Id = Guid.NewGuid() };
-        Location destination = new() { Id = Guid.NewGuid() }, otherDestination = new() { Id = Guid.NewGuid() };
+        Location place = new() { Id = Guid.NewGuid() }, otherPlace = new() { Id = Guid.NewGuid() };
         var day = new DateTime(2026, 1, 1, 8, 0, 0);
-        Assert.Equal(new[] { 1L, 2 }, new[] { await svc.AllocateNextLpnNumberAsync(series, destination, day), await svc.AllocateNextLpnNumberAsync(series, destination, day.AddHours(3)) });
-        Assert.Equal(new[] { 1L, 1, 1 }, new[] { await svc.AllocateNextLpnNumberAsync(series, destination, day.AddDays(1)),
-            await svc.AllocateNextLpnNumberAsync(otherSeries, destination, day), await svc.AllocateNextLpnNumberAsync(series, otherDestination, day) });
+        Task<long> Lpn(Series s, Location l, DateTime d) => svc.AllocateNextLpnNumberAsync(s, l, d);
+        Assert.Equal(new[] { 1L, 2, 1, 1, 1 }, new[] { await Lpn(series, place, day), await Lpn(series, place, day.AddHours(3)), await Lpn(series, place, day.AddDays(1)),
+            await Lpn(otherSeries, place, day), await Lpn(series, otherPlace, day) });
     }
 
     [Fact]
@@ -426,7 +423,7 @@ public class AggregateServiceTests : IDisposable
         var tradeLots = Get<ITradeLotService>();
         var tradeLot = await tradeLots.SaveAsync(new TradeLot { Code = "TL1" });
         await tradeLots.SaveAsync(new TradeLot { Code = "TL2" });
-        Assert.Equal(tradeLot.Id, (await tradeLots.FindByCodeAsync("TL1")).Id);
+        Same(tradeLot, await tradeLots.FindByCodeAsync("TL1"));
 
         var batches = Get<IProductionBatchService>();
         var series = await Add(new Series());
