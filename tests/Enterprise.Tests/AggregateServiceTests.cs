@@ -32,18 +32,21 @@ public class AggregateServiceTests : IDisposable
 
     private static List<T> Two<T>(Func<T> make) => [make(), make()];
 
+    private readonly List<Func<Task>> _reshaped = [];
+
     /// <summary>The children to save again: the first removed, the second changed, a new one added.</summary>
-    private static List<T> Reshape<T>(List<T> children, Action<T> change, T added)
+    private List<T> Reshape<T>(List<T> children, Action<T> change, T added) where T : BaseDbEntity
     {
         change(children[1]);
-        return [children[1], added];
+        List<T> kept = [children[1], added];
+        _reshaped.Add(async () => Assert.Equivalent(kept.OrderBy(e => e.Id), (await Get<IBaseEntityRepository<T>>().GetAllAsync()).OrderBy(e => e.Id), strict: true));
+        return kept;
     }
 
-    /// <summary>Exactly the expected children, as given, are left (deleted ones aside).</summary>
-    private async Task Left<T>(Func<T, bool> ofParent, List<T> expected) where T : BaseDbEntity
+    /// <summary>Exactly the reshaped children, as given, are their tables' rows left (deleted ones aside).</summary>
+    private async Task AssertLeft()
     {
-        var left = (await Get<IBaseEntityRepository<T>>().GetAllAsync()).Where(ofParent).OrderBy(e => e.Id);
-        Assert.Equivalent(expected.OrderBy(e => e.Id), left, strict: true);
+        foreach (var check in _reshaped) await check();
     }
 
     [Fact]
@@ -76,9 +79,9 @@ public class AggregateServiceTests : IDisposable
         var pt = await Add(new Country());
         List<CustomerAddress> addresses = [new(), new()];
         var customer = (await svc.SaveAsync(new Customer { Code = "C1", VatNumber = "V1", Name = "Ann", CustomerAddresses = addresses }))!;
-        var kept = customer.CustomerAddresses = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress { Country = pt });
+        customer.CustomerAddresses = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress { Country = pt });
         await svc.SaveAsync(customer);
-        await Left(a => a.CustomerId == customer.Id, kept);
+        await AssertLeft();
 
         await Assert.ThrowsAnyAsync<Exception>(() => svc.SaveAsync(new Customer { Code = "C2", CustomerAddresses = [new() { CountryId = Guid.NewGuid() }] }));
         Assert.Null(await svc.FindByCodeAsync("C2"));
@@ -99,11 +102,10 @@ public class AggregateServiceTests : IDisposable
         List<SupplierProductType> productTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[1] }];
         var supplier = (await svc.SaveAsync(new Supplier { Code = "S1", Name = "Farm", Country = pt, SupplierLayingHouses = houses, SupplierProductTypes = productTypes }))!;
         Assert.Equal(pt.Id, supplier.CountryId);
-        var keptHouses = supplier.SupplierLayingHouses = Reshape(houses, h => h.EggProducerCode = "B2", new SupplierLayingHouse { EggProducerCode = "A" });
-        var keptTypes = supplier.SupplierProductTypes = Reshape(productTypes, p => p.ProductTypeId = types[2], new SupplierProductType { ProductTypeId = types[0] });
+        supplier.SupplierLayingHouses = Reshape(houses, h => h.EggProducerCode = "B2", new SupplierLayingHouse { EggProducerCode = "A" });
+        supplier.SupplierProductTypes = Reshape(productTypes, p => p.ProductTypeId = types[2], new SupplierProductType { ProductTypeId = types[0] });
         await svc.SaveAsync(supplier);
-        await Left(h => h.SupplierId == supplier.Id, keptHouses);
-        await Left(p => p.SupplierId == supplier.Id, keptTypes);
+        await AssertLeft();
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S2", SupplierLayingHouses = [new() { EggProducerCode = "X" }, new() { EggProducerCode = "X" }] }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S3", SupplierProductTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[0] }] }));
@@ -185,9 +187,9 @@ public class AggregateServiceTests : IDisposable
         var ids = await Ids<TerminalScreen>(2);
         List<TerminalTemplateScreen> screens = [new() { TerminalScreenId = ids[0] }, new() { TerminalScreenId = ids[0] }];
         var template = (await svc.SaveAsync(new TerminalTemplate { TerminalTemplateScreens = screens }))!;
-        var kept = template.TerminalTemplateScreens = Reshape(screens, s => s.TerminalScreenId = ids[1], new TerminalTemplateScreen { TerminalScreen = screen });
+        template.TerminalTemplateScreens = Reshape(screens, s => s.TerminalScreenId = ids[1], new TerminalTemplateScreen { TerminalScreen = screen });
         await svc.SaveAsync(template);
-        await Left(s => s.TerminalTemplateId == template.Id, kept);
+        await AssertLeft();
     }
 
     [Fact]
@@ -204,15 +206,12 @@ public class AggregateServiceTests : IDisposable
         var grader = await svc.SaveAsync(new EggGrader { Code = "G1", EggGraderType = type, LayingHouses = houses, EggGraderEquipments = equipment, EggGraderProductMappings = mappings });
         Assert.Equal(type.Id, grader.EggGraderTypeId);
 
-        var keptHouses = grader.LayingHouses = Reshape(houses, h => h.LocationId = locations[2], new EggGraderLayingHouse { LocationId = locations[0] });
-        var keptConsumables = Reshape(consumables, c => c.ProductId = products[2], new EggGraderEquipmentConsumable { ProductId = products[0] });
-        var keptEquipment = grader.EggGraderEquipments = Reshape(equipment, e => e.EggGraderEquipmentConsumables = keptConsumables, new EggGraderEquipment());
-        var keptMappings = grader.EggGraderProductMappings = Reshape(mappings, m => m.ProductId = products[2], new EggGraderProductMapping { ProductId = products[0] });
+        grader.LayingHouses = Reshape(houses, h => h.LocationId = locations[2], new EggGraderLayingHouse { LocationId = locations[0] });
+        grader.EggGraderEquipments = Reshape(equipment, e => e.EggGraderEquipmentConsumables =
+            Reshape(consumables, c => c.ProductId = products[2], new EggGraderEquipmentConsumable { ProductId = products[0] }), new EggGraderEquipment());
+        grader.EggGraderProductMappings = Reshape(mappings, m => m.ProductId = products[2], new EggGraderProductMapping { ProductId = products[0] });
         await svc.SaveAsync(grader);
-        await Left(h => h.EggGraderId == grader.Id, keptHouses);
-        await Left(e => e.EggGraderId == grader.Id, keptEquipment);
-        await Left(c => c.EggGraderEquipmentId == equipment[1].Id, keptConsumables);
-        await Left(m => m.EggGraderId == grader.Id, keptMappings);
+        await AssertLeft();
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { LayingHouses = [new() { LocationId = locations[0] }, new() { LocationId = locations[0] }] }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { EggGraderProductMappings = [new() { ProductId = products[0] }, new() { ProductId = products[0] }] }));
@@ -249,15 +248,12 @@ public class AggregateServiceTests : IDisposable
         var spec = await svc.SaveAsync(new PackSpec { Code = "P1", HandlingUnitType = huType, PackSpecOperationTypes = operations, PackSpecLevels = levels, PackSpecProducts = specProducts });
         Assert.Equal(huType.Id, spec.HandlingUnitTypeId);
 
-        var keptOperations = spec.PackSpecOperationTypes = Reshape(operations, _ => { }, new PackSpecOperationType());
-        var keptMaterials = Reshape(materials, m => m.Quantity = 7, new PackSpecMaterial { ProductId = products[2] });
-        var keptLevels = spec.PackSpecLevels = Reshape(levels, l => (l.LevelNumber, l.PackSpecMaterials) = (3, keptMaterials), new PackSpecLevel { LevelNumber = 4 });
-        var keptProducts = spec.PackSpecProducts = Reshape(specProducts, p => p.ProductId = products[2], new PackSpecProduct { ProductId = products[0] });
+        spec.PackSpecOperationTypes = Reshape(operations, _ => { }, new PackSpecOperationType());
+        spec.PackSpecLevels = Reshape(levels, l => (l.LevelNumber, l.PackSpecMaterials) = 
+            (3, Reshape(materials, m => m.Quantity = 7, new PackSpecMaterial { ProductId = products[2] })), new PackSpecLevel { LevelNumber = 4 });
+        spec.PackSpecProducts = Reshape(specProducts, p => p.ProductId = products[2], new PackSpecProduct { ProductId = products[0] });
         await svc.SaveAsync(spec);
-        await Left(o => o.PackSpecId == spec.Id, keptOperations);
-        await Left(l => l.PackSpecId == spec.Id, keptLevels);
-        await Left(m => m.PackSpecLevelId == levels[1].Id, keptMaterials);
-        await Left(p => p.PackSpecId == spec.Id, keptProducts);
+        await AssertLeft();
         await svc.SaveAsync(new PackSpec { Code = "P2" });
         Same(spec, await svc.FindByCodeAsync("P1"));
     }
@@ -286,25 +282,17 @@ public class AggregateServiceTests : IDisposable
             ProductHandlingUnitTypeMappings = huMappings, ProductEggSizeMappings = sizeMappings, ProductPackagings = packagings, PackSpecProducts = specProducts
         });
 
-        var keptSuppliers = product.ProductSuppliers = Reshape(productSuppliers, s => s.SupplierReference = "R2", new ProductSupplier { SupplierId = suppliers[0] });
-        var keptUoms = product.ProductUoms = Reshape(uoms, u => u.UOMId = uom2, new ProductUom { UOMId = uom });
-        var keptLines = Reshape(lines, l => l.ProductQuantity = 2, new BOMLine { UOMId = uom, ProductId = part });
-        var keptBoms = product.BOMs = Reshape(boms, b => (b.FreshEggQuantity, b.Lines) = (5, keptLines), new BOM { ActivityStatusId = status });
-        var keptHu = product.ProductHandlingUnitTypeMappings = Reshape(huMappings, m => m.Quantity = 3, new ProductHandlingUnitTypeMapping { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 });
-        var keptSizes = product.ProductEggSizeMappings = Reshape(sizeMappings, m => m.EggSizeId = sizes[2], new ProductEggSizeMapping { EggSizeId = sizes[0] });
-        var keptPackLines = Reshape(packLines, l => l.Quantity = 4, new ProductPackagingLine { ProductId = part, UOMId = uom });
-        var keptPackagings = product.ProductPackagings = Reshape(packagings, p => (p.GTIN, p.ProductPackagingLines) = ("P2", keptPackLines), new ProductPackaging { GTIN = "P3" });
-        var keptSpecs = product.PackSpecProducts = Reshape(specProducts, p => p.QuantityUOMId = uom, new PackSpecProduct { PackSpecId = spec });
+        product.ProductSuppliers = Reshape(productSuppliers, s => s.SupplierReference = "R2", new ProductSupplier { SupplierId = suppliers[0] });
+        product.ProductUoms = Reshape(uoms, u => u.UOMId = uom2, new ProductUom { UOMId = uom });
+        product.BOMs = Reshape(boms, b => (b.FreshEggQuantity, b.Lines) = 
+            (5, Reshape(lines, l => l.ProductQuantity = 2, new BOMLine { UOMId = uom, ProductId = part })), new BOM { ActivityStatusId = status });
+        product.ProductHandlingUnitTypeMappings = Reshape(huMappings, m => m.Quantity = 3, new ProductHandlingUnitTypeMapping { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 });
+        product.ProductEggSizeMappings = Reshape(sizeMappings, m => m.EggSizeId = sizes[2], new ProductEggSizeMapping { EggSizeId = sizes[0] });
+        product.ProductPackagings = Reshape(packagings, p => (p.GTIN, p.ProductPackagingLines) = 
+            ("P2", Reshape(packLines, l => l.Quantity = 4, new ProductPackagingLine { ProductId = part, UOMId = uom })), new ProductPackaging { GTIN = "P3" });
+        product.PackSpecProducts = Reshape(specProducts, p => p.QuantityUOMId = uom, new PackSpecProduct { PackSpecId = spec });
         await svc.SaveAsync(product);
-        await Left(s => s.ProductId == product.Id, keptSuppliers);
-        await Left(u => u.ProductId == product.Id, keptUoms);
-        await Left(b => b.ProductId == product.Id, keptBoms);
-        await Left(l => l.BOMId == boms[1].Id, keptLines);
-        await Left(m => m.ProductId == product.Id, keptHu);
-        await Left(m => m.ProductId == product.Id, keptSizes);
-        await Left(p => p.ProductId == product.Id, keptPackagings);
-        await Left(l => l.ProductPackagingId == packagings[1].Id, keptPackLines);
-        await Left(p => p.ProductId == product.Id, keptSpecs);
+        await AssertLeft();
 
         Assert.All(new[]
         {
