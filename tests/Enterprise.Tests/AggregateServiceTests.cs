@@ -77,7 +77,7 @@ public class AggregateServiceTests : IDisposable
     {
         var svc = Get<ICustomerService>();
         var pt = await Add(new Country());
-        List<CustomerAddress> addresses = [new(), new()];
+        var addresses = Two(() => new CustomerAddress());
         var customer = (await svc.SaveAsync(new Customer { Code = "C1", VatNumber = "V1", Name = "Ann", CustomerAddresses = addresses }))!;
         customer.CustomerAddresses = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress { Country = pt });
         await svc.SaveAsync(customer);
@@ -107,8 +107,8 @@ public class AggregateServiceTests : IDisposable
         await svc.SaveAsync(supplier);
         await AssertLeft();
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S2", SupplierLayingHouses = [new() { EggProducerCode = "X" }, new() { EggProducerCode = "X" }] }));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { Code = "S3", SupplierProductTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[0] }] }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { SupplierLayingHouses = Two(() => new SupplierLayingHouse { EggProducerCode = "X" }) }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { SupplierProductTypes = Two(() => new SupplierProductType { ProductTypeId = types[0] }) }));
         await svc.SaveAsync(new Supplier { Code = "S4" });
         Same(supplier, await svc.FindByCodeAsync("S1"));
         Assert.Equal(2, (await svc.GetAllAsync(new SupplierFilter())).Count);
@@ -185,7 +185,7 @@ public class AggregateServiceTests : IDisposable
             : Get<ITerminalTemplateService>();
         var screen = await Add(new TerminalScreen());
         var ids = await Ids<TerminalScreen>(2);
-        List<TerminalTemplateScreen> screens = [new() { TerminalScreenId = ids[0] }, new() { TerminalScreenId = ids[0] }];
+        var screens = Two(() => new TerminalTemplateScreen { TerminalScreenId = ids[0] });
         var template = (await svc.SaveAsync(new TerminalTemplate { TerminalTemplateScreens = screens }))!;
         template.TerminalTemplateScreens = Reshape(screens, s => s.TerminalScreenId = ids[1], new TerminalTemplateScreen { TerminalScreen = screen });
         await svc.SaveAsync(template);
@@ -213,8 +213,8 @@ public class AggregateServiceTests : IDisposable
         await svc.SaveAsync(grader);
         await AssertLeft();
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { LayingHouses = [new() { LocationId = locations[0] }, new() { LocationId = locations[0] }] }));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { EggGraderProductMappings = [new() { ProductId = products[0] }, new() { ProductId = products[0] }] }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { LayingHouses = Two(() => new EggGraderLayingHouse { LocationId = locations[0] }) }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { EggGraderProductMappings = Two(() => new EggGraderProductMapping { ProductId = products[0] }) }));
         One(grader, await svc.GetAllAsync());
         Same(grader, await svc.FindByCodeAsync("G1"));
 
@@ -241,11 +241,14 @@ public class AggregateServiceTests : IDisposable
         var svc = Get<IPackSpecService>();
         var huType = await Add(new HandlingUnitType());
         var products = await Ids<Product>(3);
-        List<PackSpecOperationType> operations = [new(), new()];
+        var operations = Two(() => new PackSpecOperationType());
         List<PackSpecMaterial> materials = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
         List<PackSpecLevel> levels = [new() { LevelNumber = 1 }, new() { LevelNumber = 2, PackSpecMaterials = materials }];
         List<PackSpecProduct> specProducts = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
-        var spec = await svc.SaveAsync(new PackSpec { Code = "P1", HandlingUnitType = huType, PackSpecOperationTypes = operations, PackSpecLevels = levels, PackSpecProducts = specProducts });
+        var spec = await svc.SaveAsync(new PackSpec
+        {
+            Code = "P1", HandlingUnitType = huType, PackSpecOperationTypes = operations, PackSpecLevels = levels, PackSpecProducts = specProducts
+        });
         Assert.Equal(huType.Id, spec.HandlingUnitTypeId);
 
         spec.PackSpecOperationTypes = Reshape(operations, _ => { }, new PackSpecOperationType());
@@ -267,7 +270,7 @@ public class AggregateServiceTests : IDisposable
         var suppliers = await Ids<Supplier>(2);
         var sizes = await Ids<EggSize>(3);
         List<ProductSupplier> productSuppliers = [new() { SupplierId = suppliers[0] }, new() { SupplierId = suppliers[1], SupplierReference = "R1", SupplierGTIN = "G1" }];
-        List<ProductUom> uoms = [new() { UOMId = uom }, new() { UOMId = uom }];
+        List<ProductUom> uoms = Two(() => new ProductUom { UOMId = uom });
         List<BOMLine> lines = Two(() => new BOMLine { UOMId = uom, ProductId = part });
         List<BOM> boms = [new() { ActivityStatusId = status }, new() { ActivityStatusId = status, Lines = lines }];
         List<ProductHandlingUnitTypeMapping> huMappings = [new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 }, new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 2 }];
@@ -301,7 +304,8 @@ public class AggregateServiceTests : IDisposable
             Assert.Single((await svc.GetPaginatedAsync(1, 10, "Eggs", new ProductFilter { EggGradeId = grade })).Items)
         }, p => Same(product, p));
         Assert.Null(await svc.FindByPackagingGTINAsync("P0"));
-        foreach (var filter in new ProductFilter[] { new() { ActivityStatusId = status }, new() { ProductTypeIds = [type.Value] }, new() { EggProductionSystemId = system }, new() { EggGradeId = grade } })
+        foreach (var filter in new ProductFilter[] { new() { ActivityStatusId = status }, new() { ProductTypeIds = [type.Value] }, new() { EggProductionSystemId = system },
+            new() { EggGradeId = grade } })
         {
             One(product, await svc.GetAllAsync(filter));
         }
@@ -334,9 +338,9 @@ public class AggregateServiceTests : IDisposable
         {
             await Assert.ThrowsAsync<ArgumentException>(() => svc.SaveAsync(product));
         }
-        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(With(p => p.ProductSuppliers = [new() { SupplierId = supplier }, new() { SupplierId = supplier }])));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(With(p => p.ProductSuppliers = Two(() => new ProductSupplier { SupplierId = supplier }))));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(With(p => p.ProductHandlingUnitTypeMappings =
-            [new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 6 }, new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 6 }])));
+            Two(() => new ProductHandlingUnitTypeMapping { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 6 }))));
         Assert.Equal(part, Assert.Single(await svc.GetAllAsync(new ProductFilter())).Id);
     }
 
@@ -347,7 +351,10 @@ public class AggregateServiceTests : IDisposable
         var type = await Add(new LotType());
         Guid? product = await NewId<Product>(), location = await NewId<Location>(), series = await NewId<Series>();
         var day = new DateTime(2026, 1, 2);
-        var lot = await svc.SaveAsync(new Lot { Code = "L1", LotType = type, ProductId = product, PackingCenterLocationId = location, SeriesId = series, ProductionDate = day, SequenceNumber = 5 });
+        var lot = await svc.SaveAsync(new Lot
+        {
+            Code = "L1", LotType = type, ProductId = product, PackingCenterLocationId = location, SeriesId = series, ProductionDate = day, SequenceNumber = 5
+        });
         Assert.Equal(type.Id, lot.LotTypeId);
         var ex = await Assert.ThrowsAsync<Exception>(() => svc.SaveAsync(new Lot { Code = "L2" }));
         Assert.StartsWith("Lote inválido: ", ex.Message);
