@@ -50,7 +50,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Users_are_found_and_log_in_only_with_a_match()
+    public async Task Users_AreFoundAndLogInOnlyWithAMatch()
     {
         var users = Get<IUserService>();
         var ann = (await users.SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" }))!;
@@ -73,7 +73,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Customer_saves_with_its_addresses_in_one_transaction()
+    public async Task Customer_SavesWithItsAddressesInOneTransaction()
     {
         var svc = Get<ICustomerService>();
         var pt = await Add(new Country());
@@ -93,7 +93,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Supplier_saves_with_laying_houses_and_product_types_refusing_duplicates()
+    public async Task Supplier_SavesWithLayingHousesAndProductTypesRefusingDuplicates()
     {
         var svc = Get<ISupplierService>();
         var pt = await Add(new Country());
@@ -116,7 +116,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Carrier_saves_its_countries_as_ids()
+    public async Task Carrier_SavesItsCountriesAsIds()
     {
         var svc = Get<ICarrierService>();
         var pt = await Add(new Country());
@@ -131,7 +131,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Location_needs_a_country_at_the_root_and_a_parent_below()
+    public async Task Location_NeedsACountryAtTheRootAndAParentBelow()
     {
         var svc = Get<ILocationService>();
         var root = await Add(new LocationType { IsRoot = true });
@@ -152,7 +152,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Terminal_saves_its_links_as_ids_and_syncs_its_printers()
+    public async Task Terminal_SavesItsLinksAsIdsAndSyncsItsPrinters()
     {
         var svc = Get<ITerminalService>();
         var type = await Add(new TerminalType { Code = "BARN" });
@@ -178,7 +178,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Theory, InlineData(false), InlineData(true)]
-    public async Task Terminal_template_saves_with_its_screens(bool plainService)
+    public async Task TerminalTemplate_SavesWithItsScreens(bool plainService)
     {
         ITerminalTemplateService svc = plainService
             ? ActivatorUtilities.CreateInstance<TerminalTemplateService>(Get<IServiceProvider>())
@@ -193,7 +193,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Egg_grader_saves_with_houses_equipment_and_product_mappings_refusing_duplicates()
+    public async Task EggGrader_SavesWithHousesEquipmentAndProductMappingsRefusingDuplicates()
     {
         var svc = Get<IEggGraderService>();
         var locations = await Ids<Location>(3);
@@ -224,7 +224,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Driver_saves_with_employee_and_vehicle()
+    public async Task Driver_SavesWithEmployeeAndVehicle()
     {
         var svc = Get<IDriverService>();
         var employee = await Add(new Employee());
@@ -236,7 +236,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Pack_spec_saves_with_operation_types_levels_materials_and_products()
+    public async Task PackSpec_SavesWithOperationTypesLevelsMaterialsAndProducts()
     {
         var svc = Get<IPackSpecService>();
         var huType = await Add(new HandlingUnitType());
@@ -262,7 +262,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Product_saves_with_its_child_lists_and_is_found()
+    public async Task Product_SavesWithItsChildListsAndIsFound()
     {
         var svc = Get<IProductService>();
         Guid? status = await NewId<ActivityStatus>(), type = await NewId<ProductType>(), uom = await NewId<UOM>(), uom2 = await NewId<UOM>(), part = await NewId<Product>();
@@ -312,7 +312,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Product_refuses_missing_keys_and_duplicates_saving_nothing()
+    public async Task Product_RefusesMissingKeysAndDuplicatesSavingNothing()
     {
         var svc = Get<IProductService>();
         Guid? status = await NewId<ActivityStatus>(), type = await NewId<ProductType>(), uom = await NewId<UOM>();
@@ -345,7 +345,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Lot_saves_through_its_validator_and_is_listed_by_filter()
+    public async Task Lot_SavesThroughItsValidatorAndIsListedByFilter()
     {
         var svc = Get<ILotService>();
         var type = await Add(new LotType());
@@ -374,7 +374,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Handling_unit_saves_and_counts_per_series_location_and_day()
+    public async Task HandlingUnit_SavesAndCountsPerSeriesLocationAndDay()
     {
         var svc = Get<IHandlingUnitService>();
         var type = await Add(new HandlingUnitType());
@@ -398,7 +398,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Sequence_counters_count_per_scope()
+    public async Task SequenceCounters_CountPerScope()
     {
         var svc = Get<ISequenceCounterService>();
         Task<long> Sscc(string prefix, int digit) => svc.AllocateNextSsccNumberAsync(prefix, digit);
@@ -413,7 +413,7 @@ public class AggregateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Trade_lots_and_production_batches_save()
+    public async Task TradeLotsAndProductionBatches_Save()
     {
         var tradeLots = Get<ITradeLotService>();
         var tradeLot = await tradeLots.SaveAsync(new TradeLot { Code = "TL1" });

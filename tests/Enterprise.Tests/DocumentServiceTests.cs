@@ -71,7 +71,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task SaveDocumentAsync_saves_a_new_document_with_lines_and_allocations()
+    public async Task SaveDocumentAsync_SavesANewDocumentWithLinesAndAllocations()
     {
         using var h = new TestHost();
         var r = await Arrange(h);
@@ -86,7 +86,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task SaveDocumentAsync_validates_numbers_and_fills_redundant_fields()
+    public async Task SaveDocumentAsync_ValidatesNumbersAndFillsRedundantFields()
     {
         using var h = new TestHost();
         var r = await Arrange(h);
@@ -117,7 +117,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task SaveDocumentAsync_makes_or_reuses_lots_of_lot_tracked_products()
+    public async Task SaveDocumentAsync_MakesOrReusesLotsOfLotTrackedProducts()
     {
         using var h = new TestHost();
         var r = await Arrange(h);
@@ -139,7 +139,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task SaveDocumentAsync_numbers_handling_units_records_status_changes_and_matches_children()
+    public async Task SaveDocumentAsync_NumbersHandlingUnitsRecordsStatusChangesAndMatchesChildren()
     {
         using var h = new TestHost();
         var r = await Arrange(h);
@@ -177,7 +177,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task SaveDocumentAsync_gives_an_OP_document_its_finished_product_line()
+    public async Task SaveDocumentAsync_GivesAnOPDocumentItsFinishedProductLine()
     {
         using var h = new TestHost();
         var r = await Arrange(h);
@@ -218,7 +218,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task Queries_find_count_page_and_move_within_type_and_series()
+    public async Task Queries_FindCountPageAndMoveWithinTypeAndSeries()
     {
         using var h = new TestHost();
         var r = await Arrange(h);
@@ -259,7 +259,7 @@ public class DocumentServiceTests
     }
 
     [Fact]
-    public async Task SyncAsync_adds_unknown_documents_with_their_ids_and_takes_only_newer_ones()
+    public async Task SyncAsync_AddsUnknownDocumentsWithTheirIdsAndTakesOnlyNewerOnes()
     {
         using var h = new TestHost();
         var r = await Arrange(h);

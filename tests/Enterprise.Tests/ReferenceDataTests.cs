@@ -19,7 +19,7 @@ public class ReferenceDataTests
         + "ProductionState TerminalScreen TerminalState TerminalTemplateScreen TerminalType BOM").Split(' '));
 
     [Theory, MemberData(nameof(Names))]
-    public Task Service_does_each_job(string name)
+    public Task Service_DoesEachJob(string name)
     {
         var entity = typeof(Country).Assembly.GetType($"Shared.Data.Entities.{name}")!;
         var service = typeof(ICountryService).Assembly.GetType($"Shared.Interfaces.I{name}Service")!;
@@ -69,7 +69,7 @@ public class ReferenceDataTests
     }
 
     [Fact]
-    public async Task Finders_return_only_their_rows()
+    public async Task Finders_ReturnOnlyTheirRows()
     {
         using var host = new TestHost();
         async Task<T> Add<T>(T entity) where T : BaseDbEntity => await host.Get<IBaseEntityRepository<T>>().AddAsync(entity);
@@ -110,7 +110,7 @@ public class ReferenceDataTests
     }
 
     [Fact]
-    public async Task Company_is_the_row_with_the_empty_id_and_its_country()
+    public async Task Company_IsTheRowWithTheEmptyIdAndItsCountry()
     {
         using var host = new TestHost();
         var countries = host.Get<ICountryService>();
@@ -126,7 +126,7 @@ public class ReferenceDataTests
     }
 
     [Fact]
-    public async Task Base_rules_hold()
+    public async Task BaseRules_Hold()
     {
         using var host = new TestHost();
         var svc = host.Get<ICountryService>();
