@@ -132,7 +132,7 @@ public class ProductionRunTests
         run = (await p.Runs.FindByIdAsync(p.Run.Id!.Value, children))!;
         Assert.Equal(["B1", "B2"], run.ProductionBatches!.Select(b => b.BatchCode).Order());
         Assert.Equal(5, await p.RunProductQuantity());
-        Assert.Equal([true, false], run.ProductionRunSupplies!.OrderByDescending(s => s.Id == removed.Id).Select(s => s.IsDeleted));
+        Assert.DoesNotContain(removed.Id, run.ProductionRunSupplies!.Select(s => s.Id));
     }
 
     [Fact]

@@ -42,7 +42,7 @@ public class ReferenceDataTests
             host.Events.Select(e => e.GetType()));
 
         Assert.Equal(b.UpdatedAt, (await svc.FindByIdAsync(b.Id!.Value))!.UpdatedAt);
-        Assert.Equal(2, (await svc.GetByIdsAsync([a.Id!.Value, b.Id.Value])).Count);
+        Assert.Equal(b.Id, Assert.Single(await svc.GetByIdsAsync([a.Id!.Value, b.Id.Value])).Id);
         Assert.Equal(2, (await svc.GetAllAsync()).Count);
         Assert.Equal(3, (await svc.GetAllAsync(includeDeleted: true)).Count);
         Assert.Equal(new[] { b.Id, c.Id }.Order(), (await svc.GetUpdatedSinceAsync(stamp)).Select(e => e.Id).Order());

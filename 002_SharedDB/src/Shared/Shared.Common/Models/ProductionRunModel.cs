@@ -8,12 +8,12 @@ public class ProductionRunModel(ProductionRun productionRun)
 
     public EggGrader? EggGrader => productionRun.EggGrader;
 
-    public List<ProductionRunProduct>? ProductionRunProducts => productionRun.ProductionRunProducts?.Where(p => !p.IsDeleted).ToList();
+    public List<ProductionRunProduct>? ProductionRunProducts => productionRun.ProductionRunProducts;
 
-    public List<ProductionRunSupply>? ProductionRunSupplies => productionRun.ProductionRunSupplies?.Where(s => !s.IsDeleted).ToList();
+    public List<ProductionRunSupply>? ProductionRunSupplies => productionRun.ProductionRunSupplies;
 
     /// <summary>The run's newest batch.</summary>
     public ProductionBatchModel? CurrentProductionBatch =>
-        (productionRun.ProductionBatches ?? []).Where(b => !b.IsDeleted).OrderByDescending(b => b.CreatedAt)
+        (productionRun.ProductionBatches ?? []).OrderByDescending(b => b.CreatedAt)
             .Select(b => new ProductionBatchModel(b)).FirstOrDefault();
 }

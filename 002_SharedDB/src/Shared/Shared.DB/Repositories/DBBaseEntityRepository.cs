@@ -20,7 +20,7 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
         _dbSet = dbContext.Set<TEntity>();
     }
 
-    /// <summary>A no-tracking query with the includes applied and, unless asked for, no deleted rows.</summary>
+    /// <summary>A no-tracking query with the includes applied and, unless asked for, no deleted rows (the context's filter).</summary>
     protected IQueryable<TEntity> Query(string[]? includes = null, bool includeDeleted = false)
     {
         IQueryable<TEntity> query = _dbSet.AsQueryable().AsNoTracking();
@@ -28,7 +28,7 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
         {
             query = query.Include(include);
         }
-        return includeDeleted ? query : query.Where(e => !e.IsDeleted);
+        return includeDeleted ? query.IgnoreQueryFilters() : query;
     }
 
     protected IQueryable<TEntity> Search(IQueryable<TEntity> query, string? search)
@@ -82,13 +82,13 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
 
     public async Task<TEntity?> FindByIdAsync(Guid id, string[]? includes = null)
     {
-        return await Query(includes, true).FirstOrDefaultAsync(e => e.Id == id);
+        return await Query(includes).FirstOrDefaultAsync(e => e.Id == id);
     }
 
     public async Task<List<TEntity>> GetByIdsAsync(IEnumerable<Guid> ids, string[]? includes = null)
     {
         var list = ids.Cast<Guid?>().ToList();
-        return await Query(includes, true).Where(e => list.Contains(e.Id)).ToListAsync();
+        return await Query(includes).Where(e => list.Contains(e.Id)).ToListAsync();
     }
 
     public async Task<List<TEntity>> GetAllAsync(string[]? includes = null, bool includeDeleted = false)
@@ -103,7 +103,7 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
 
     public async Task<DateTime?> GetLastUpdatedAt()
     {
-        return await _dbSet.AsNoTracking().MaxAsync(e => (DateTime?)e.UpdatedAt);
+        return await _dbSet.AsNoTracking().IgnoreQueryFilters().MaxAsync(e => (DateTime?)e.UpdatedAt);
     }
 
     public async Task<int> GetCountAsync(string? search = null)
@@ -214,7 +214,7 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
 
     private async Task<bool> ExistsAsync(TEntity entity)
     {
-        return entity.Id.HasValue && await _dbSet.AsNoTracking().AnyAsync(e => e.Id == entity.Id);
+        return entity.Id.HasValue && await _dbSet.AsNoTracking().IgnoreQueryFilters().AnyAsync(e => e.Id == entity.Id);
     }
 
     /// <summary>

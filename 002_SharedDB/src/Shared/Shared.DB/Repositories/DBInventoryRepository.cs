@@ -126,7 +126,7 @@ public class DBInventoryRepository(AppDbContext dbContext) : IInventoryRepositor
     private async Task<List<Movement>> GetMovementsAsync(InventoryFilter? filter, List<Guid>? productIds = null)
     {
         var query = dbContext.DocumentLineAllocations.AsNoTracking()
-            .Where(a => !a.IsDeleted && !a.Document!.IsDeleted && a.ProductId != null);
+            .Where(a => a.Document != null && a.ProductId != null);
         if (filter?.ProductId != null)
         {
             query = query.Where(a => a.ProductId == filter.ProductId);

@@ -26,17 +26,17 @@ public class DBProductRepository : DBBaseEntityRepository<Product>, IProductRepo
 
     public async Task<Product?> FindBySupplierReferenceAsync(Guid supplierId, string reference, string[]? includes = null)
     {
-        return await Query(includes).FirstOrDefaultAsync(p => p.ProductSuppliers!.Any(ps => !ps.IsDeleted && ps.SupplierId == supplierId && ps.SupplierReference == reference));
+        return await Query(includes).FirstOrDefaultAsync(p => p.ProductSuppliers!.Any(ps => ps.SupplierId == supplierId && ps.SupplierReference == reference));
     }
 
     public async Task<Product?> FindBySupplierGTINAsync(Guid supplierId, string gtin, string[]? includes = null)
     {
-        return await Query(includes).FirstOrDefaultAsync(p => p.ProductSuppliers!.Any(ps => !ps.IsDeleted && ps.SupplierId == supplierId && ps.SupplierGTIN == gtin));
+        return await Query(includes).FirstOrDefaultAsync(p => p.ProductSuppliers!.Any(ps => ps.SupplierId == supplierId && ps.SupplierGTIN == gtin));
     }
 
     public async Task<Product?> FindByPackagingGTINAsync(string gtin, string[]? includes = null)
     {
-        return await Query(includes).FirstOrDefaultAsync(p => p.ProductPackagings!.Any(pp => !pp.IsDeleted && pp.GTIN == gtin));
+        return await Query(includes).FirstOrDefaultAsync(p => p.ProductPackagings!.Any(pp => pp.GTIN == gtin));
     }
 
     public async Task<List<Product>> GetOfTypeAsync(Guid productTypeId, string[]? includes = null)

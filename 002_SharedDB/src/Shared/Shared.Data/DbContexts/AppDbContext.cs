@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Shared.Data.Entities;
+using System.Linq.Expressions;
 
 namespace Shared.Data.DbContexts;
 
@@ -86,6 +87,14 @@ public class AppDbContext(DbContextOptions<AppDbContext> options) : DbContext(op
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // Soft-deleted rows are left out of every query, included children too, unless it ignores the filters.
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes())
+        {
+            var e = Expression.Parameter(entityType.ClrType, "e");
+            modelBuilder.Entity(entityType.ClrType).HasQueryFilter(
+                Expression.Lambda(Expression.Not(Expression.Property(e, nameof(BaseDbEntity.IsDeleted))), e));
+        }
+
         modelBuilder.Entity<Document>().HasOne(d => d.OriginLocation).WithMany().HasForeignKey(d => d.OriginLocationId);
         modelBuilder.Entity<Document>().HasOne(d => d.DestinationLocation).WithMany().HasForeignKey(d => d.DestinationLocationId);
         modelBuilder.Entity<PackSpecMaterial>().HasOne(m => m.Product).WithMany().HasForeignKey(m => m.ProductId);
