@@ -46,6 +46,11 @@ public class DBSyncManagerTests
         await sync.SyncAll();
         AssertSameRows(server, host);
         Assert.Equal("Changed", (await host.Get<ICarrierRepository>().GetAllAsync()).Single().Name);
+
+        var materials = server.Get<IPackSpecMaterialRepository>();
+        await materials.DeleteAsync((await materials.GetAllAsync()).Single());
+        await sync.SyncAll();
+        Assert.Empty(await host.Get<IPackSpecMaterialRepository>().GetAllAsync());
     }
 
     [Fact]

@@ -108,6 +108,8 @@ public class DocumentServiceTests
         var place = ("Armazém", "Rua 1", "Leiria", "2400", "Portugal");
         Assert.Equal(place, (first.OriginLocationName, first.OriginLocationAddress, first.OriginLocationCity, first.OriginLocationPostalCode, first.OriginLocationCountryName));
         Assert.Equal(place, (first.DestinationLocationName, first.DestinationLocationAddress, first.DestinationLocationCity, first.DestinationLocationPostalCode, first.DestinationLocationCountryName));
+        first.UpdatedByEmployeeId = (await r.Add(new Employee { Name = "Rui" })).Id;
+        Assert.Equal("Rui", (await r.Svc.SaveDocumentAsync(first)).UpdatedByEmployeeName);
 
         var other = r.Doc(Day.AddDays(-5));
         other.Series = r.S2;
@@ -215,6 +217,10 @@ public class DocumentServiceTests
         Assert.Equal(2, lots.Count);
         Assert.All(lots, l => Assert.Equal(tradeLot.Id, l.TradeLotId));
         Assert.Single(await r.All<TradeLot>());
+
+        var incomplete = Op(1);
+        incomplete.DocumentProductionBatches = [new() { ProductionBatch = await r.Add(new ProductionBatch()) }];
+        Assert.Empty((await r.Svc.FindByIdAsync((await r.Svc.SaveDocumentAsync(incomplete)).Id!.Value, inc))!.DocumentLines!);
     }
 
     [Fact]
@@ -232,6 +238,9 @@ public class DocumentServiceTests
         var dDoc = r.Doc(Day);
         dDoc.Series = r.S2;
         var d = await r.Svc.SaveDocumentAsync(dDoc);
+        var xDoc = r.Doc(Day.AddDays(3));
+        (xDoc.DocumentType, xDoc.DestinationLocation) = (await r.Add(new DocumentType { Code = "X" }), null);
+        Assert.Equal(1, (await r.Svc.SaveDocumentAsync(xDoc)).Number);
         Guid gr = r.GR.Id!.Value, s1 = r.S1.Id!.Value;
 
         Assert.Equal((4, 2), (await r.Svc.GetNextNumber(gr, s1), await r.Svc.GetNextNumber(gr, r.S2.Id!.Value)));
@@ -251,7 +260,7 @@ public class DocumentServiceTests
         Assert.Equal((a.Id, c.Id), ((await r.Svc.GetFirstAsync(gr, s1))!.Id, (await r.Svc.GetLastAsync(gr, s1))!.Id));
         Assert.Equal((b.Id, b.Id), ((await r.Svc.GetNextAsync(gr, s1, a.Id.Value))!.Id, (await r.Svc.GetPreviousAsync(gr, s1, c.Id!.Value))!.Id));
         Assert.Null(await r.Svc.GetPreviousAsync(gr, s1, a.Id.Value));
-        Assert.Equal(3, await r.Svc.GetCountAsync(new DocumentFilter { SeriesId = s1 }));
+        Assert.Equal(3, await r.Svc.GetCountAsync(new DocumentFilter { SeriesId = s1, DocumentTypeId = gr }));
         Assert.Equal([d.Id], (await r.Svc.GetAllAsync(filter: new DocumentFilter { DocumentTypeId = gr, SeriesId = r.S2.Id })).Select(x => x.Id));
         Assert.Equal([a.Id, c.Id], (await r.Svc.GetDocumentWithRelatedList(c.Id.Value, ["DocumentLines"])).Select(x => x.Id));
         Assert.Equal(r.Closed.Id, (await r.Svc.SetDocumentStatusAsync(a.Id.Value, "CLOSED")).DocumentStatusId);

@@ -22,7 +22,7 @@ public class ProductionRunTests
         public readonly Location W = N(new Location { Name = "W" }), D = N(new Location { Name = "D" }), Pav = N(new Location { EggProducerCode = "2PT01" });
         public readonly EggGrader Grader = N(new EggGrader { TrackGroupLaneMappings = "1:1,2;2:3,4" }), Grader2 = N(new EggGrader());
         public readonly ProductionRunStatus Started = N(new ProductionRunStatus { Code = "started" }), Finished = N(new ProductionRunStatus { Code = "finished" });
-        public readonly ProductionRunSupplyStatus Active = N(new ProductionRunSupplyStatus { Code = "active" });
+        public readonly ProductionRunSupplyStatus Active = N(new ProductionRunSupplyStatus { Code = "active" }), Idle = N(new ProductionRunSupplyStatus { Code = "idle" });
         public readonly HandlingUnit H1 = N(new HandlingUnit()), H2 = N(new HandlingUnit()), H3 = N(new HandlingUnit());
         public readonly Product Egg, Box, Label;
         public readonly Lot EggLot;
@@ -56,7 +56,7 @@ public class ProductionRunTests
                 DocumentLines = [N(new DocumentLine { DocumentLineType = DocumentLineType.Origin, Product = Egg, UOM = unit })]
             });
             var ctx = Host.Get<AppDbContext>();
-            ctx.AddRange(Order, bom, Grader, Grader2, Started, Finished, Active, Pav,
+            ctx.AddRange(Order, bom, Grader, Grader2, Started, Finished, Active, Idle, Pav,
                 new LotType { Id = LotType.FinishedProductId, Code = "finished" }, new Location { Id = Location.ProductionId },
                 Receipt(Egg, N(new Lot { Product = Egg, Code = "E2", LayDate = DateTime.Today.AddDays(-3), LotType = rawEgg }), H1, 100),
                 Receipt(Egg, EggLot, H1, 100), Receipt(Box, BoxLot(-9), H2, 50), Receipt(Box, BoxLot(-1), H3, 50));
@@ -133,6 +133,13 @@ public class ProductionRunTests
         Assert.Equal(["B1", "B2"], run.ProductionBatches!.Select(b => b.BatchCode).Order());
         Assert.Equal(5, await p.RunProductQuantity());
         Assert.DoesNotContain(removed.Id, run.ProductionRunSupplies!.Select(s => s.Id));
+
+        run.ProductionBatches!.RemoveAll(b => b.BatchCode == "B1");
+        run.ProductionRunProducts!.Clear();
+        await p.Runs.SaveAsync(run);
+        run = (await p.Runs.FindByIdAsync(p.Run.Id!.Value, children))!;
+        Assert.Equal("B2", Assert.Single(run.ProductionBatches!).BatchCode);
+        Assert.Empty(run.ProductionRunProducts!);
     }
 
     [Fact]
@@ -149,7 +156,12 @@ public class ProductionRunTests
     [Fact]
     public async Task Increment_CountsTheUnit_AndSumsItsAllocations()
     {
-        using var p = await Plant.Build();
+        // neither the accumulator's lot nor an idle supply's is replenished
+        using var p = await Plant.Build((p, r) =>
+        {
+            r.ProductionRunSupplies![0].Lot = p.EggLot;
+            r.ProductionRunSupplies.Add(new() { ProductionRunSupplyStatus = p.Idle, Zones = ["2"], InfeedTypeCode = InfeedTypeCode.Manual, Lot = p.EggLot });
+        });
         await p.Increment();
         await p.Increment();
 
