@@ -53,10 +53,10 @@ public class AggregateServiceTests : IDisposable
     public async Task Users_AreFoundAndLogInOnlyWithAMatch()
     {
         var users = Get<IUserService>();
-        var ann = (await users.SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" }))!;
         var bob = (await users.SaveAsync(new User { Username = "bob", PinCode = "5678" }))!;
+        var ann = (await users.SaveAsync(new User { Username = "ann", Password = BCrypt.Net.BCrypt.HashPassword("secret", 4), PinCode = "1234" }))!;
         Same(ann, await users.FindByUsernameAsync("ann"));
-        Same(bob, await users.FindByPinCodeAsync("5678"));
+        Same(ann, await users.FindByPinCodeAsync("1234"));
         Assert.False(await users.PinCodeExistsAsync("1234", ann.Id));
         Assert.True(await users.PinCodeExistsAsync("1234", bob.Id));
 
@@ -78,6 +78,7 @@ public class AggregateServiceTests : IDisposable
         var svc = Get<ICustomerService>();
         var pt = await Add(new Country());
         var addresses = Two(() => new CustomerAddress());
+        await svc.SaveAsync(new Customer { Code = "C3" });
         var customer = (await svc.SaveAsync(new Customer { Code = "C1", VatNumber = "V1", Name = "Ann", CustomerAddresses = addresses }))!;
         customer.CustomerAddresses = Reshape(addresses, a => a.CountryId = pt.Id, new CustomerAddress { Country = pt });
         await svc.SaveAsync(customer);
@@ -85,7 +86,6 @@ public class AggregateServiceTests : IDisposable
 
         await Assert.ThrowsAnyAsync<Exception>(() => svc.SaveAsync(new Customer { Code = "C2", CustomerAddresses = [new() { CountryId = Guid.NewGuid() }] }));
         Assert.Null(await svc.FindByCodeAsync("C2"));
-        await svc.SaveAsync(new Customer { Code = "C3" });
         Same(customer, await svc.FindByCodeAsync("C1"));
         Same(customer, await svc.FindByVatNumberAsync("V1"));
         Assert.Equal(2, (await svc.GetAllAsync(new CustomerFilter())).Count);
@@ -98,6 +98,7 @@ public class AggregateServiceTests : IDisposable
         var svc = Get<ISupplierService>();
         var pt = await Add(new Country());
         var types = await Ids<ProductType>(3);
+        await svc.SaveAsync(new Supplier { Code = "S4" });
         List<SupplierLayingHouse> houses = [new() { EggProducerCode = "A" }, new() { EggProducerCode = "B" }];
         List<SupplierProductType> productTypes = [new() { ProductTypeId = types[0] }, new() { ProductTypeId = types[1] }];
         var supplier = (await svc.SaveAsync(new Supplier { Code = "S1", Name = "Farm", Country = pt, SupplierLayingHouses = houses, SupplierProductTypes = productTypes }))!;
@@ -109,7 +110,6 @@ public class AggregateServiceTests : IDisposable
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { SupplierLayingHouses = Two(() => new SupplierLayingHouse { EggProducerCode = "X" }) }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new Supplier { SupplierProductTypes = Two(() => new SupplierProductType { ProductTypeId = types[0] }) }));
-        await svc.SaveAsync(new Supplier { Code = "S4" });
         Same(supplier, await svc.FindByCodeAsync("S1"));
         Assert.Equal(2, (await svc.GetAllAsync(new SupplierFilter())).Count);
         One(supplier, (await svc.GetPaginatedAsync(1, 10, "Farm", new SupplierFilter())).Items);
@@ -121,8 +121,8 @@ public class AggregateServiceTests : IDisposable
         var svc = Get<ICarrierService>();
         var pt = await Add(new Country());
         var es = await Add(new Country());
-        var carrier = (await svc.SaveAsync(new Carrier { Code = "K1", VatNumber = "V1", Name = "Truck", Country = pt, AddressCountry = es }))!;
         await svc.SaveAsync(new Carrier { Code = "K2" });
+        var carrier = (await svc.SaveAsync(new Carrier { Code = "K1", VatNumber = "V1", Name = "Truck", Country = pt, AddressCountry = es }))!;
         var found = (await svc.FindByCodeAsync("K1"))!;
         Assert.Equal((pt.Id, es.Id), (found.CountryId, found.AddressCountryId));
         Same(carrier, await svc.FindByVatNumberAsync("V1"));
@@ -160,6 +160,7 @@ public class AggregateServiceTests : IDisposable
         var location = await Add(new Location());
         var template = await Add(new TerminalTemplate());
         var grader = await Add(new EggGrader());
+        var other = await svc.SaveAsync(new Terminal { Code = "T3", TerminalTypeId = await NewId<TerminalType>() });
         var terminal = await svc.SaveAsync(new Terminal
         {
             Code = "T1", TerminalType = type, Series = series, Location = location, ComponentLocation = location,
@@ -168,12 +169,13 @@ public class AggregateServiceTests : IDisposable
         Assert.Equal([type.Id, series.Id, location.Id, location.Id, location.Id, template.Id, grader.Id],
             [terminal.TerminalTypeId, terminal.SeriesId, terminal.LocationId, terminal.ComponentLocationId, terminal.FinishedProductLocationId, terminal.TerminalTemplateId, terminal.EggGraderId]);
         await Assert.ThrowsAsync<ArgumentNullException>(() => svc.SaveAsync(new Terminal { Code = "T2" }));
-        await svc.SaveAsync(new Terminal { Code = "T3", TerminalTypeId = await NewId<TerminalType>() });
         Same(terminal, await svc.FindByCodeAsync("T1"));
         One(terminal, await svc.GetByTerminalTypeCodeAsync("BARN"));
 
         var printers = Get<ITerminalPrinterService>();
         await printers.SyncAllAsync(terminal.Id!.Value, ["A", "B"]);
+        await printers.SyncAllAsync(other.Id!.Value, ["Z"]);
+        Assert.Equal(3, (await printers.GetAllAsync()).Count);
         Assert.Equal(["B", "C"], (await printers.SyncAllAsync(terminal.Id.Value, ["B", "C"])).Select(p => p.Name).Order());
     }
 
@@ -199,6 +201,7 @@ public class AggregateServiceTests : IDisposable
         var locations = await Ids<Location>(3);
         var products = await Ids<Product>(3);
         var type = await Add(new EggGraderType());
+        await NewId<EggGrader>();
         List<EggGraderLayingHouse> houses = [new() { LocationId = locations[0] }, new() { LocationId = locations[1] }];
         List<EggGraderEquipmentConsumable> consumables = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
         List<EggGraderEquipment> equipment = [new(), new() { EggGraderEquipmentConsumables = consumables }];
@@ -215,7 +218,7 @@ public class AggregateServiceTests : IDisposable
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { LayingHouses = Two(() => new EggGraderLayingHouse { LocationId = locations[0] }) }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SaveAsync(new EggGrader { EggGraderProductMappings = Two(() => new EggGraderProductMapping { ProductId = products[0] }) }));
-        One(grader, await svc.GetAllAsync());
+        Assert.Equal(2, (await svc.GetAllAsync()).Count);
         Same(grader, await svc.FindByCodeAsync("G1"));
 
         var graderProducts = Get<IEggGraderProductService>();
@@ -229,8 +232,8 @@ public class AggregateServiceTests : IDisposable
         var svc = Get<IDriverService>();
         var employee = await Add(new Employee());
         var vehicle = await Add(new Vehicle());
-        await svc.SaveAsync(new Driver { Code = "D1", Employee = employee, Vehicle = vehicle });
         await svc.SaveAsync(new Driver { Code = "D2" });
+        await svc.SaveAsync(new Driver { Code = "D1", Employee = employee, Vehicle = vehicle });
         var found = (await svc.FindByCodeAsync("D1"))!;
         Assert.Equal((employee.Id, vehicle.Id), (found.EmployeeId, found.VehicleId));
     }
@@ -241,6 +244,7 @@ public class AggregateServiceTests : IDisposable
         var svc = Get<IPackSpecService>();
         var huType = await Add(new HandlingUnitType());
         var products = await Ids<Product>(3);
+        await svc.SaveAsync(new PackSpec { Code = "P2" });
         var operations = Two(() => new PackSpecOperationType());
         List<PackSpecMaterial> materials = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
         List<PackSpecLevel> levels = [new() { LevelNumber = 1 }, new() { LevelNumber = 2, PackSpecMaterials = materials }];
@@ -257,7 +261,6 @@ public class AggregateServiceTests : IDisposable
         spec.PackSpecProducts = Reshape(specProducts, p => p.ProductId = products[2], new PackSpecProduct { ProductId = products[0] });
         await svc.SaveAsync(spec);
         await AssertLeft();
-        await svc.SaveAsync(new PackSpec { Code = "P2" });
         Same(spec, await svc.FindByCodeAsync("P1"));
     }
 
@@ -304,6 +307,7 @@ public class AggregateServiceTests : IDisposable
             Assert.Single((await svc.GetPaginatedAsync(1, 10, "Eggs", new ProductFilter { EggGradeId = grade })).Items)
         }, p => Same(product, p));
         Assert.Null(await svc.FindByPackagingGTINAsync("P0"));
+        Assert.Null(await svc.FindBySupplierReferenceAsync(suppliers[0]!.Value, "R2") ?? await svc.FindBySupplierGTINAsync(suppliers[0]!.Value, "G1"));
         foreach (var filter in new ProductFilter[] { new() { ActivityStatusId = status }, new() { ProductTypeIds = [type.Value] }, new() { EggProductionSystemId = system },
             new() { EggGradeId = grade } })
         {
@@ -389,6 +393,7 @@ public class AggregateServiceTests : IDisposable
         Assert.Equal(7, await svc.GetLastCounterAsync(series, new Location { Code = "W1" }, day.Date));
         Assert.Equal(0, await svc.GetLastCounterAsync(series, new Location { Code = "W1" }, day.AddDays(-1)));
         Assert.Equal((type.Id, series.Id), ((await svc.FindByLabelCodeAsync("HU1"))!.HandlingUnitTypeId, first.SeriesId));
+        Assert.Null(await svc.FindByLabelCodeAsync("HU9"));
 
         var ofSeries = new HandlingUnitFilter { SeriesId = series.Id };
         Assert.Equal(4, (await svc.GetAllAsync(ofSeries)).Count);
@@ -416,8 +421,8 @@ public class AggregateServiceTests : IDisposable
     public async Task TradeLotsAndProductionBatches_Save()
     {
         var tradeLots = Get<ITradeLotService>();
-        var tradeLot = await tradeLots.SaveAsync(new TradeLot { Code = "TL1" });
         await tradeLots.SaveAsync(new TradeLot { Code = "TL2" });
+        var tradeLot = await tradeLots.SaveAsync(new TradeLot { Code = "TL1" });
         Same(tradeLot, await tradeLots.FindByCodeAsync("TL1"));
 
         var batches = Get<IProductionBatchService>();
