@@ -146,10 +146,11 @@ public class ProductionRunTests
     public async Task UnfinishedRuns_AreThoseNotFinished()
     {
         using var p = await Plant.Build();
-        await p.Runs.SaveAsync(new ProductionRun { EggGraderId = p.Grader.Id, ProductionRunStatusId = p.Finished.Id });
+        await p.Runs.SaveAsync(new ProductionRun { EggGraderId = p.Grader2.Id, ProductionRunStatusId = p.Finished.Id });
         var other = await p.Runs.SaveAsync(new ProductionRun { EggGraderId = p.Grader2.Id, ProductionRunStatusId = p.Started.Id });
 
-        Assert.Equal(p.Run.Id, (await p.Runs.FindUnfinishedByEggGraderIdAsync(p.Grader.Id!.Value))!.Id);
+        Assert.Equal((p.Run.Id, other.Id), ((await p.Runs.FindUnfinishedByEggGraderIdAsync(p.Grader.Id!.Value))!.Id,
+            (await p.Runs.FindUnfinishedByEggGraderIdAsync(p.Grader2.Id!.Value))!.Id));
         Assert.Equal(new[] { p.Run.Id, other.Id }.Order(), (await p.Runs.GetUnfinishedAsync()).Select(r => r.Id).Order());
     }
 
