@@ -80,6 +80,12 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
         return reverse ? ordered.ThenByDescending(e => e.Id) : ordered.ThenBy(e => e.Id);
     }
 
+    /// <summary>The 1-based page of an ordered query.</summary>
+    protected static IQueryable<TEntity> Page(IQueryable<TEntity> ordered, int pageNumber, int pageSize)
+    {
+        return ordered.Skip((Math.Max(pageNumber, 1) - 1) * pageSize).Take(pageSize);
+    }
+
     public async Task<TEntity?> FindByIdAsync(Guid id, string[]? includes = null)
     {
         return await Query(includes).FirstOrDefaultAsync(e => e.Id == id);
@@ -118,10 +124,7 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
 
     public async Task<List<TEntity>> GetPaginated2Async(int pageNumber, int pageSize, string? search = null, List<OrderCriterion<TEntity>>? orderCriteria = null, string[]? includes = null)
     {
-        return await Order(Search(Query(includes), search), orderCriteria)
-            .Skip((Math.Max(pageNumber, 1) - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync();
+        return await Page(Order(Search(Query(includes), search), orderCriteria), pageNumber, pageSize).ToListAsync();
     }
 
     public async Task<TEntity?> GetFirstAsync(List<OrderCriterion<TEntity>>? orderCriteria = null, string[]? includes = null)

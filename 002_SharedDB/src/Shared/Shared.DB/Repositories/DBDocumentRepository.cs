@@ -17,18 +17,12 @@ public class DBDocumentRepository : DBBaseEntityRepository<Document>, IDocumentR
 
     public async Task<List<Document>> GetAllAsync(string? search = null, DocumentFilter? filter = null, string[]? includes = null, bool includeDeleted = false)
     {
-        var query = Search(Query(includes, includeDeleted), search);
-        if (filter?.SeriesId != null) query = query.Where(d => d.SeriesId == filter.SeriesId);
-        if (filter?.DocumentTypeId != null) query = query.Where(d => d.DocumentTypeId == filter.DocumentTypeId);
-        return await query.ToListAsync();
+        return await OfFilter(Search(Query(includes, includeDeleted), search), filter).ToListAsync();
     }
 
     public async Task<int> GetCountAsync(DocumentFilter? filter = null, string[]? includes = null, bool includeDeleted = false)
     {
-        var query = Query(includes, includeDeleted);
-        if (filter?.SeriesId != null) query = query.Where(d => d.SeriesId == filter.SeriesId);
-        if (filter?.DocumentTypeId != null) query = query.Where(d => d.DocumentTypeId == filter.DocumentTypeId);
-        return await query.CountAsync();
+        return await OfFilter(Query(includes, includeDeleted), filter).CountAsync();
     }
 
     public async Task<int> GetMaxNumberAsync(Guid documentTypeId, Guid seriesId)
@@ -45,11 +39,8 @@ public class DBDocumentRepository : DBBaseEntityRepository<Document>, IDocumentR
 
     public async Task<List<Document>> GetPaginatedOfTypeAndSeriesAsync(Guid? documentTypeId, Guid? seriesId, int pageNumber, int pageSize, string? search = null, string[]? includes = null)
     {
-        return await Search(OfTypeAndSeries(documentTypeId, seriesId, includes), search)
-            .OrderBy(d => d.Date).ThenBy(d => d.Number)
-            .Skip((Math.Max(pageNumber, 1) - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync();
+        var ordered = Search(OfTypeAndSeries(documentTypeId, seriesId, includes), search).OrderBy(d => d.Date).ThenBy(d => d.Number);
+        return await Page(ordered, pageNumber, pageSize).ToListAsync();
     }
 
     public async Task<DateTime?> GetLastDateAsync(Guid? documentTypeId, Guid? seriesId)
@@ -103,6 +94,13 @@ public class DBDocumentRepository : DBBaseEntityRepository<Document>, IDocumentR
         new() { KeySelector = d => d.Date },
         new() { KeySelector = d => d.Number }
     ];
+
+    private static IQueryable<Document> OfFilter(IQueryable<Document> query, DocumentFilter? filter)
+    {
+        if (filter?.SeriesId != null) query = query.Where(d => d.SeriesId == filter.SeriesId);
+        if (filter?.DocumentTypeId != null) query = query.Where(d => d.DocumentTypeId == filter.DocumentTypeId);
+        return query;
+    }
 
     private IQueryable<Document> OfTypeAndSeries(Guid? documentTypeId, Guid? seriesId, string[]? includes = null)
     {

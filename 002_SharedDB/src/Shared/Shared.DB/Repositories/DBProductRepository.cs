@@ -51,10 +51,7 @@ public class DBProductRepository : DBBaseEntityRepository<Product>, IProductRepo
 
     public async Task<List<Product>> GetPaginatedAsync(int pageNumber, int pageSize, string? search = null, ProductFilter? filter = null, string[]? includes = null)
     {
-        return await Order(OfFilter(Search(Query(includes), search), filter), null)
-            .Skip((Math.Max(pageNumber, 1) - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync();
+        return await Page(Order(OfFilter(Search(Query(includes), search), filter), null), pageNumber, pageSize).ToListAsync();
     }
 
     private static IQueryable<Product> OfFilter(IQueryable<Product> query, ProductFilter? filter)
