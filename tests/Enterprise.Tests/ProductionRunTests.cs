@@ -135,11 +135,15 @@ public class ProductionRunTests
         Assert.DoesNotContain(removed.Id, run.ProductionRunSupplies!.Select(s => s.Id));
 
         run.ProductionBatches!.RemoveAll(b => b.BatchCode == "B1");
-        run.ProductionRunProducts!.Clear();
+        run.ProductionBatches[0].BatchCode = "B3";
+        run.ProductionRunProducts = [new() { Lanes = [1] }];
+        run.ProductionRunSupplies![0].Zones = ["5"];
+        run.ProductionRunSupplies.Add(new() { Zones = ["6"] });
         await p.Runs.SaveAsync(run);
         run = (await p.Runs.FindByIdAsync(p.Run.Id!.Value, children))!;
-        Assert.Equal("B2", Assert.Single(run.ProductionBatches!).BatchCode);
-        Assert.Empty(run.ProductionRunProducts!);
+        Assert.Equal("B3", Assert.Single(run.ProductionBatches!).BatchCode);
+        Assert.Equal([1], Assert.Single(run.ProductionRunProducts!).Lanes);
+        Assert.Equal(["5", "6"], run.ProductionRunSupplies!.Select(s => s.Zones.Single()).Order());
     }
 
     [Fact]
