@@ -145,6 +145,9 @@ public class AggregateServiceTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => svc.SaveAsync(new Location { TypeId = Guid.NewGuid() }));
 
         One(child, await svc.GetAllAsync(new LocationFilter { ParentId = top.Id }));
+        var filtered = await svc.GetPaginatedAsync(1, 10, filter: new LocationFilter { ParentId = top.Id });
+        Assert.Equal(1, filtered.TotalItems);
+        One(child, filtered.Items);
         One(top, await svc.GetAllAsync(new LocationFilter { HasStock = false }));
         var page = await svc.GetPaginatedAsync(-1, 1);
         Assert.Equal(2, page.CurrentPage);
@@ -202,7 +205,7 @@ public class AggregateServiceTests : IDisposable
         var products = await Ids<Product>(3);
         var type = await Add(new EggGraderType());
         await NewId<EggGrader>();
-        List<EggGraderLayingHouse> houses = [new() { LocationId = locations[0] }, new() { LocationId = locations[1] }];
+        List<EggGraderLayingHouse> houses = [new() { Location = new() { Id = locations[0] } }, new() { Location = new() { Id = locations[1] } }];
         List<EggGraderEquipmentConsumable> consumables = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
         List<EggGraderEquipment> equipment = [new(), new() { EggGraderEquipmentConsumables = consumables }];
         List<EggGraderProductMapping> mappings = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
@@ -272,12 +275,12 @@ public class AggregateServiceTests : IDisposable
         Guid? hu = await NewId<HandlingUnitType>(), spec = await NewId<PackSpec>(), system = await NewId<EggProductionSystem>(), grade = await NewId<EggGrade>();
         var suppliers = await Ids<Supplier>(2);
         var sizes = await Ids<EggSize>(3);
-        List<ProductSupplier> productSuppliers = [new() { SupplierId = suppliers[0] }, new() { SupplierId = suppliers[1], SupplierReference = "R1", SupplierGTIN = "G1" }];
+        List<ProductSupplier> productSuppliers = [new() { Supplier = new() { Id = suppliers[0] } }, new() { Supplier = new() { Id = suppliers[1] }, SupplierReference = "R1", SupplierGTIN = "G1" }];
         List<ProductUom> uoms = Two(() => new ProductUom { UOMId = uom });
         List<BOMLine> lines = Two(() => new BOMLine { UOMId = uom, ProductId = part });
         List<BOM> boms = [new() { ActivityStatusId = status }, new() { ActivityStatusId = status, Lines = lines }];
         List<ProductHandlingUnitTypeMapping> huMappings = [new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 1 }, new() { HandlingUnitTypeId = hu, UOMId = uom, Quantity = 2 }];
-        List<ProductEggSizeMapping> sizeMappings = [new() { EggSizeId = sizes[0] }, new() { EggSizeId = sizes[1] }];
+        List<ProductEggSizeMapping> sizeMappings = [new() { EggSize = new() { Id = sizes[0] } }, new() { EggSize = new() { Id = sizes[1] } }];
         List<ProductPackagingLine> packLines = Two(() => new ProductPackagingLine { ProductId = part, UOMId = uom });
         List<ProductPackaging> packagings = [new() { GTIN = "P0" }, new() { GTIN = "P1", ProductPackagingLines = packLines }];
         List<PackSpecProduct> specProducts = Two(() => new PackSpecProduct { PackSpecId = spec });
@@ -287,6 +290,10 @@ public class AggregateServiceTests : IDisposable
             EggProductionSystemId = system, EggGradeId = grade, ProductSuppliers = productSuppliers, ProductUoms = uoms, BOMs = boms,
             ProductHandlingUnitTypeMappings = huMappings, ProductEggSizeMappings = sizeMappings, ProductPackagings = packagings, PackSpecProducts = specProducts
         });
+
+        Assert.Equal(sizes[..2].Order(), (await Get<IBaseEntityRepository<ProductEggSizeMapping>>().GetAllAsync()).Select(m => m.EggSizeId).Order());
+        var page = await svc.GetPaginatedAsync(1, 1, null, new ProductFilter { EggGradeId = grade });
+        Assert.Equal((1, 1), (page.TotalItems, page.TotalPages));
 
         product.ProductSuppliers = Reshape(productSuppliers, s => s.SupplierReference = "R2", new ProductSupplier { SupplierId = suppliers[0] });
         product.ProductUoms = Reshape(uoms, u => u.UOMId = uom2, new ProductUom { UOMId = uom });

@@ -183,11 +183,12 @@ public class DocumentServiceTests
     {
         using var h = new TestHost();
         var r = await Arrange(h);
-        var batch = await r.Add(new ProductionBatch
+        Task<ProductionBatch> Batch(int n) => r.Add(new ProductionBatch
         {
-            BatchCode = "B1", TradeLotCode = "T1", LotSequenceNumber = 1, PackingCenterLocationId = r.W.Id,
+            BatchCode = "B" + n, TradeLotCode = "T1", LotSequenceNumber = n, PackingCenterLocationId = r.W.Id,
             EggProductionSystemId = r.Eps.Id, EggProducerCode = "1PT01", LayDate = Day, BestBeforeDate = Day.AddDays(28)
         });
+        var batch = await Batch(1);
         Document Op(int day = 0)
         {
             var d = r.Doc(Day.AddDays(day));
@@ -200,21 +201,25 @@ public class DocumentServiceTests
         var doc = (await r.Svc.FindByIdAsync(id, inc))!;
         var line = Assert.Single(doc.DocumentLines!);
         var alloc = Assert.Single(line.DocumentLineAllocations!);
-        Assert.Equal((DocumentLineType.FinishedProduct, r.Egg.Id, r.Pack.Id, 1m), (line.DocumentLineType, line.ProductId, line.ProductPackagingId, line.Quantity));
-        Assert.Equal((1m, Location.ProductionId, r.W.Id, batch.Id), (alloc.Quantity, alloc.OriginLocationId, alloc.DestinationLocationId, alloc.ProductionBatchId));
+        Assert.Equal((DocumentLineType.FinishedProduct, r.Egg.Id, r.Pack.Id, 10m, 10m), (line.DocumentLineType, line.ProductId, line.ProductPackagingId, line.Quantity, line.BaseQuantity));
+        Assert.Equal((10m, 10m, Location.ProductionId, r.W.Id, batch.Id), (alloc.Quantity, alloc.BaseQuantity, alloc.OriginLocationId, alloc.DestinationLocationId, alloc.ProductionBatchId));
         var tradeLot = Assert.Single(await r.All<TradeLot>());
         Assert.Equal(("B1", LotType.FinishedProductId, 1, Day, tradeLot.Id, "T1"),
             (alloc.Lot!.Code, alloc.Lot.LotTypeId, alloc.Lot.SequenceNumber, alloc.Lot.ProductionDate, alloc.Lot.TradeLotId, tradeLot.Code));
 
+        // saved again with a second batch of 2: each allocation holds its batch's quantity, the line their sum
+        doc.DocumentProductionBatches!.Add(new() { ProductionBatchId = (await Batch(2)).Id, Quantity = 2 });
         await r.Svc.SaveDocumentAsync(doc);
-        Assert.Equal(2m, Assert.Single((await r.Svc.FindByIdAsync(id, inc))!.DocumentLines!).DocumentLineAllocations!.Single().Quantity);
+        line = Assert.Single((await r.Svc.FindByIdAsync(id, inc))!.DocumentLines!);
+        Assert.Equal(12m, line.Quantity);
+        Assert.Equal([10m, 2m], line.DocumentLineAllocations!.OrderBy(a => a.Lot!.Code).Select(a => a.Quantity));
 
         var second = (await r.Svc.SaveDocumentAsync(Op())).Id!.Value;
         var reused = (await r.Svc.FindByIdAsync(second, inc))!.DocumentLines!.Single().DocumentLineAllocations!.Single();
         Assert.Equal(alloc.LotId, reused.LotId);
         await r.Svc.SaveDocumentAsync(Op(1));
         var lots = await r.All<Lot>();
-        Assert.Equal(2, lots.Count);
+        Assert.Equal(3, lots.Count);
         Assert.All(lots, l => Assert.Equal(tradeLot.Id, l.TradeLotId));
         Assert.Single(await r.All<TradeLot>());
 

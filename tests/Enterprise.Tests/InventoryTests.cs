@@ -13,13 +13,13 @@ public class InventoryTests
 
     /// <summary>
     /// P (lot L, packaging K): 10 into A/h1, then 4 from A/h1 to B. Q: 5 into A/h2, then all 5 from A/h2 to B/h3.
-    /// A deleted document brings 100 of P into A/h1.
+    /// A deleted document brings 100 of P into A/h1, and a live one's removed line 50 of P into B/h4.
     /// </summary>
     private sealed class Stock
     {
         public readonly Location A = New(new Location { Name = "A" }), B = New(new Location { Name = "B" });
         public readonly Product P = New(new Product { Name = "P", ProductType = TypeP }), Q = New(new Product { Name = "Q", ProductType = TypeQ });
-        public readonly HandlingUnit H1 = New(new HandlingUnit()), H2 = New(new HandlingUnit()), H3 = New(new HandlingUnit());
+        public readonly HandlingUnit H1 = New(new HandlingUnit()), H2 = New(new HandlingUnit()), H3 = New(new HandlingUnit()), H4 = New(new HandlingUnit());
         public readonly Lot L = New(new Lot { Code = "L" });
         public readonly ProductPackaging K = New(new ProductPackaging { GTIN = "K" });
 
@@ -31,16 +31,18 @@ public class InventoryTests
             Add(ctx, 2, false, (P, 4, A, H1, B, null));
             Add(ctx, 3, false, (Q, 5, A, H2, B, H3));
             Add(ctx, 4, true, (P, 100, null, null, A, H1));
+            Add(ctx, 5, false, (P, 50, null, null, B, H4), lineDeleted: true);
             ctx.SaveChanges();
             ctx.ChangeTracker.Clear();
         }
 
-        private void Add(AppDbContext ctx, int day, bool deleted, (Product p, decimal q, Location? from, HandlingUnit? fromHu, Location? to, HandlingUnit? toHu) m)
+        private void Add(AppDbContext ctx, int day, bool deleted, (Product p, decimal q, Location? from, HandlingUnit? fromHu, Location? to, HandlingUnit? toHu) m, bool lineDeleted = false)
         {
             var isP = m.p == P;
+            var document = New(new Document { Date = new DateTime(2026, 1, day), IsDeleted = deleted });
             ctx.Add(new DocumentLineAllocation
             {
-                Id = Guid.NewGuid(), Document = New(new Document { Date = new DateTime(2026, 1, day), IsDeleted = deleted }),
+                Id = Guid.NewGuid(), Document = document, DocumentLine = New(new DocumentLine { Document = document, IsDeleted = lineDeleted }),
                 Product = m.p, BaseQuantity = m.q, Lot = isP ? L : null, ProductPackaging = isP ? K : null,
                 OriginLocation = m.from, OriginHandlingUnit = m.fromHu, DestinationLocation = m.to, DestinationHandlingUnit = m.toHu
             });

@@ -12,7 +12,7 @@ public class ProductionRunTests
 
     /// <summary>
     /// A grader (track 2 = lanes 3, 4) and a started run on it: one complete batch, a 6-egg pack of GTIN "G" on lane 3
-    /// (its box a unit, its BOM's label one an egg) with its production order, an accumulator supply from a pavilion
+    /// (two of its box a unit, its BOM's label one an egg) with its production order, an accumulator supply from a pavilion
     /// and a manual one of lot E1. Warehouse W holds 100 eggs of E1 and of the older E2 in H1, 50 boxes of a newer lot in H3
     /// and of an older in H2.
     /// </summary>
@@ -44,7 +44,7 @@ public class ProductionRunTests
             Box = N(new Product { Name = "box", ProductType = material, StockTrackingType = byLot, UOM = unit });
             Label = N(new Product { Name = "label", ProductType = material, StockTrackingType = none, UOM = unit });
             var pack = N(new Product { Name = "pack", StockTrackingType = none, UOM = unit });
-            var packaging = N(new ProductPackaging { Product = pack, GTIN = "G", Quantity = 6, ProductPackagingLines = [N(new ProductPackagingLine { Product = Box, Quantity = 1 })] });
+            var packaging = N(new ProductPackaging { Product = pack, GTIN = "G", Quantity = 6, ProductPackagingLines = [N(new ProductPackagingLine { Product = Box, Quantity = 2 })] });
             var bom = N(new BOM { FreshEggQuantity = 1, Lines = [N(new BOMLine { Product = Label, ProductQuantity = 1 })] });
             LotType rawEgg = new() { Id = LotType.RawEggId, Code = "rawegg" };
             EggLot = N(new Lot { Product = Egg, Code = "E1", LayDate = DateTime.Today.AddDays(-2), LotType = rawEgg });
@@ -82,11 +82,15 @@ public class ProductionRunTests
 
         private Lot BoxLot(int day) => N(new Lot { Product = Box, Code = "B" + day, ProductionDate = DateTime.Today.AddDays(day) });
 
-        private DocumentLineAllocation Receipt(Product product, Lot? lot, HandlingUnit hu, decimal quantity) => N(new DocumentLineAllocation
+        private DocumentLineAllocation Receipt(Product product, Lot? lot, HandlingUnit hu, decimal quantity)
         {
-            Document = N(new Document { Date = DateTime.Today.AddDays(-1) }), Product = product, Lot = lot,
-            DestinationLocation = W, DestinationHandlingUnit = hu, BaseQuantity = quantity
-        });
+            var document = N(new Document { Date = DateTime.Today.AddDays(-1) });
+            return N(new DocumentLineAllocation
+            {
+                Document = document, DocumentLine = N(new DocumentLine { Document = document }), Product = product, Lot = lot,
+                DestinationLocation = W, DestinationHandlingUnit = hu, BaseQuantity = quantity
+            });
+        }
 
         public static async Task<Plant> Build(Action<Plant, ProductionRun>? change = null)
         {
@@ -161,11 +165,12 @@ public class ProductionRunTests
     [Fact]
     public async Task Increment_CountsTheUnit_AndSumsItsAllocations()
     {
-        // neither the accumulator's lot nor an idle supply's is replenished
+        // neither the accumulator's lot nor an idle supply's is replenished, nor one on a track (1) the product's lane doesn't reach
         using var p = await Plant.Build((p, r) =>
         {
             r.ProductionRunSupplies![0].Lot = p.EggLot;
             r.ProductionRunSupplies.Add(new() { ProductionRunSupplyStatus = p.Idle, Zones = ["2"], InfeedTypeCode = InfeedTypeCode.Manual, Lot = p.EggLot });
+            r.ProductionRunSupplies.Add(new() { ProductionRunSupplyStatus = p.Active, Zones = ["1"], InfeedTypeCode = InfeedTypeCode.Manual, Lot = p.EggLot });
         });
         await p.Increment();
         await p.Increment();
@@ -181,11 +186,13 @@ public class ProductionRunTests
         Assert.Equal(12, origin.Quantity);
         Assert.Equal([("E1", p.W.Id, p.H1.Id, 6m), ("S" + DateTime.Today.ToString("yyMMdd") + "2PT01", p.Pav.Id, null, 6m)],
             origin.DocumentLineAllocations!.Select(a => (a.Lot!.Code, a.OriginLocationId, a.OriginHandlingUnitId, a.Quantity)).OrderBy(a => a.Code));
-        // The box a unit from H2 (its oldest lot); the label (one an egg) with no stock, from no handling unit.
-        Assert.Equal([(p.Box.Id, 2m, p.H2.Id), (p.Label.Id, 12m, null)], lines[DocumentLineType.Supply]
+        // Two boxes a unit from H2 (its oldest lot); the label (one an egg) with no stock, from no handling unit.
+        Assert.Equal([(p.Box.Id, 4m, p.H2.Id), (p.Label.Id, 12m, null)], lines[DocumentLineType.Supply]
             .Select(l => (l.ProductId, l.Quantity, l.DocumentLineAllocations!.Single().OriginHandlingUnitId)).OrderBy(l => l.Quantity));
         var stock = await p.Host.Get<IInventoryService>().GetCurrentStockForProductsAsync([p.Egg.Id!.Value, p.Box.Id!.Value], new() { LocationId = p.W.Id });
-        Assert.Equal([194m, 98m], stock.Values);
+        Assert.Equal([194m, 96m], stock.Values);
+        var packed = await p.Host.Get<IInventoryService>().GetCurrentStockForProductsAsync([p.Order.ProductId!.Value], new() { LocationId = p.D.Id });
+        Assert.Equal([2m], packed.Values);
     }
 
     [Fact]

@@ -160,5 +160,10 @@ public class ReferenceDataTests
         var tracked = await host.Get<AppDbContext>().Countries.FindAsync(second.Id);
         await svc.UpdateAsync(new Country { Id = second.Id, Name = "B2", CreatedAt = second.CreatedAt });
         Assert.Equal("B2", (await svc.FindByIdAsync(second.Id!.Value))!.Name);
+
+        // a search is for the text itself: "_" and "%" are no wildcards
+        await svc.AddAsync(new Country { Name = "X_1" });
+        await svc.AddAsync(new Country { Name = "XY1" });
+        Assert.Equal((1, 0), (await svc.GetCountAsync("X_"), await svc.GetCountAsync("%")));
     }
 }

@@ -756,7 +756,7 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 							};
 							documentLine.DocumentLineAllocations.Add(documentLineAllocation);
 						}
-						documentLineAllocation.Quantity += decimal.One;
+						documentLineAllocation.Quantity += packagingLine.Quantity;
 						
 						documentLine.Quantity = documentLine.DocumentLineAllocations.Sum(dla => dla.Quantity);
 					}

@@ -108,6 +108,11 @@ namespace Shared.DB.Services
 
         private async Task SyncEggGraderLayingHouses(EggGrader eggGrader, List<EggGraderLayingHouse> eggGraderLayingHouses)
         {
+            foreach (var eggGraderLayingHouse in eggGraderLayingHouses.Where(ps => ps.Location != null))
+            {
+                eggGraderLayingHouse.LocationId = eggGraderLayingHouse.Location!.Id;
+            }
+
             if (eggGraderLayingHouses.GroupBy(ps => ps.LocationId).Any(g => g.Count() > 1))
             {
                 throw new InvalidOperationException("Cannot have duplicate LocationId values for the same EggGrader.");

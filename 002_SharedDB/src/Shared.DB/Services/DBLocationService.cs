@@ -28,7 +28,7 @@ public class DBLocationService(
     public async Task<PaginatedResult<Location>> GetPaginatedAsync(int pageNumber, int pageSize, string? search = null,
         LocationFilter? filter = null, string[]? includes = null)
     {
-        var totalItemCount = await _repository.GetCountAsync(search);
+        var totalItemCount = await _locationRepository.GetCountAsync(search, filter);
         var totalPages = (int)Math.Ceiling(totalItemCount / (double)pageSize);
 
         if (totalPages <= 0)
@@ -46,7 +46,7 @@ public class DBLocationService(
         var items = new List<Location>();
         try
         {
-            items = await _locationRepository.GetPaginatedAsync(pageNumber, pageSize, search, includes);
+            items = await _locationRepository.GetPaginatedAsync(pageNumber, pageSize, search, filter, includes);
         }
         catch (Exception e)
         {

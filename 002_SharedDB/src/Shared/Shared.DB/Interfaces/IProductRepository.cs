@@ -12,5 +12,6 @@ public interface IProductRepository : IBaseEntityRepository<Product>
     Task<Product?> FindByPackagingGTINAsync(string gtin, string[]? includes = null);
     Task<List<Product>> GetOfTypeAsync(Guid productTypeId, string[]? includes = null);
     Task<List<Product>> GetAllAsync(ProductFilter? filter = null, string[]? includes = null);
+    Task<int> GetCountAsync(string? search, ProductFilter? filter);
     Task<List<Product>> GetPaginatedAsync(int pageNumber, int pageSize, string? search = null, ProductFilter? filter = null, string[]? includes = null);
 }

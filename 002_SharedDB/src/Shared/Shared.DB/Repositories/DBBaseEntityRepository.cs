@@ -39,8 +39,8 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
         }
 
         var parameter = Expression.Parameter(typeof(TEntity), "e");
-        var pattern = Expression.Constant($"%{search}%");
-        var like = typeof(DbFunctionsExtensions).GetMethod(nameof(DbFunctionsExtensions.Like), [typeof(DbFunctions), typeof(string), typeof(string)])!;
+        var pattern = Expression.Constant($"%{search.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_")}%");
+        var like = typeof(DbFunctionsExtensions).GetMethod(nameof(DbFunctionsExtensions.Like), [typeof(DbFunctions), typeof(string), typeof(string), typeof(string)])!;
         Expression? any = null;
         foreach (var field in SearchFields)
         {
@@ -57,7 +57,7 @@ public abstract class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TE
             {
                 body = Expression.Call(body, body.Type.GetMethod(nameof(ToString), Type.EmptyTypes)!);
             }
-            var match = Expression.Call(like, Expression.Constant(EF.Functions), body, pattern);
+            var match = Expression.Call(like, Expression.Constant(EF.Functions), body, pattern, Expression.Constant("\\"));
             any = any == null ? match : Expression.OrElse(any, match);
         }
         return query.Where(Expression.Lambda<Func<TEntity, bool>>(any!, parameter));

@@ -10,7 +10,7 @@ using Movement = (System.Guid DocumentId, System.DateTime Date, System.Guid Prod
 namespace Shared.DB.Repositories;
 
 /// <summary>
-/// Stock is what the documents moved: each allocation of a document not deleted moves its base quantity
+/// Stock is what the documents moved: each allocation of a document and line not deleted moves its base quantity
 /// out of its origin location and handling unit and into its destination ones. SQLite can't sum decimals,
 /// so the movements are read as rows and summed here.
 /// </summary>
@@ -126,7 +126,7 @@ public class DBInventoryRepository(AppDbContext dbContext) : IInventoryRepositor
     private async Task<List<Movement>> GetMovementsAsync(InventoryFilter? filter, List<Guid>? productIds = null)
     {
         var query = dbContext.DocumentLineAllocations.AsNoTracking()
-            .Where(a => a.Document != null && a.ProductId != null);
+            .Where(a => a.Document != null && a.DocumentLine != null && a.ProductId != null);
         if (filter?.ProductId != null)
         {
             query = query.Where(a => a.ProductId == filter.ProductId);

@@ -16,9 +16,23 @@ public class DBLocationRepository : DBBaseEntityRepository<Location>, ILocationR
 
     public async Task<List<Location>> GetAllAsync(LocationFilter? filter = null, string[]? includes = null, bool includeDeleted = false)
     {
-        var query = Query(includes, includeDeleted);
+        return await OfFilter(Query(includes, includeDeleted), filter).ToListAsync();
+    }
+
+    public async Task<int> GetCountAsync(string? search, LocationFilter? filter)
+    {
+        return await OfFilter(Search(Query(), search), filter).CountAsync();
+    }
+
+    public async Task<List<Location>> GetPaginatedAsync(int pageNumber, int pageSize, string? search, LocationFilter? filter, string[]? includes = null)
+    {
+        return await Page(Order(OfFilter(Search(Query(includes), search), filter), null), pageNumber, pageSize).ToListAsync();
+    }
+
+    private static IQueryable<Location> OfFilter(IQueryable<Location> query, LocationFilter? filter)
+    {
         if (filter?.ParentId != null) query = query.Where(l => l.ParentId == filter.ParentId);
         if (filter?.HasStock != null) query = query.Where(l => l.HasStock == filter.HasStock);
-        return await query.ToListAsync();
+        return query;
     }
 }

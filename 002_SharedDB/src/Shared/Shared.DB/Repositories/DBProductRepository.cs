@@ -49,6 +49,11 @@ public class DBProductRepository : DBBaseEntityRepository<Product>, IProductRepo
         return await OfFilter(Query(includes), filter).ToListAsync();
     }
 
+    public async Task<int> GetCountAsync(string? search, ProductFilter? filter)
+    {
+        return await OfFilter(Search(Query(), search), filter).CountAsync();
+    }
+
     public async Task<List<Product>> GetPaginatedAsync(int pageNumber, int pageSize, string? search = null, ProductFilter? filter = null, string[]? includes = null)
     {
         return await Page(Order(OfFilter(Search(Query(includes), search), filter), null), pageNumber, pageSize).ToListAsync();

@@ -1133,7 +1133,7 @@ namespace Shared.DB.Services
                         Product = document.Product,
                         UOM = baseUnitUom,
                         Lot = productionLot,
-                        Quantity = decimal.Zero,
+                        Quantity = finishedProductLine.Quantity,
                         OriginLocation = productionLocation,
                         DestinationLocation = document.DestinationLocation,
                         ProductionBatch = productionBatch
@@ -1141,9 +1141,11 @@ namespace Shared.DB.Services
                     finishedProductLine.DocumentLineAllocations.Add(documentLineAllocation);
                 }
 
-                documentLineAllocation.Quantity += 1;
+                documentLineAllocation.Quantity = documentProductionBatch.Quantity;
+                documentLineAllocation.BaseQuantity = documentLineAllocation.Quantity * baseUnitUom!.Factor;
                 finishedProductLine.Quantity = finishedProductLine.DocumentLineAllocations.Sum(
                     dla => dla.Quantity);
+                finishedProductLine.BaseQuantity = finishedProductLine.Quantity * baseUnitUom.Factor;
             }
         }
 

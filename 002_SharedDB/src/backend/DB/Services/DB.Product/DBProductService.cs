@@ -83,7 +83,7 @@ namespace Shared.DB.Services
         public async Task<Common.PaginatedResult<Data.Entities.Product>> GetPaginatedAsync(int pageNumber, int pageSize,
             string? search = null, Data.Filters.ProductFilter? filter = null, string[]? includeProperties = null)
         {
-            int totalItemCount = await _repository.GetCountAsync(search);
+            int totalItemCount = await _productRepository.GetCountAsync(search, filter);
 
             int totalPages = (int)Math.Ceiling((decimal)totalItemCount / pageSize);
             if (totalPages <= 0)
@@ -265,6 +265,11 @@ namespace Shared.DB.Services
 
         private async Task SyncProductSuppliers(Data.Entities.Product product, List<Data.Entities.ProductSupplier> productSuppliers)
         {
+            foreach (Data.Entities.ProductSupplier record in productSuppliers.Where(ps => ps.Supplier is not null))
+            {
+                record.SupplierId = record.Supplier!.Id;
+            }
+
             if (productSuppliers.GroupBy(ps => ps.SupplierId).Any(g => g.Count() > 1))
             {
                 throw new InvalidOperationException("Cannot have duplicate SupplierId values for the same product.");
@@ -646,6 +651,10 @@ namespace Shared.DB.Services
 
         private async Task<Data.Entities.ProductEggSizeMapping> SaveProductEggSizeMappingAsync(Data.Entities.ProductEggSizeMapping productEggSizeMapping)
         {
+            if (productEggSizeMapping.EggSize is not null)
+            {
+                productEggSizeMapping.EggSizeId = productEggSizeMapping.EggSize.Id;
+            }
             productEggSizeMapping.EggSize = null;
 
             if (!productEggSizeMapping.Id.HasValue)
