@@ -45,14 +45,14 @@ public class ApiServerHub(IServiceProvider server) : IApiHub
     public Task<List<PackSpecMaterial>> PackSpecMaterial_GetAllAsync() => Get<IPackSpecMaterialRepository>().GetAllAsync();
     public Task<List<PackSpecProduct>> PackSpecProduct_GetAllAsync() => Get<IPackSpecProductRepository>().GetAllAsync();
     public Task<List<Product>> Product_GetAllAsync() => Get<IProductRepository>().GetAllAsync();
-    public Task<List<Product>> Product_GetUpdatedSinceAsync(DateTime dateTime) => Get<IProductRepository>().GetUpdatedSinceAsync(dateTime);
+    public Task<List<Product>> Product_GetUpdatedSinceAsync(DateTime dateTime) => Get<IProductRepository>().GetUpdatedSinceAsync(dateTime, includeDeleted: true);
     public Task<List<ProductHandlingUnitTypeMapping>> ProductHandlingUnitTypeMapping_GetAllAsync(ProductHandlingUnitTypeMappingFilter? filter, string[]? includes, bool includeDeleted = false) => Get<IProductHandlingUnitTypeMappingRepository>().GetAllAsync(filter, includes, includeDeleted);
     public async Task<List<ReportFile>> ReportFile_GetAllAsync(bool includeData = false) => WithData(await Get<IReportFileRepository>().GetAllAsync(), includeData);
-    public async Task<List<ReportFile>> ReportFile_GetUpdatedSinceAsync(DateTime dateTime, bool includeData = false) => WithData(await Get<IReportFileRepository>().GetUpdatedSinceAsync(dateTime), includeData);
+    public async Task<List<ReportFile>> ReportFile_GetUpdatedSinceAsync(DateTime dateTime, bool includeData = false) => WithData(await Get<IReportFileRepository>().GetUpdatedSinceAsync(dateTime, includeDeleted: true), includeData);
     public Task<List<Series>> Series_GetAllAsync(string[]? includes = null, bool includeDeleted = false) => Get<ISeriesRepository>().GetAllAsync(includes, includeDeleted);
     public Task<List<Series>> Series_GetUpdatedSinceAsync(DateTime dateTime, string[]? includes = null, bool includeDeleted = false) => Get<ISeriesRepository>().GetUpdatedSinceAsync(dateTime, includes, includeDeleted);
     public Task<List<Supplier>> Supplier_GetAllAsync() => Get<ISupplierRepository>().GetAllAsync();
-    public Task<List<Supplier>> Supplier_GetUpdatedSinceAsync(DateTime dateTime) => Get<ISupplierRepository>().GetUpdatedSinceAsync(dateTime);
+    public Task<List<Supplier>> Supplier_GetUpdatedSinceAsync(DateTime dateTime) => Get<ISupplierRepository>().GetUpdatedSinceAsync(dateTime, includeDeleted: true);
     public Task<List<Terminal>> Terminal_GetAllAsync() => Get<ITerminalRepository>().GetAllAsync();
     public Task Terminal_UpdateAsync(Terminal terminal) => Get<ITerminalRepository>().UpdateAsync(terminal);
     public Task<List<TerminalTemplate>> TerminalTemplate_GetAllAsync() => Get<ITerminalTemplateRepository>().GetAllAsync();
@@ -62,7 +62,7 @@ public class ApiServerHub(IServiceProvider server) : IApiHub
     public Task<List<UOMCategory>> UOMCategory_GetAllAsync(string[]? includes = null, bool includeDeleted = false) => Get<IUOMCategoryRepository>().GetAllAsync(includes, includeDeleted);
     public Task<List<UOMCategory>> UOMCategory_GetUpdatedSinceAsync(DateTime dateTime, string[]? includes, bool includeDeleted) => Get<IUOMCategoryRepository>().GetUpdatedSinceAsync(dateTime, includes, includeDeleted);
     public Task<List<User>> User_GetAllAsync() => Get<IUserRepository>().GetAllAsync();
-    public Task<List<User>> User_GetUpdatedSinceAsync(DateTime dateTime) => Get<IUserRepository>().GetUpdatedSinceAsync(dateTime);
+    public Task<List<User>> User_GetUpdatedSinceAsync(DateTime dateTime) => Get<IUserRepository>().GetUpdatedSinceAsync(dateTime, includeDeleted: true);
     public Task<List<Vehicle>> Vehicle_GetAllAsync(string[]? includes = null, bool includeDeleted = false) => Get<IVehicleRepository>().GetAllAsync(includes, includeDeleted);
     public Task<List<Vehicle>> Vehicle_GetUpdatedSinceAsync(DateTime dateTime, string[]? includes = null, bool includeDeleted = false) => Get<IVehicleRepository>().GetUpdatedSinceAsync(dateTime, includes, includeDeleted);
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.JsonWebTokens;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
 using Shared.DB.Interfaces;
@@ -62,8 +63,10 @@ public class AggregateServiceTests : IDisposable
 
         var auth = Get<IAuthService>();
         var login = (await auth.Login("ann", "secret"))!.Value;
-        Assert.Equal((ann.Id, "ann"), (login.User.Id, login.Token));
-        Assert.Equal("bob", (await auth.LoginWithPinCode("5678"))!.Value.Token);
+        var token = new JsonWebToken(login.Token);
+        Assert.Equal((ann.Id, "ann", "HS256"), (login.User.Id, token.Subject, token.Alg));
+        Assert.InRange(token.ValidTo, DateTime.UtcNow, DateTime.UtcNow.AddDays(1));
+        Assert.Equal("bob", new JsonWebToken((await auth.LoginWithPinCode("5678"))!.Value.Token).Subject);
         foreach (var (name, password) in new[] { ("", "secret"), ("ann", " "), ("eve", "secret"), ("ann", "wrong"), ("bob", "x") })
         {
             Assert.Null(await auth.Login(name, password));
@@ -90,6 +93,7 @@ public class AggregateServiceTests : IDisposable
         Same(customer, await svc.FindByVatNumberAsync("V1"));
         Assert.Equal(2, (await svc.GetAllAsync(new CustomerFilter())).Count);
         One(customer, (await svc.GetPaginatedAsync(1, 10, "Ann", new CustomerFilter())).Items);
+        await Assert.ThrowsAnyAsync<Exception>(() => svc.GetPaginatedAsync(1, 10, includes: ["Nope"]));
     }
 
     [Fact]
@@ -128,6 +132,7 @@ public class AggregateServiceTests : IDisposable
         Same(carrier, await svc.FindByVatNumberAsync("V1"));
         Assert.Equal(2, (await svc.GetAllAsync(new CarrierFilter())).Count);
         One(carrier, (await svc.GetPaginatedAsync(1, 10, "Truck", new CarrierFilter())).Items);
+        await Assert.ThrowsAnyAsync<Exception>(() => svc.GetPaginatedAsync(1, 10, includes: ["Nope"]));
     }
 
     [Fact]
@@ -208,7 +213,7 @@ public class AggregateServiceTests : IDisposable
         List<EggGraderLayingHouse> houses = [new() { Location = new() { Id = locations[0] } }, new() { Location = new() { Id = locations[1] } }];
         List<EggGraderEquipmentConsumable> consumables = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
         List<EggGraderEquipment> equipment = [new(), new() { EggGraderEquipmentConsumables = consumables }];
-        List<EggGraderProductMapping> mappings = [new() { ProductId = products[0] }, new() { ProductId = products[1] }];
+        List<EggGraderProductMapping> mappings = [new() { Product = new() { Id = products[0] } }, new() { Product = new() { Id = products[1] } }];
         var grader = await svc.SaveAsync(new EggGrader { Code = "G1", EggGraderType = type, LayingHouses = houses, EggGraderEquipments = equipment, EggGraderProductMappings = mappings });
         Assert.Equal(type.Id, grader.EggGraderTypeId);
 
@@ -294,6 +299,7 @@ public class AggregateServiceTests : IDisposable
         Assert.Equal(sizes[..2].Order(), (await Get<IBaseEntityRepository<ProductEggSizeMapping>>().GetAllAsync()).Select(m => m.EggSizeId).Order());
         var page = await svc.GetPaginatedAsync(1, 1, null, new ProductFilter { EggGradeId = grade });
         Assert.Equal((1, 1), (page.TotalItems, page.TotalPages));
+        await Assert.ThrowsAnyAsync<Exception>(() => svc.GetPaginatedAsync(1, 1, includeProperties: ["Nope"]));
 
         product.ProductSuppliers = Reshape(productSuppliers, s => s.SupplierReference = "R2", new ProductSupplier { SupplierId = suppliers[0] });
         product.ProductUoms = Reshape(uoms, u => u.UOMId = uom2, new ProductUom { UOMId = uom });

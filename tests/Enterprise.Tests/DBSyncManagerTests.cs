@@ -47,6 +47,18 @@ public class DBSyncManagerTests
         AssertSameRows(server, host);
         Assert.Equal("Changed", (await host.Get<ICarrierRepository>().GetAllAsync()).Single().Name);
 
+        // rows deleted on the server after the first sync are deleted on the terminal too
+        async Task Delete<T>() where T : BaseDbEntity
+        {
+            var rows = server.Get<IBaseEntityRepository<T>>();
+            await rows.DeleteAsync((await rows.GetAllAsync()).First());
+        }
+        await Delete<Customer>(); await Delete<Driver>(); await Delete<EggProductionSystem>(); await Delete<Employee>();
+        await Delete<HandlingUnitType>(); await Delete<LocationType>(); await Delete<LotType>(); await Delete<Product>();
+        await Delete<ReportFile>(); await Delete<Supplier>(); await Delete<UOM>(); await Delete<UOMCategory>(); await Delete<User>(); await Delete<Vehicle>();
+        await sync.SyncAll();
+        AssertSameRows(server, host);
+
         var materials = server.Get<IPackSpecMaterialRepository>();
         await materials.DeleteAsync((await materials.GetAllAsync()).Single());
         await sync.SyncAll();

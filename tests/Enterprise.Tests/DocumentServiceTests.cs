@@ -113,7 +113,7 @@ public class DocumentServiceTests
 
         var other = r.Doc(Day.AddDays(-5));
         other.Series = r.S2;
-        Assert.Equal((2, 1), ((await r.Svc.SaveDocumentAsync(r.Doc(Day))).Number, (await r.Svc.SaveDocumentAsync(other)).Number));
+        Assert.Equal((2, 1), ((await r.Svc.SaveDocumentAsync(new Document { DocumentTypeId = r.GR.Id, SeriesId = r.S1.Id, Date = Day })).Number, (await r.Svc.SaveDocumentAsync(other)).Number));
         var early = await Assert.ThrowsAsync<Exception>(() => r.Svc.SaveDocumentAsync(r.Doc(Day.AddDays(-1))));
         Assert.StartsWith("Data do documento não pode ser anterior", early.Message);
     }
@@ -147,14 +147,15 @@ public class DocumentServiceTests
         var r = await Arrange(h);
         var pallet = new HandlingUnit();
         var d = r.Doc(Day, r.Line(r.Tray, 2, r.Alloc(r.Tray, 1, hu: pallet), r.Alloc(r.Tray, 1, hu: new())), r.Line(r.Tray, 1));
-        d.PackagingMaterialAllocations = [new() { Product = r.Tray, UOM = r.Box, Quantity = 3, DestinationHandlingUnit = pallet }];
+        d.PackagingMaterialAllocations = [new() { Product = r.Tray, UOM = r.Box, Quantity = 3, DestinationHandlingUnit = pallet },
+            new() { Product = r.Tray, UOM = r.Box, Quantity = 1, DestinationHandlingUnit = new() }];
         d.DocumentProductionBatches = [new() { ProductionBatch = await r.Add(new ProductionBatch()) }];
         var saved = await r.Svc.SaveDocumentAsync(d);
         var hus = (await r.All<HandlingUnit>()).OrderBy(u => u.Counter).ToList();
-        Assert.Equal(["S1W2603020001", "S1W2603020002"], hus.Select(u => u.HandlingUnitIdentifier));
+        Assert.Equal(["S1W2603020001", "S1W2603020002", "S1W2603020003"], hus.Select(u => u.HandlingUnitIdentifier));
         Assert.All(hus, u => Assert.Equal((Day, r.S1.Id, "S1", "W"), (u.Date, u.SeriesId, u.SeriesCode, u.LocationCode)));
-        var pma = Assert.Single(await r.All<PackagingMaterialAllocation>());
-        Assert.Equal((hus[0].Id, 90m, "Caixa"), (pma.DestinationHandlingUnitId, pma.BaseQuantity, pma.UOMName));
+        var pmas = (await r.All<PackagingMaterialAllocation>()).OrderBy(p => p.Quantity);
+        Assert.Equal([(hus[2].Id, 30m, "Caixa"), (hus[0].Id, 90m, "Caixa")], pmas.Select(p => (p.DestinationHandlingUnitId, p.BaseQuantity, p.UOMName)));
         Assert.Single(await r.All<DocumentProductionBatch>());
 
         string[] inc = ["DocumentLines.DocumentLineAllocations"];
@@ -289,7 +290,7 @@ public class DocumentServiceTests
         Assert.Equal((allocId, lineId, id), (alloc.Id, alloc.DocumentLineId, alloc.DocumentId));
 
         await r.Svc.SyncAsync(Sent("newer", DateTime.UtcNow.AddHours(1)));
-        await r.Svc.SyncAsync(Sent("older", Day));
+        Assert.Equal("newer", (await r.Svc.SyncAsync(Sent("older", Day))).Barcode);
         Assert.Equal("newer", (await r.Svc.FindByIdAsync(id))!.Barcode);
     }
 }

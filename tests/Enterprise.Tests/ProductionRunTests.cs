@@ -19,7 +19,8 @@ public class ProductionRunTests
     private sealed class Plant : IDisposable
     {
         public readonly TestHost Host = new();
-        public readonly Location W = N(new Location { Name = "W" }), D = N(new Location { Name = "D" }), Pav = N(new Location { EggProducerCode = "2PT01" });
+        public readonly Location W = N(new Location { Name = "W" }), D = N(new Location { Name = "D" }), Pav = N(new Location { EggProducerCode = "2PT01" }),
+            Pav2 = N(new Location { EggProducerCode = "2PT02" });
         public readonly EggGrader Grader = N(new EggGrader { TrackGroupLaneMappings = "1:1,2;2:3,4" }), Grader2 = N(new EggGrader());
         public readonly ProductionRunStatus Started = N(new ProductionRunStatus { Code = "started" }), Finished = N(new ProductionRunStatus { Code = "finished" });
         public readonly ProductionRunSupplyStatus Active = N(new ProductionRunSupplyStatus { Code = "active" }), Idle = N(new ProductionRunSupplyStatus { Code = "idle" });
@@ -56,7 +57,7 @@ public class ProductionRunTests
                 DocumentLines = [N(new DocumentLine { DocumentLineType = DocumentLineType.Origin, Product = Egg, UOM = unit })]
             });
             var ctx = Host.Get<AppDbContext>();
-            ctx.AddRange(Order, bom, Grader, Grader2, Started, Finished, Active, Idle, Pav,
+            ctx.AddRange(Order, bom, Grader, Grader2, Started, Finished, Active, Idle, Pav, Pav2,
                 new LotType { Id = LotType.FinishedProductId, Code = "finished" }, new Location { Id = Location.ProductionId },
                 Receipt(Egg, N(new Lot { Product = Egg, Code = "E2", LayDate = DateTime.Today.AddDays(-3), LotType = rawEgg }), H1, 100),
                 Receipt(Egg, EggLot, H1, 100), Receipt(Box, BoxLot(-9), H2, 50), Receipt(Box, BoxLot(-1), H3, 50));
@@ -169,6 +170,7 @@ public class ProductionRunTests
         using var p = await Plant.Build((p, r) =>
         {
             r.ProductionRunSupplies![0].Lot = p.EggLot;
+            r.ProductionRunSupplies.Add(new() { ProductionRunSupplyStatus = p.Active, Zones = ["2"], Pavillion = p.Pav2, EggProductionSystem = r.ProductionRunSupplies[0].EggProductionSystem });
             r.ProductionRunSupplies.Add(new() { ProductionRunSupplyStatus = p.Idle, Zones = ["2"], InfeedTypeCode = InfeedTypeCode.Manual, Lot = p.EggLot });
             r.ProductionRunSupplies.Add(new() { ProductionRunSupplyStatus = p.Active, Zones = ["1"], InfeedTypeCode = InfeedTypeCode.Manual, Lot = p.EggLot });
         });
@@ -180,17 +182,18 @@ public class ProductionRunTests
         Assert.Equal(2, order.QuantityProduced);
         Assert.Equal((p.Batch.Id, 2m), (order.DocumentProductionBatches!.Single().ProductionBatchId, order.DocumentProductionBatches![0].Quantity));
         var lines = order.DocumentLines!.ToLookup(l => l.DocumentLineType);
-        // 6 eggs a unit, half from the accumulator (a hatchery lot of today from the pavilion), half from lot E1 in W.
+        // 6 eggs a unit, a third from each accumulator (a hatchery lot of today from its pavilion), a third from lot E1 in W.
         Assert.Equal(2, lines[DocumentLineType.FinishedProduct].Single().Quantity);
         var origin = lines[DocumentLineType.Origin].Single();
         Assert.Equal(12, origin.Quantity);
-        Assert.Equal([("E1", p.W.Id, p.H1.Id, 6m), ("S" + DateTime.Today.ToString("yyMMdd") + "2PT01", p.Pav.Id, null, 6m)],
+        var hatchery = "S" + DateTime.Today.ToString("yyMMdd") + "2PT0";
+        Assert.Equal([("E1", p.W.Id, p.H1.Id, 4m), (hatchery + 1, p.Pav.Id, null, 4m), (hatchery + 2, p.Pav2.Id, null, 4m)],
             origin.DocumentLineAllocations!.Select(a => (a.Lot!.Code, a.OriginLocationId, a.OriginHandlingUnitId, a.Quantity)).OrderBy(a => a.Code));
         // Two boxes a unit from H2 (its oldest lot); the label (one an egg) with no stock, from no handling unit.
         Assert.Equal([(p.Box.Id, 4m, p.H2.Id), (p.Label.Id, 12m, null)], lines[DocumentLineType.Supply]
             .Select(l => (l.ProductId, l.Quantity, l.DocumentLineAllocations!.Single().OriginHandlingUnitId)).OrderBy(l => l.Quantity));
         var stock = await p.Host.Get<IInventoryService>().GetCurrentStockForProductsAsync([p.Egg.Id!.Value, p.Box.Id!.Value], new() { LocationId = p.W.Id });
-        Assert.Equal([194m, 96m], stock.Values);
+        Assert.Equal([196m, 96m], stock.Values);
         var packed = await p.Host.Get<IInventoryService>().GetCurrentStockForProductsAsync([p.Order.ProductId!.Value], new() { LocationId = p.D.Id });
         Assert.Equal([2m], packed.Values);
     }

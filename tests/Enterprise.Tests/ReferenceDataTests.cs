@@ -149,6 +149,9 @@ public class ReferenceDataTests
         page = await svc.GetPaginated2Async(0, 1);
         Assert.Equal((1, first.Id), (page.CurrentPage, Assert.Single(page.Items).Id));
         Assert.Null(await svc.GetPreviousAsync(first.Id!.Value));
+        // a failing page query is an error, not an empty page
+        await Assert.ThrowsAnyAsync<Exception>(() => svc.GetPaginatedAsync(1, 1, includes: ["Nope"]));
+        await Assert.ThrowsAnyAsync<Exception>(() => svc.GetPaginated2Async(1, 1, includes: ["Nope"]));
 
         // a sync keeps ids and update stamps, of existing rows too
         var old = new DateTime(2021, 5, 6);

@@ -258,7 +258,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.Customer_GetAllAsync(customerFilter: null, includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.Customer_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.Customer_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _customerRepository.SyncManyAsync(remoteItems);
     }
     
@@ -280,7 +280,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.EggProductionSystem_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.EggProductionSystem_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.EggProductionSystem_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _eggProductionSystemRepository.SyncManyAsync(remoteItems);
     }
     
@@ -302,7 +302,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.Employee_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.Employee_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.Employee_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _employeeRepository.SyncManyAsync(remoteItems);
     }
     
@@ -355,7 +355,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.LocationType_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.LocationType_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.LocationType_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _locationTypeRepository.SyncManyAsync(remoteItems);
     }
     
@@ -366,7 +366,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.LotType_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.LotType_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.LotType_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _lotTypeRepository.SyncManyAsync(remoteItems);
     }
     
@@ -377,7 +377,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.UOM_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.UOM_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.UOM_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _uomRepository.SyncManyAsync(remoteItems);
     }
     
@@ -388,7 +388,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.Driver_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.Driver_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.Driver_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _driverRepository.SyncManyAsync(remoteItems);
     }
     
@@ -399,7 +399,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.Location_GetAllAsync(locationFilter: null, includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.Location_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.Location_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         
         List<Location> parentLocations = remoteItems.Where(l => l.ParentId == null).ToList();
         List<Location> subLocations = remoteItems.Where(l => l.ParentId != null).ToList();
@@ -415,7 +415,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.HandlingUnitType_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.HandlingUnitType_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.HandlingUnitType_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _handlingUnitTypeRepository.SyncManyAsync(remoteItems);
     }
     
@@ -498,7 +498,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.Series_GetAllAsync(includeDeleted: false);
         else
-            remoteItems = await _apiHub.Series_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.Series_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _seriesRepository.SyncManyAsync(remoteItems);
     }
     
@@ -605,7 +605,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.UOMCategory_GetAllAsync(includeDeleted: false);
         else
-            remoteItems = await _apiHub.UOMCategory_GetUpdatedSinceAsync(lastUpdatedAt.Value, null, false);
+            remoteItems = await _apiHub.UOMCategory_GetUpdatedSinceAsync(lastUpdatedAt.Value, null, true);
         await _uomCategoryRepository.SyncManyAsync(remoteItems);
     }
     
@@ -616,7 +616,7 @@ public class DBSyncManager
         if (lastUpdatedAt == null)
             remoteItems = await _apiHub.Vehicle_GetAllAsync(includes: null, includeDeleted: false);
         else
-            remoteItems = await _apiHub.Vehicle_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: false);
+            remoteItems = await _apiHub.Vehicle_GetUpdatedSinceAsync(lastUpdatedAt.Value, includes: null, includeDeleted: true);
         await _vehicleRepository.SyncManyAsync(remoteItems);
     }
     

@@ -491,6 +491,8 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 				var productionRunSupplies = productionRunModel.ProductionRunSupplies ?? [];
 
 				var receiveLocation = await _locationService.FindByIdAsync(Location.ProductionId);
+				licensedProductCount += productionRunSupplies.Count(s => s.ProductionRunSupplyStatus.Code == "active"
+					&& s.InfeedTypeCode == InfeedTypeCode.Accumulator && s.Zones.Select(z => int.Parse(z)).Intersect(trackIdsFromEggGrader).Any());
 				
 				foreach (var productionRunSupply in productionRunSupplies.Where(s => s.ProductionRunSupplyStatus.Code == "active"))
 				{
@@ -522,8 +524,6 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 							var hatcheryLotType = await _lotTypeService.FindByIdAsync(LotType.RawEggId);
 							if (hatcheryLotType == null) throw new Exception("Hatchery Lot Type not found.");
 							
-							licensedProductCount++;
-
 							var product = productList.First();
 							var lot = LotUtil.CreateHatcheryLot(
 								hatcheryLotType,

@@ -253,7 +253,7 @@ namespace Shared.DB.Services
 
         private async Task SyncEggGraderProductMappings(EggGrader eggGrader, List<EggGraderProductMapping> eggGraderProductMappings)
         {
-            if (eggGraderProductMappings.GroupBy(ps => ps.ProductId).Any(g => g.Count() > 1))
+            if (eggGraderProductMappings.GroupBy(ps => ps.Product?.Id ?? ps.ProductId).Any(g => g.Count() > 1))
             {
                 throw new InvalidOperationException("Cannot have duplicate ProductId values for the same EggGrader.");
             }

@@ -51,6 +51,7 @@ public class DBLocationService(
         catch (Exception e)
         {
             Console.WriteLine(e);
+            throw;
         }
 
         return new PaginatedResult<Location>

@@ -29,7 +29,7 @@ public static class LotUtil
             EggProductionSystem = eggProductionSystem,
             EggProductionSystemId = eggProductionSystem?.Id,
             EggProducerCode = eggProducerCode,
-            Code = GenerateHatcheryCode(series!.Code, layDate, eggProducerCode!),
+            Code = GenerateHatcheryCode(series?.Code ?? string.Empty, layDate, eggProducerCode!),
             BestBeforeDate = layDate.AddDays(28)
         };
     }

@@ -7,10 +7,9 @@ public class DocumentValidator
 {
     public ValidationResult Validate(Document document)
     {
-        var isNew = document.Id == null;
-        if (isNew ? document.DocumentType?.Id == null : (document.DocumentTypeId ?? document.DocumentType?.Id) == null)
+        if ((document.DocumentTypeId ?? document.DocumentType?.Id) == null)
             return ValidationResult.Invalid("DocumentType");
-        if (isNew ? document.Series?.Id == null : (document.SeriesId ?? document.Series?.Id) == null)
+        if ((document.SeriesId ?? document.Series?.Id) == null)
             return ValidationResult.Invalid("Series");
 
         foreach (var line in document.DocumentLines ?? [])

@@ -1,4 +1,8 @@
+using System.Security.Claims;
+using System.Security.Cryptography;
 using BCrypt.Net;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
 using Shared.Data.Entities;
 using Shared.Interfaces;
 using Shared.Events.Interfaces;
@@ -7,6 +11,7 @@ namespace Shared.DB.Services;
 
 public class DBAuthService : IAuthService
 {
+    private static readonly SymmetricSecurityKey SigningKey = new(RandomNumberGenerator.GetBytes(32));
     private readonly IUserService _userService;
 
     public DBAuthService(IUserService userService, IEntityEventStore entityEventStore)
@@ -101,6 +106,11 @@ public class DBAuthService : IAuthService
 
     private string GenerateJwtToken(string username)
     {
-        return username;
+        return new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+        {
+            Subject = new ClaimsIdentity([new Claim(JwtRegisteredClaimNames.Sub, username)]),
+            Expires = DateTime.UtcNow.AddHours(8),
+            SigningCredentials = new SigningCredentials(SigningKey, SecurityAlgorithms.HmacSha256)
+        });
     }
 }

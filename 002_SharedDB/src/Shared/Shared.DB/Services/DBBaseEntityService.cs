@@ -91,6 +91,7 @@ public class DBBaseEntityService<TEntity> where TEntity : BaseDbEntity
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+            throw;
         }
 
         return new PaginatedResult<TEntity>
@@ -142,6 +143,7 @@ public class DBBaseEntityService<TEntity> where TEntity : BaseDbEntity
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+            throw;
         }
 
         return new PaginatedResult<TEntity>

@@ -82,6 +82,7 @@ public class DBCarrierService : DBBaseEntityService<Carrier>, ICarrierService
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+            throw;
         }
 
         return new PaginatedResult<Carrier>

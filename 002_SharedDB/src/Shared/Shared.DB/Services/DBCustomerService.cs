@@ -91,6 +91,7 @@ public class DBCustomerService : DBBaseEntityService<Customer>, ICustomerService
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+            throw;
         }
 
         return new PaginatedResult<Customer>

@@ -45,6 +45,7 @@ namespace Shared.DB.Services
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                throw;
             }
 
             return new PaginatedResult<Supplier>

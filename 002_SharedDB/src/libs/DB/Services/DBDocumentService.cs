@@ -184,6 +184,7 @@ namespace Shared.DB.Services
             catch (Exception e)
             {
                 System.Console.WriteLine(e);
+                throw;
             }
             return new PaginatedResult<Document>
             {
@@ -356,8 +357,8 @@ namespace Shared.DB.Services
             if (document.Id == null)
             {
                 var lastDocument = await _documentRepository.GetLastAsync(
-                    document.DocumentType!.Id!.Value,
-                    document.Series!.Id!.Value
+                    (document.DocumentTypeId ?? document.DocumentType!.Id)!.Value,
+                    (document.SeriesId ?? document.Series!.Id)!.Value
                 );
 
                 if (lastDocument == null)
@@ -698,7 +699,8 @@ namespace Shared.DB.Services
             var allPackagingMaterialAllocations = document.PackagingMaterialAllocations ?? new();
             var packagingMaterialAllocationsWithTemporaryHandlingUnit = allPackagingMaterialAllocations.Where(pma => pma.DestinationHandlingUnit != null && pma.DestinationHandlingUnit.Id == null).ToList();
             var documentLineAllocationsWithTemporaryHandlingUnit = allDocumentLineAllocations.Where(dla => dla.DestinationHandlingUnit != null && dla.DestinationHandlingUnit.Id == null).ToList();
-            var handlingUnitsToCreate = documentLineAllocationsWithTemporaryHandlingUnit.Select(dla => dla.DestinationHandlingUnit).Select(hu => hu!).Distinct().ToList();
+            var handlingUnitsToCreate = documentLineAllocationsWithTemporaryHandlingUnit.Select(dla => dla.DestinationHandlingUnit)
+                .Concat(packagingMaterialAllocationsWithTemporaryHandlingUnit.Select(pma => pma.DestinationHandlingUnit)).Select(hu => hu!).Distinct().ToList();
             foreach (var handlingUnitToCreate in handlingUnitsToCreate)
             {
                 handlingUnitToCreate.Date = document.Date;
@@ -1163,7 +1165,7 @@ namespace Shared.DB.Services
             var serverDocument = await FindByIdAsync(document.Id!.Value, loadProperties);
             if (serverDocument != null) // Existing document on the server - Update
             {
-                if (document.UpdatedAt <= serverDocument.UpdatedAt) return document; // Do not save if the client is oudated
+                if (document.UpdatedAt <= serverDocument.UpdatedAt) return serverDocument; // Do not save if the client is oudated
                 document = await _documentRepository.UpdateAsync(document);
             }
             else // Create document on the server

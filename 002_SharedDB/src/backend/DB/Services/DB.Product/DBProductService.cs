@@ -111,6 +111,7 @@ namespace Shared.DB.Services
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
             
             return new Common.PaginatedResult<Data.Entities.Product>
@@ -528,7 +529,7 @@ namespace Shared.DB.Services
 
         private async Task SyncProductHandlingUnitTypeMappings(Data.Entities.Product product, List<Data.Entities.ProductHandlingUnitTypeMapping> recordsToSync)
         {
-            if (recordsToSync.GroupBy(phutm => new { phutm.HandlingUnitTypeId, phutm.Quantity }).Any(g => g.Count() > 1))
+            if (recordsToSync.GroupBy(phutm => new { HandlingUnitTypeId = phutm.HandlingUnitType?.Id ?? phutm.HandlingUnitTypeId, phutm.Quantity }).Any(g => g.Count() > 1))
             {
                 throw new InvalidOperationException("Quantidade repetida.");
             }
