@@ -9,7 +9,7 @@ public class DBProductPackagingRepository : DBBaseEntityRepository<ProductPackag
 {
     public DBProductPackagingRepository(AppDbContext dbContext) : base(dbContext)
     {
-        SearchFields = Array.Empty<System.Linq.Expressions.Expression<Func<ProductPackaging, object>>>();
+        SearchFields = [];
     }
 
     public async Task<List<ProductPackaging>> GetByProductIdAsync(Guid productId, string[]? includes = null)

@@ -164,7 +164,7 @@ public class DBCustomerService : DBBaseEntityService<Customer>, ICustomerService
             .Where(ps => ps.Id.HasValue)
             .ToList();
         List<Guid> updateIds = recordsToUpdate
-            .Where(id => id != null)
+            .Where(ps => ps != null)
             .Select(ps => ps.Id.Value)
             .ToList();
 

@@ -480,9 +480,9 @@ namespace Shared.DB.Services
 
             if (document.OriginLocationId != null)
             {
-                var locationO = await _locationRepository.FindByIdAsync(document.OriginLocationId!.Value) ?? throw new Exception("Local origem inválido");
-                document.OriginLocationName = locationO.Name;
-                var actualLocation = locationO;
+                var originLocation = await _locationRepository.FindByIdAsync(document.OriginLocationId!.Value) ?? throw new Exception("Local origem inválido");
+                document.OriginLocationName = originLocation.Name;
+                var actualLocation = originLocation;
                 while (actualLocation.ParentId != null)
                 {
                     actualLocation = await _locationRepository.FindByIdAsync(actualLocation.ParentId!.Value) ?? throw new Exception("Local origem inválido");
@@ -577,12 +577,12 @@ namespace Shared.DB.Services
                     }
                     documentLineAllocation.UOM = null;
 
-                    var product2 = await _productRepository.FindByIdAsync(documentLineAllocation.ProductId!.Value) ?? throw new Exception("Produto não econtrado (FillRedundantFields)");
-                    var uom2 = await _uomRepository.FindByIdAsync(documentLineAllocation.UOMId!.Value) ?? throw new Exception("Unidade não econtrada (FillRedundantFields)");
-                    documentLineAllocation.UOMName = uom2.Name;
-                    documentLineAllocation.UOMAbbreviation = uom2.Abbreviation;
-                    documentLineAllocation.UOMFactor = uom2.Factor;
-                    documentLineAllocation.BaseQuantity = documentLineAllocation.Quantity * uom2.Factor;
+                    var allocationProduct = await _productRepository.FindByIdAsync(documentLineAllocation.ProductId!.Value) ?? throw new Exception("Produto não econtrado (FillRedundantFields)");
+                    var allocationUom = await _uomRepository.FindByIdAsync(documentLineAllocation.UOMId!.Value) ?? throw new Exception("Unidade não econtrada (FillRedundantFields)");
+                    documentLineAllocation.UOMName = allocationUom.Name;
+                    documentLineAllocation.UOMAbbreviation = allocationUom.Abbreviation;
+                    documentLineAllocation.UOMFactor = allocationUom.Factor;
+                    documentLineAllocation.BaseQuantity = documentLineAllocation.Quantity * allocationUom.Factor;
                 }
             }
         }

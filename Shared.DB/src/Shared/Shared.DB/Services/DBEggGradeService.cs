@@ -8,6 +8,6 @@ namespace Shared.DB.Services;
 
 public class DBEggGradeService(
     AppDbContext dbContext,
-    IEggGradeRepository productTypeRepository,
+    IEggGradeRepository eggGradeRepository,
     IEntityEventStore entityEventStore
-) : DBBaseEntityService<EggGrade>(dbContext, productTypeRepository, entityEventStore), IEggGradeService;
+) : DBBaseEntityService<EggGrade>(dbContext, eggGradeRepository, entityEventStore), IEggGradeService;

@@ -12,18 +12,18 @@ namespace Shared.DB.Services;
 public class DBProductEggSizeMappingService : DBBaseEntityService<ProductEggSizeMapping>, IProductEggSizeMappingService
 {
 
-    private IProductEggSizeMappingRepository _ProductEggSizeMappingRepository;
-    public DBProductEggSizeMappingService(AppDbContext dbContext, IProductEggSizeMappingRepository ProductEggSizeMappingRepository, IEntityEventStore entityEventStore) : base(dbContext, ProductEggSizeMappingRepository, entityEventStore)
+    private IProductEggSizeMappingRepository _productEggSizeMappingRepository;
+    public DBProductEggSizeMappingService(AppDbContext dbContext, IProductEggSizeMappingRepository productEggSizeMappingRepository, IEntityEventStore entityEventStore) : base(dbContext, productEggSizeMappingRepository, entityEventStore)
     {
-        _ProductEggSizeMappingRepository = ProductEggSizeMappingRepository;
+        _productEggSizeMappingRepository = productEggSizeMappingRepository;
     }
 
     public async Task<List<ProductEggSizeMapping>> GetByProductIdAsync(Guid productId, string[]? includes = null)
     {
-        return await _ProductEggSizeMappingRepository.GetByProductIdAsync(productId, includes);
+        return await _productEggSizeMappingRepository.GetByProductIdAsync(productId, includes);
     }
     public async Task<List<ProductEggSizeMapping>> GetAllAsync(ProductEggSizeMappingFilter? filter = null, string[]? includes = null, bool includeDeleted = false)
     {
-        return await _ProductEggSizeMappingRepository.GetAllAsync(filter, includes, includeDeleted);
+        return await _productEggSizeMappingRepository.GetAllAsync(filter, includes, includeDeleted);
     }
 }

@@ -25,7 +25,7 @@ namespace Shared.DB.Services
             Interfaces.IPackSpecProductRepository packSpecProductRepository,
             Interfaces.IProductRepository productRepository,
             Interfaces.IProductEggSizeMappingRepository productEggSizeMappingRepository,
-            Interfaces.IProductHandlingUnitTypeMappingRepository productHandlingUnitTypeMappingService,
+            Interfaces.IProductHandlingUnitTypeMappingRepository productHandlingUnitTypeMappingRepository,
             Interfaces.IProductPackagingRepository productPackagingRepository,
             Interfaces.IProductPackagingLineRepository productPackagingLineRepository,
             Interfaces.IProductSupplierRepository productSupplierRepository,
@@ -38,7 +38,7 @@ namespace Shared.DB.Services
             _packSpecProductRepository = packSpecProductRepository;
             _productRepository = productRepository;
             _productEggSizeMappingRepository = productEggSizeMappingRepository;
-            _productHandlingUnitTypeMappingRepository = productHandlingUnitTypeMappingService;
+            _productHandlingUnitTypeMappingRepository = productHandlingUnitTypeMappingRepository;
             _productPackagingRepository = productPackagingRepository;
             _productPackagingLineRepository = productPackagingLineRepository;
             _productSupplierRepository = productSupplierRepository;
@@ -683,7 +683,7 @@ namespace Shared.DB.Services
                 .ToList();
 
             List<Guid> recordsToUpdateIds = recordsToUpdate
-                .Where(id => id is not null)
+                .Where(ps => ps is not null)
                 .Select(ps => ps.Id!.Value)
                 .ToList();
 
@@ -748,7 +748,7 @@ namespace Shared.DB.Services
                 .ToList();
 
             List<Guid> recordsToUpdateIds = recordsToUpdate
-                .Where(id => id is not null)
+                .Where(ps => ps is not null)
                 .Select(ps => ps.Id!.Value)
                 .ToList();
 
@@ -828,7 +828,7 @@ namespace Shared.DB.Services
                 .ToList();
 
             List<Guid> recordsToUpdateIds = recordsToUpdate
-                .Where(id => id is not null)
+                .Where(ps => ps is not null)
                 .Select(ps => ps.Id!.Value)
                 .ToList();
 

@@ -56,7 +56,7 @@ public class DBProductionBatchService(AppDbContext dbContext,
         productionBatch.Series = null;
 
         using var transaction = _dbContext.Database.CurrentTransaction == null
-            ? await _dbContext.Database.BeginTransactionAsync(default)
+            ? await _dbContext.Database.BeginTransactionAsync()
             : null;
         
         try

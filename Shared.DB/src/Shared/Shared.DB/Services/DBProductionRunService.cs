@@ -415,7 +415,7 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 				}
 
 				var document = await _documentService.FindByIdAsync(
-					(Guid)productionRunProductModel.ProductionOrderDocument.Id!, DocumentUtil.DocumentOPIncludes);
+					productionRunProductModel.ProductionOrderDocument.Id!.Value, DocumentUtil.DocumentOPIncludes);
 				if (document == null)
 				{
 					throw new ProductionOrderNotFoundException();
@@ -444,12 +444,11 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 				document.QuantityProduced += decimal.One;
 				documentProductionBatch.Quantity += decimal.One;
 
-				var replenishmentsProduct = await _productionReplenishmentService.CalculateReplenishmentsAsync(
+				var replenishmentProductModels = await _productionReplenishmentService.CalculateReplenishmentsAsync(
 					new ProductionRunModel(productionRun),
 					productionRunProductModel.Id
 				);
 				
-				var replenishmentProductModels = replenishmentsProduct;
 				var licensedProductReplenishments = replenishmentProductModels.Where(r => r.Product.ProductType.Code == "rawegg").ToList();
 				
 				var licensedProductCount = licensedProductReplenishments.Count();
@@ -646,7 +645,7 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 						}
 						
 						documentLine.DocumentLineAllocations ??= [];
-						var replenishmentModel = replenishmentsProduct.FirstOrDefault(r => r.Product.Id == bomLineProduct.Id);
+						var replenishmentModel = replenishmentProductModels.FirstOrDefault(r => r.Product.Id == bomLineProduct.Id);
 						StockLevel? stockLevel = replenishmentModel?.Lines.FirstOrDefault()?.StockLevel;
 
 						HandlingUnit? originHandlingUnit = null;
@@ -718,7 +717,7 @@ public class DBProductionRunService : DBBaseEntityService<ProductionRun>, IProdu
 						}
 						
 						documentLine.DocumentLineAllocations ??= [];
-						var replenishmentModel = replenishmentsProduct.FirstOrDefault(r => r.Product.Id == packagingLineProduct.Id);
+						var replenishmentModel = replenishmentProductModels.FirstOrDefault(r => r.Product.Id == packagingLineProduct.Id);
 						StockLevel? stockLevel = replenishmentModel?.Lines.FirstOrDefault()?.StockLevel;
 
 						HandlingUnit? originHandlingUnit = null;

@@ -10,7 +10,7 @@ namespace Shared.DB.Services;
 
 public class DBTerminalStateService : DBBaseEntityService<TerminalState>, ITerminalStateService
 {
-    public DBTerminalStateService(AppDbContext dbContext, ITerminalStateRepository terminalRepository, IEntityEventStore entityEventStore) : base(dbContext, terminalRepository, entityEventStore)
+    public DBTerminalStateService(AppDbContext dbContext, ITerminalStateRepository terminalStateRepository, IEntityEventStore entityEventStore) : base(dbContext, terminalStateRepository, entityEventStore)
     {
     }
 }
